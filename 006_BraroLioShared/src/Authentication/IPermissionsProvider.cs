@@ -1,0 +1,6 @@
+namespace BraroLio.Shared.Authentication;
+
+public interface IPermissionsProvider
+{
+    string[] GetPermissions();
+}

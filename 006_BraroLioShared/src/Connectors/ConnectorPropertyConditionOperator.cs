@@ -1,0 +1,8 @@
+namespace BraroLio.Shared.Connectors
+{
+    public enum ConnectorPropertyConditionOperator
+    {
+        Equals,
+        NotEquals
+    }
+}

@@ -1,0 +1,7 @@
+namespace BraroLio.Shared
+{
+    public interface IDataService
+    {
+        void UpdateConnectDataSets();
+    }
+}

@@ -1,0 +1,9 @@
+using BraroLio.Shared.Database.Models;
+
+namespace BraroLio.Shared.Interfaces;
+
+public interface IColumnHelper
+{
+    bool ColumnIsUsedByDataTableDataStructure(Column column);
+    bool ColumnIsUsedByConnectDataSetCalculation(Column column);
+}

@@ -1,0 +1,8 @@
+using System.Threading.Tasks;
+
+namespace BraroLio.Shared.Interfaces;
+
+public interface IDataDistributor
+{
+    Task Execute(int connectDataSetId);
+}
