@@ -69,7 +69,7 @@ public partial class MockConnector : BaseConnector
                 {
                     Data = null,
                     RawData = "",
-                    ResultCode = GetDataResultCode.DataRetrievalFail,
+                    ResultCode = GetDataResultCode.Failure,
                     ErrorMessage = "Mock data is not valid JSON"
                 });
 
@@ -121,7 +121,7 @@ public partial class MockConnector : BaseConnector
                     {
                         switch (dataStructure.Columns[i].Type)
                         {
-                            case DataType.Decimal:
+                            case DataType.Number:
                                 //use default value if rowValue is null 
                                 if (rowValueIsNullOrEmpty)
                                 {
@@ -150,13 +150,13 @@ public partial class MockConnector : BaseConnector
                                 }
 
                                 break;
-                            case DataType.String:
+                            case DataType.Text:
 
                                 newRow[i] = rowValueIsNullOrEmpty
                                     ? new List<string>()
                                     : rowValue.Value.ToString().Split(',').ToList();
                                 break;
-                            case DataType.Bool:
+                            case DataType.Boolean:
                                 //use default value if rowValue is null
                                 if (rowValueIsNullOrEmpty)
                                 {
@@ -175,7 +175,7 @@ public partial class MockConnector : BaseConnector
                                 }
 
                                 break;
-                            case DataType.TimeSpan:
+                            case DataType.Time:
                                 //use default value if rowValue is null
                                 if (rowValueIsNullOrEmpty)
                                 {
@@ -309,20 +309,20 @@ public partial class MockConnector : BaseConnector
         parsedValue = null;
         switch (dataType)
         {
-            case DataType.Decimal:
+            case DataType.Number:
                 if (!double.TryParse(value, out var resultDouble)) return false;
 
                 parsedValue = resultDouble;
                 break;
-            case DataType.String:
+            case DataType.Text:
                 parsedValue = value;
                 break;
-            case DataType.Bool:
+            case DataType.Boolean:
                 if (!bool.TryParse(value, out var boolResult)) return false;
 
                 parsedValue = boolResult;
                 break;
-            case DataType.TimeSpan:
+            case DataType.Time:
                 if (!TimeSpan.TryParse(value, out var tsResult)) return false;
 
                 parsedValue = tsResult;

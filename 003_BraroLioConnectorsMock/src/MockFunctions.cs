@@ -14,11 +14,11 @@ public static class MockFunctions
 
         switch (dataType)
         {
-            case DataType.Bool:
+            case DataType.Boolean:
                 // ignore function parameters and old value, just return the random value
                 return random.Next(0, 2) == 1;
             
-            case DataType.Decimal:
+            case DataType.Number:
                 var decimalMinDefault = 0;
                 var decimalMaxDefault = 100;
                 var decimalRange = decimalMaxDefault - decimalMinDefault;
@@ -56,7 +56,7 @@ public static class MockFunctions
                 //if no Old Value, return a random Integer
                 return random.Next(decimalMinDefault, decimalMaxDefault);
             
-            case DataType.TimeSpan:
+            case DataType.Time:
                 var timespanMinDefault = TimeSpan.FromHours(0);
                 var timespanMaxDefault = TimeSpan.FromHours(24);
                 var timespanRange = timespanMaxDefault - timespanMinDefault;
@@ -125,7 +125,7 @@ public static class MockFunctions
                 return new DateTime(random.NextInt64(dateTimeMinDefault.Ticks, dateTimeMaxDefault.Ticks), DateTimeKind.Utc);
             
             //ignore
-            case DataType.String:
+            case DataType.Text:
             case DataType.Json:
             default:
                 return null;
@@ -138,7 +138,7 @@ public static class MockFunctions
         switch (dataType)
         {
             // toggle each time; default start = false
-            case DataType.Bool:
+            case DataType.Boolean:
                 if (oldValue is bool oldBool)
                 {
                     return !oldBool;
@@ -146,7 +146,7 @@ public static class MockFunctions
                 return false;
             
             // parameters: min, max, step; default: 0, 100, 1
-            case DataType.Decimal:
+            case DataType.Number:
 
                 var decimalMinDefault = 0;
                 var decimalMaxDefault = 100;
@@ -181,7 +181,7 @@ public static class MockFunctions
                 //if no old values, return min value
                 return decimalMinDefault;
 
-            case DataType.TimeSpan:
+            case DataType.Time:
                 var minTsDefault = TimeSpan.FromHours(0);
                 var maxTsDefault = TimeSpan.FromHours(24);
                 var stepTsDefault = TimeSpan.FromMinutes(1);
@@ -249,7 +249,7 @@ public static class MockFunctions
                 return minDateDefault;
             
             //ignore
-            case DataType.String:
+            case DataType.Text:
             case DataType.Json:
             default:
                 return null;

@@ -4,7 +4,6 @@ using BraroLio.Shared.Database.Models;
 using BraroLio.Shared.DataManipulation.DataEditing;
 using BraroLio.Shared.Interfaces;
 using BraroLio.Shared.Models;
-using BraroLio.Shared.Options;
 using BraroLio.Shared.Repositories;
 using Finbuckle.MultiTenant.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;

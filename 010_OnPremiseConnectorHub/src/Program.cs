@@ -1,6 +1,5 @@
 using BraroLio.Shared.Helpers;
 using BraroLio.Shared.Models;
-using BraroLio.Shared.RolesManager;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;

@@ -1,7 +1,6 @@
 using BraroLio.Modules;
 using BraroLio.Shared;
 using BraroLio.Shared.Connectors;
-using BraroLio.Shared.Connectors.Types.InMemory;
 using BraroLio.Shared.Database;
 using BraroLio.Shared.Extensions;
 using BraroLio.Shared.Helpers;
@@ -9,8 +8,6 @@ using BraroLio.Shared.Interfaces;
 using BraroLio.Shared.Interfaces.Wrappers;
 using BraroLio.Shared.Models;
 using BraroLio.Shared.Querying;
-using BraroLio.Shared.RolesManager;
-using BraroLio.Shared.SignalR;
 using BraroLio.Shared.Wrappers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -140,7 +137,7 @@ public class Startup
         services.AddSingleton<SignalRService>();
         services.AddSingleton<ISignalRService>(provider => provider.GetRequiredService<SignalRService>());
         services.AddHostedService(provider => provider.GetRequiredService<SignalRService>());
-        services.AddSingleton<IConnectorService, ConnectorService>();
+        services.AddSingleton<OnPremiseConnectorHub.Services.IConnectorService, ConnectorService>();
 
         services.AddMemoryCache();
     }

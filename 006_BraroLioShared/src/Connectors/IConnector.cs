@@ -14,7 +14,8 @@ namespace BraroLio.Shared.Connectors
         Success,
         Failure,
         CriticalFailure,
-        CloudifierNotRunning
+        CloudifierNotRunning,
+        ConnectorUnavailable
     }
 
     public enum InsertDataResultCode

@@ -9,5 +9,8 @@ public enum ConnectorState
     Running,
     Stopping,
     Stopped,
-    Restarting
+    Restarting,
+    Inactive,
+    New,
+    Broken
 }

@@ -1,6 +1,5 @@
 using AutoMapper;
 using BraroLio.Modules;
-using BraroLio.Shared.AgentDashboards.Exceptions;
 using BraroLio.Shared.AgentDashboards.Models;
 using BraroLio.Shared.BusinessHoursNS.Models;
 using BraroLio.Shared.BusinessHoursNS.Models.Settings;

@@ -294,28 +294,25 @@ namespace BraroLio.Shared.Helpers
                 for (int i = 0; i <= data.Columns.Count - 1; i++)
                 {
 
-                    // A string is IEnumerable<char>, and char is a value type, so a string does
-                    // not match here and is written as a single value. Only reference-type
-                    // sequences such as object[] or List<object> take the array path.
-                    var array = r[i] as IEnumerable<object>;
-                    if (array != null)
+                    // A child table is written as a nested table, a dictionary as a JSON object
+                    // keyed by its entries, and any other sequence but a string or bytes (lists of value
+                    // types included) as an array.
+                    switch (r[i])
                     {
-                        WriteArray(writer, array);
-                    }
-                    else
-                    {
-                        // A dictionary cell is written as a JSON object keyed by its entries.
-                        var dict = r[i] as Dictionary<string, object>;
-                        if (dict != null)
-                        {
+                        case DataTable childTable:
+                            WriteJson(writer, childTable, serializer);
+                            break;
+                        case Dictionary<string, object> dict:
                             WriteDictionary(writer, dict);
-                        }
-                        else
-                        {
+                            break;
+                        case System.Collections.IEnumerable array when r[i] is not string and not byte[]:
+                            WriteArray(writer, array.Cast<object>());
+                            break;
+                        default:
                             // Any other value, including DBNull, goes to the writer as a single
                             // value.
                             writer.WriteValue(r[i]);
-                        }
+                            break;
                     }
                 }
                 writer.WriteEndArray();

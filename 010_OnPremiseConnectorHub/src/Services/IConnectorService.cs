@@ -1,6 +1,5 @@
 using BraroLio.Shared;
 using BraroLio.Shared.Connectors;
-using BraroLio.Shared.DataWriters;
 using BraroLio.Shared.DTOs;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;

@@ -6,7 +6,6 @@ using BraroLio.Shared.Interfaces;
 using BraroLio.Shared.Models.DTOs;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
-using IJsonConnector = BraroLio.Shared.Interfaces.IJsonConnector;
 
 namespace BraroLio.Shared.Connectors.Rest;
 

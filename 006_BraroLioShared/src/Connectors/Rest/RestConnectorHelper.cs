@@ -59,7 +59,7 @@ public class RestConnectorHelper : IRestConnectorHelper
     public DataTable FillDataTable(Dictionary<string, object> dataRow,
         ConnectorDataStructureDTO connectorDataStructure, DataTable dataTable)
     {
-        return FillDataTable(new() { dataRow }, connectorDataStructure, dataTable);
+        return FillDataTable(new List<Dictionary<string, object>> { dataRow }, connectorDataStructure, dataTable);
     }
 
     /// <summary>

@@ -11,5 +11,6 @@ public enum DataType
     Time,
     DateTime,
     DataStructure = 6,
-    File = 7
+    File = 7,
+    Json = 8
 }

@@ -10,6 +10,7 @@ namespace BraroLio.Shared.DataManipulation.Aggregation.Aggregates
         PerMonth,
         PerDay,
         PerAmountOfHours,
-        PerAmountOfMinutes
+        PerAmountOfMinutes,
+        Total
     }
 }

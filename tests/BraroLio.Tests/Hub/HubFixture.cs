@@ -1,0 +1,134 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BraroLio.Tests.Hub;
+
+/// <summary>
+/// Starts the stand-in cloud with a config file and the built hub (its Program, Startup and
+/// Modules folder) against it, as the README does, and sends the cloud's commands over HTTP.
+/// </summary>
+public class HubFixture : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    private static readonly string Configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+
+    private readonly Process _cloud;
+    private readonly Process _hub;
+    private readonly StringBuilder _output = new();
+    public readonly HttpClient Http;
+
+    public HubFixture() : this(Path.Combine(Root, "stubs/Cloud/example-config.json"))
+    {
+    }
+
+    public HubFixture(string configFile, params string[] hubArguments)
+    {
+        var cloudPort = FreePort();
+        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{cloudPort}"), Timeout = TimeSpan.FromSeconds(90) };
+
+        _cloud = Start(Path.Combine(Root, $"stubs/Cloud/bin/{Configuration}/net10.0"), "BraroLio.CloudStandIn.dll",
+            $"--urls http://127.0.0.1:{cloudPort} --ConfigFile {configFile}");
+        WaitUntil(() => Status() != null, "the stand-in cloud to start");
+
+        _hub = Start(Path.Combine(Root, $"010_OnPremiseConnectorHub/bin/{Configuration}/net10.0"), "OnPremiseConnectorHub.dll",
+            $"--urls http://127.0.0.1:{FreePort()} --BaseUrl http://127.0.0.1:{cloudPort} " + string.Join(" ", hubArguments));
+        WaitUntil(() => Status()?["configFetches"]?.Value<int>() > 0, "the hub to fetch its config");
+    }
+
+    public JToken Status()
+    {
+        try
+        {
+            return JToken.Parse(Http.GetStringAsync("/api/status").Result);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Sends a command of the cloud to the hub and gives back the hub's answer.
+    /// </summary>
+    public JToken Command(string command, params object[] arguments)
+    {
+        var body = new StringContent(JsonConvert.SerializeObject(arguments), Encoding.UTF8, "application/json");
+        var response = Http.PostAsync($"/api/commands/{command}", body).Result;
+        var text = response.Content.ReadAsStringAsync().Result;
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException($"{command}: {(int)response.StatusCode} {text}\n{Output}");
+        return JToken.Parse(text);
+    }
+
+    public JArray Received(string what) => JArray.Parse(Http.GetStringAsync($"/api/{what}").Result);
+
+    public string Output
+    {
+        get
+        {
+            lock (_output)
+                return _output.ToString();
+        }
+    }
+
+    public void WaitUntil(Func<bool> condition, string what, int seconds = 60)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (stopwatch.Elapsed.TotalSeconds > seconds)
+                throw new TimeoutException($"Waited {seconds} s for {what}\n{Output}");
+            Thread.Sleep(250);
+        }
+    }
+
+    private Process Start(string directory, string assembly, string arguments)
+    {
+        var process = new Process
+        {
+            StartInfo = new ProcessStartInfo("dotnet", $"{assembly} {arguments}")
+            {
+                WorkingDirectory = directory,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            }
+        };
+        process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static string FindRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "BraroLio.sln")))
+            directory = directory.Parent;
+        return directory.FullName;
+    }
+
+    public void Dispose()
+    {
+        foreach (var process in new[] { _hub, _cloud })
+        {
+            if (process != null && !process.HasExited)
+                process.Kill(true);
+        }
+    }
+}
