@@ -61,7 +61,7 @@ public class CiscoCCXConnector : BaseConnector
 		{
             var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Tried to get data before connecting";
             Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failed, null, ErrorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
         }
 
 		var currentMasterServer = await GetMasterDbServer();
@@ -69,13 +69,13 @@ public class CiscoCCXConnector : BaseConnector
 		{
 			var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Could not connect to any CCX server";
             Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failed, null, ErrorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
         }
 
         // The ordering argument is not passed on, so results come back in the order the SQL
         // connector returns them.
         var currentSqlConnector = await GetSqlConnector(currentMasterServer);
-        return currentSqlConnector != null ? await currentSqlConnector.GetData(connectorDataStructure, queryParameters, pageIndex, pageAmount, null) : new GetDataResult(GetDataResultCode.Failed, null, $"{ConnectorData.Type} {ConnectorData.Id} - No SQL connector could be found");
+        return currentSqlConnector != null ? await currentSqlConnector.GetData(connectorDataStructure, queryParameters, pageIndex, pageAmount, null) : new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - No SQL connector could be found");
     }
 
 	public async Task<GetDataResult> RetrieveHistoricData(ConnectorDataStructureDTO connectorDataStructure, string storedProcedureName, Dictionary<string, object> parameters)
@@ -84,7 +84,7 @@ public class CiscoCCXConnector : BaseConnector
         {
             var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Tried to get data before connecting";
             Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failed, null, ErrorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
         }
 
         var currentMasterServer = await GetMasterDbServer();
@@ -92,11 +92,11 @@ public class CiscoCCXConnector : BaseConnector
         {
 			var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Could not connect to any CCX server";
             Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failed, null, ErrorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
         }
 
         var currentSqlConnector = await GetSqlConnector(currentMasterServer);
-        return currentSqlConnector != null ? await currentSqlConnector.GetStoredProcedure(connectorDataStructure, storedProcedureName, parameters, true) : new GetDataResult(GetDataResultCode.Failed, null, $"{ConnectorData.Type} {ConnectorData.Id} - No SQL connector could be found");
+        return currentSqlConnector != null ? await currentSqlConnector.GetStoredProcedure(connectorDataStructure, storedProcedureName, parameters, true) : new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - No SQL connector could be found");
     }
 
     /// <summary>
@@ -192,15 +192,15 @@ public class CiscoCCXConnector : BaseConnector
         // picks the other slot and does not rebuild the connector.
         if (currentSqlConnector == null)
         {
-            // This overwrites the shared host, port and server properties on ConnectorData with
-            // the chosen host's informix settings. The last connector created leaves its values
-            // there.
-            ConnectorData.Properties["host"] = ConnectorData.Properties[$"informix{ccxServerId}-host"];
-            ConnectorData.Properties["port"] = ConnectorData.Properties[$"informix{ccxServerId}-port"];
-            ConnectorData.Properties["server"] = ConnectorData.Properties[$"informix{ccxServerId}-server"];
-			ConnectorData.Properties["databaseType"] = 4;
+            // Each node's SQL connector gets its own copy of the properties, with host, port and
+            // server set to that node's informix settings, since it re-reads them on every call.
+            ConnectorDTO nodeData = new() { Id = ConnectorData.Id, Type = ConnectorData.Type, Properties = new(ConnectorData.Properties) };
+            nodeData.Properties["host"] = ConnectorData.Properties[$"informix{ccxServerId}-host"];
+            nodeData.Properties["port"] = ConnectorData.Properties[$"informix{ccxServerId}-port"];
+            nodeData.Properties["server"] = ConnectorData.Properties[$"informix{ccxServerId}-server"];
+			nodeData.Properties["databaseType"] = 4;
 
-            currentSqlConnector = new SqlConnector(ConnectorData, Logger, Cache, BaseConnectorHelper);
+            currentSqlConnector = new SqlConnector(nodeData, Logger, Cache, BaseConnectorHelper);
 			await currentSqlConnector.Connect();
             
 			if (ccxServerId == 1)

@@ -49,11 +49,11 @@ public class DatastructureProvider : IDataStructureProvider
 		new Column() { Name = "Agents talking", SystemColumn = true, OriginalName = "talkingagents", Type = DataType.Number },
 		new Column() { Name = "Agents reserved", SystemColumn = true, OriginalName = "reservedagents", Type = DataType.Number },
 		new Column() { Name = "Start date time", SystemColumn = true, OriginalName = "startdatetime", Type = DataType.DateTime },
-		new Column() { Name = "Average talk duration", SystemColumn = true, OriginalName = "convavgtalkduration", Type = DataType.CustomDuration },
-		new Column() { Name = "Average wait duration", SystemColumn = true, OriginalName = "convavgwaitduration", Type = DataType.CustomDuration },
-		new Column() { Name = "Longest talk duration", SystemColumn = true, OriginalName = "convlongesttalkduration", Type = DataType.CustomDuration },
-		new Column() { Name = "Longest wait duration", SystemColumn = true, OriginalName = "convlongestwaitduration", Type = DataType.CustomDuration },
-		new Column() { Name = "Oldest contact", SystemColumn = true, OriginalName = "convoldestcontact", Type = DataType.CustomDuration },
+		new Column() { Name = "Average talk duration", SystemColumn = true, OriginalName = "convavgtalkduration", Type = DataType.Time },
+		new Column() { Name = "Average wait duration", SystemColumn = true, OriginalName = "convavgwaitduration", Type = DataType.Time },
+		new Column() { Name = "Longest talk duration", SystemColumn = true, OriginalName = "convlongesttalkduration", Type = DataType.Time },
+		new Column() { Name = "Longest wait duration", SystemColumn = true, OriginalName = "convlongestwaitduration", Type = DataType.Time },
+		new Column() { Name = "Oldest contact", SystemColumn = true, OriginalName = "convoldestcontact", Type = DataType.Time },
 	];
 
     private static readonly List<Column> _icdColumns =
@@ -97,25 +97,25 @@ public class DatastructureProvider : IDataStructureProvider
         new Column()
         {
             Name = "Average talk duration", SystemColumn = true, OriginalName = "convavgtalkduration",
-            Type = DataType.CustomDuration
+            Type = DataType.Time
         },
         new Column()
         {
             Name = "Average wait duration", SystemColumn = true, OriginalName = "convavgwaitduration",
-            Type = DataType.CustomDuration
+            Type = DataType.Time
         },
         new Column()
         {
             Name = "Longest talk duration", SystemColumn = true, OriginalName = "convlongesttalkduration",
-            Type = DataType.CustomDuration
+            Type = DataType.Time
         },
         new Column()
         {
             Name = "Longest wait duration", SystemColumn = true, OriginalName = "convlongestwaitduration",
-            Type = DataType.CustomDuration
+            Type = DataType.Time
         },
         new Column()
-            { Name = "Oldest contact", SystemColumn = true, OriginalName = "convoldestcontact", Type = DataType.CustomDuration },
+            { Name = "Oldest contact", SystemColumn = true, OriginalName = "convoldestcontact", Type = DataType.Time },
     ];
 
 	/// <summary>

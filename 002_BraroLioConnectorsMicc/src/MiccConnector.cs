@@ -1,7 +1,7 @@
 using BraroLio.Shared.Connectors;
 using BraroLio.Shared.Connectors.Rest;
 using BraroLio.Shared.DTOs;
-using BraroLio.Shared.Extentions;
+using BraroLio.Shared.Extensions;
 using BraroLio.Shared.Interfaces;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
@@ -68,9 +68,9 @@ namespace BraroLio.Connectors.Micc
                 }
 
                 // ExpiresIn holds seconds as text, e.g. "3600" gives an expiry one hour from now
-                // in local time; a non-numeric value throws and is reported through the catch
+                // in UTC; a non-numeric value throws and is reported through the catch
                 // below.
-                token.ExpireDate = DateTime.Now.AddSeconds(int.Parse(token.ExpiresIn));
+                token.ExpireDate = DateTime.UtcNow.AddSeconds(int.Parse(token.ExpiresIn));
 
                 SetApiToken(token);
 
@@ -148,7 +148,7 @@ namespace BraroLio.Connectors.Micc
                         var msg = $"{ConnectorData.Type} {ConnectorData.Id} - Category does not exist";
                         Logger.LogError(msg);
                         return new GetDataResult(
-                            GetDataResultCode.Fail,
+                            GetDataResultCode.Failure,
                             message: msg);
                 }
             }
@@ -156,14 +156,14 @@ namespace BraroLio.Connectors.Micc
             {
                 string msg = $"{ConnectorData.Type} {ConnectorData.Id} - Following error occured while retrieving data: {ex.Message}";
                 Logger.LogError(ex, msg);
-                return new GetDataResult(GetDataResultCode.Fail, message: msg);
+                return new GetDataResult(GetDataResultCode.Failure, message: msg);
             }
 
             // An empty result is reported as a failure, not as an empty table.
             if (items == null || items.Count == 0)
             {
 
-                return new GetDataResult(GetDataResultCode.Fail, message: $"{ConnectorData.Type} {ConnectorData.Id} - No data retrieved");
+                return new GetDataResult(GetDataResultCode.Failure, message: $"{ConnectorData.Type} {ConnectorData.Id} - No data retrieved");
 
             }
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BraroLio.Connectors.MyConnectTelepo.DataModels;
 using BraroLio.Shared.Connectors;
-using BraroLio.Shared.Production;
 using BraroLio.Shared.DTOs;
 using BraroLio.Shared.Models.DTOs;
 using BraroLio.Shared.Interfaces;
@@ -29,6 +28,9 @@ public class MyConnectTelepo : RestConnector
 	private string token = string.Empty;
 
 	private string tokenUserName = string.Empty;
+
+	// The optional "baseApiUrl" property replaces BASE_API_URL, e.g. to point at a stand-in.
+	private string baseApiUrl = BASE_API_URL;
 
 	public MyConnectTelepo(ConnectorDTO connector, ILogger<BaseConnector> logger, IMemoryCache cache, IBaseConnectorHelper baseConnectorHelper) : base(connector, logger, cache, baseConnectorHelper)
 	{
@@ -57,6 +59,8 @@ public class MyConnectTelepo : RestConnector
 		domain = properties["domain"].ToString();
 		token = properties["token"].ToString();
 		tokenUserName = properties["tokenUserName"].ToString();
+		if (properties.ContainsKey("baseApiUrl"))
+			baseApiUrl = properties["baseApiUrl"].ToString();
 
 		Logger.LogInformation("{ConnectorType} {ConnectorId} - Started", ConnectorData.Type, Id);
 		return Task.FromResult(new ConnectResult { Connected = true });
@@ -76,7 +80,7 @@ public class MyConnectTelepo : RestConnector
 				case "MyConnectTelepo.queue":
 				{
 					// The statistics endpoint needs only the domain and the token.
-					var url = $"{BASE_API_URL}/queue/statistics/v1/list/{domain}?t={token}";
+					var url = $"{baseApiUrl}/queue/statistics/v1/list/{domain}?t={token}";
 					var response = await FetchObject<QueueStatisticsResponse>(url);
 					object_list = response.Response.Queues;
 					break;
@@ -84,7 +88,7 @@ public class MyConnectTelepo : RestConnector
 				case "MyConnectTelepo.agent":
 				{
 					// The agent endpoint also needs the user name the token belongs to.
-					var url = $"{BASE_API_URL}/user/acd-attendant-group/{domain}/{tokenUserName}?t={token}";
+					var url = $"{baseApiUrl}/user/acd-attendant-group/{domain}/{tokenUserName}?t={token}";
 					var response = await FetchObject<AcdAttendantGroupResponse>(url);
 					var agentList = new List<Dictionary<string, object>>();
 					foreach (var attendantGroup in response.Response.Groups)
@@ -122,20 +126,20 @@ public class MyConnectTelepo : RestConnector
 				// Any category other than the two SystemKeys is rejected.
 				default:
 					Logger.LogError("{ConnectorType} {ConnectorId} - Category does not exist", ConnectorData.Type, Id);
-					return new GetDataResult(GetDataResultCode.UnknownError);
+					return new GetDataResult(GetDataResultCode.Failure);
 			}
 		}
 		catch (JsonException ex) 
 		{
 			Logger.LogError(ex, "{ConnectorType} {ConnectorId} - An error occured while retrieving data", ConnectorData.Type, Id);
-			return new GetDataResult(GetDataResultCode.UnknownError);
+			return new GetDataResult(GetDataResultCode.Failure);
 		}
 
 		// No results from from api call
 		if (object_list == null || object_list.Count == 0)
 		{
 			// An empty result is reported as an error rather than as an empty table.
-			return new GetDataResult(GetDataResultCode.UnknownError);
+			return new GetDataResult(GetDataResultCode.Failure);
 		}
 			
 		// Fill datatable with json results
@@ -148,10 +152,10 @@ public class MyConnectTelepo : RestConnector
 			fullDataTable = BaseConnectorHelper.FilterData(fullDataTable, connectorDataStructure.DataStructure.Columns, queryParameters);
 		}
 			
-		var unfilteredAmountOfResults = dataTable.Rows.Count;
+		var unfilteredAmountOfResults = fullDataTable.Rows.Count;
 
 		fullDataTable = BaseConnectorHelper.ApplyPaging(fullDataTable, pageIndex, pageAmount);
 
-		return new GetDataResult(GetDataResultCode.Success, dataTable, JsonConvert.SerializeObject(dataTable), unfilteredAmountOfResults);
+		return new GetDataResult(GetDataResultCode.Success, fullDataTable, JsonConvert.SerializeObject(fullDataTable), unfilteredAmountOfResults);
 	}
 }

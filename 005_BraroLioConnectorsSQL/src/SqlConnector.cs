@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
-using BraroLio.Connectors.SQL.Enums;
 using BraroLio.Connectors.SQL.Helpers;
 using BraroLio.Connectors.SQL.Models;
 using BraroLio.Shared.Connectors;
@@ -385,11 +384,12 @@ namespace BraroLio.Connectors.SQL
 
                     // On Informix over ODBC, parameters are positional, so the call uses one "?"
                     // per parameter. They are bound in dictionary enumeration order, and the names
-                    // are ignored by the driver.
+                    // are ignored by the driver. The ODBC call escape lets the driver write the
+                    // call, as a bare CALL is no statement outside a routine there.
                     if (connection is OdbcConnection && connection.ConnectionString.Contains("Informix", StringComparison.OrdinalIgnoreCase))
                     {
                         string placeholders = string.Join(", ", parameters.Keys.Select(_ => "?"));
-                        command.CommandText = $"CALL {storedProcedureName}({placeholders})";
+                        command.CommandText = $"{{CALL {storedProcedureName}({placeholders})}}";
                         command.CommandType = CommandType.Text;
                     }
                     else if (storedProcedureIsFunction)

@@ -66,27 +66,26 @@ namespace BraroLio.Shared
                 newDataTable.TableName = renamedName;
             }
             
-            // rename each column according to the data structure
-            foreach (DataColumn dataColumn in newDataTable.Columns)
-            {
-                // Columns are renamed before any rows are imported, so the new table holds only
-                // the cloned schema at this point.
-                RenameColumn(dataSet, newDataTable, dataColumn, baseStructure);
-            }
-            
             // import the rows from the table
             newDataTable.BeginLoadData();
             
             foreach (DataRow row in dataTable.Rows)
             {
                 var newDataRow = newDataTable.NewRow();
-                // ItemArray copies values by position, so this relies on the renamed clone keeping
-                // the source column order.
+                // ItemArray copies values by position, so this relies on the clone keeping the
+                // source column order.
                 newDataRow.ItemArray = row.ItemArray;
                 newDataTable.Rows.Add(newDataRow);
             }
             
             newDataTable.EndLoadData();
+            
+            // rename each column according to the data structure; the rows are imported first, so
+            // the child tables in their cells are renamed as well
+            foreach (DataColumn dataColumn in newDataTable.Columns)
+            {
+                RenameColumn(dataSet, newDataTable, dataColumn, baseStructure);
+            }
             
             return newDataTable;
         }
@@ -135,7 +134,7 @@ namespace BraroLio.Shared
             var name = split[0] switch
             {
                 "col" => baseStructure.GetColumns(true, false, false).FirstOrDefault(x => x.Id == columnId)?.Name,
-                "decol" => baseStructure.GetColumns(true, false, false).FirstOrDefault(x => x.Id == columnId)?.Name,
+                "decol" => baseStructure.GetDataEditorColumns(true, false).FirstOrDefault(x => x.Id == columnId)?.Name,
                 "child" => baseStructure.Targets.FirstOrDefault(x => x.Id == columnId)?.Name,
                 _ => null
             };

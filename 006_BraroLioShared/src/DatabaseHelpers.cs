@@ -160,9 +160,9 @@ namespace BraroLio.Shared
             // downstream of it.
             dataStructures = await GetDataStructuresAsync(context, dataStructures);
 
-            // Only columns of type DataStructure that are Column instances with a child id get
-            // their child structure loaded. Other columns keep whatever the query gave them.
-            foreach (var column in dataStructures.SelectMany(x => x.GetColumns(false, false, false).Where(a => a.Type ==  DataType.DataStructure)))
+            // Only the structure's own columns of type DataStructure with a child id get their
+            // child structure loaded. Other columns keep whatever the query gave them.
+            foreach (var column in dataStructures.SelectMany(x => x.ConnectorDataStructure?.DataStructure?.Columns ?? new List<Column>()).Where(a => a.Type == DataType.DataStructure))
             {
                 if (column is Column c)
                 {
@@ -209,7 +209,7 @@ namespace BraroLio.Shared
             // status filter as the roots.
             dataStructures = await GetDataStructuresAsync(context, dataStructures, dataStructureEntityStatus);
             
-            foreach (var column in dataStructures.SelectMany(x => x.GetColumns(false, false, false).Where(a => a.Type ==  DataType.DataStructure)))
+            foreach (var column in dataStructures.SelectMany(x => x.ConnectorDataStructure?.DataStructure?.Columns ?? new List<Column>()).Where(a => a.Type == DataType.DataStructure))
             {
                 if (column is Column c)
                 {
@@ -259,7 +259,7 @@ namespace BraroLio.Shared
             
             // Child structures are resolved after Targets are assigned, because each recursive
             // call has already handled the columns of its own level.
-            foreach (var column in dataStructures.SelectMany(x => x.GetColumns(false, false, false).Where(a => a.Type ==  DataType.DataStructure)))
+            foreach (var column in dataStructures.SelectMany(x => x.ConnectorDataStructure?.DataStructure?.Columns ?? new List<Column>()).Where(a => a.Type == DataType.DataStructure))
             {
                 if (column is Column c)
                 {

@@ -51,7 +51,7 @@ public class RequiredIfInAttribute : ValidationAttribute
         object? propertyValue = property.GetValue(instance);
 
         // Check if propertyValue matches any of the desired values
-        bool match = DesiredValues.Any(d => d.Equals(propertyValue));
+        bool match = DesiredValues.Any(d => Equals(d, propertyValue));
 
         // If no match, validation passes
         if (!match)

@@ -77,7 +77,7 @@ namespace BraroLio.Connectors.UnivergeBlue
                         SystemColumn = true,
                         OriginalName = "Name",
                         NameKey = true,
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
@@ -134,14 +134,14 @@ namespace BraroLio.Connectors.UnivergeBlue
                         OriginalName = "QueueName",
                         PrimaryKey = true,
                         NameKey = true,
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
                         Name = "Language",
                         SystemColumn = true,
                         OriginalName = "Language",
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
@@ -220,7 +220,7 @@ namespace BraroLio.Connectors.UnivergeBlue
                         OriginalName = "QueueName",
                         PrimaryKey = true,
                         NameKey = true,
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
@@ -504,21 +504,21 @@ namespace BraroLio.Connectors.UnivergeBlue
                         OriginalName = "FullName",
                         PrimaryKey = true,
                         NameKey = true,
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
                         Name = "Phone Extension",
                         SystemColumn = true,
                         OriginalName = "PhoneExt",
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
                         Name = "Start Date",
                         SystemColumn = true,
                         OriginalName = "StartDate",
-                        Type = DataType.Date
+                        Type = DataType.DateTime
                     },
                     new Column
                     {
@@ -532,7 +532,7 @@ namespace BraroLio.Connectors.UnivergeBlue
                         Name = "Last Access Date",
                         SystemColumn = true,
                         OriginalName = "LastAccessDate",
-                        Type = DataType.Date
+                        Type = DataType.DateTime
                     },
                     new Column
                     {
@@ -546,14 +546,14 @@ namespace BraroLio.Connectors.UnivergeBlue
                         Name = "Call Transfer Status Description",
                         SystemColumn = true,
                         OriginalName = "CallTransferStatusDesc",
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
                         Name = "Call Transfer Status Change",
                         SystemColumn = true,
                         OriginalName = "CallTransferStatusChange",
-                        Type = DataType.Date
+                        Type = DataType.DateTime
                     },
                     new Column
                     {
@@ -693,14 +693,14 @@ namespace BraroLio.Connectors.UnivergeBlue
                         Name = "Team Name",
                         SystemColumn = true,
                         OriginalName = "TeamName",
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
                         Name = "Session Id",
                         SystemColumn = true,
                         OriginalName = "SessionId",
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
@@ -770,28 +770,28 @@ namespace BraroLio.Connectors.UnivergeBlue
                         Name = "IsPhoneOffHook",
                         SystemColumn = true,
                         OriginalName = "IsPhoneOffHook",
-                        Type = DataType.Bool
+                        Type = DataType.Boolean
                     },
                     new Column
                     {
                         Name = "Assigned Object QueueName",
                         SystemColumn = true,
                         OriginalName = "AssignedObjectQueueName",
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
                         Name = "Is In Conference Call",
                         SystemColumn = true,
                         OriginalName = "IsInConfCall",
-                        Type = DataType.Bool
+                        Type = DataType.Boolean
                     },
                     new Column
                     {
                         Name = "Terminal Id",
                         SystemColumn = true,
                         OriginalName = "terminalId",
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {
@@ -805,7 +805,7 @@ namespace BraroLio.Connectors.UnivergeBlue
                         Name = "Last On Hold Start Date Utc",
                         SystemColumn = true,
                         OriginalName = "LastOnHoldStartDateUtc",
-                        Type = DataType.Date
+                        Type = DataType.DateTime
                     },
                     new Column
                     {
@@ -833,7 +833,7 @@ namespace BraroLio.Connectors.UnivergeBlue
                         OriginalName = "IvrName",
                         PrimaryKey = true,
                         NameKey = true,
-                        Type = DataType.String
+                        Type = DataType.Text
                     },
                     new Column
                     {

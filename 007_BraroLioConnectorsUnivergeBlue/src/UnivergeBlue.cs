@@ -159,7 +159,7 @@ public class UnivergeBlue : RestConnector
                 default:
                     // Log an unmatched category and return before any table is built.
                     Logger.LogError("{ConnectorType} {ConnectorId} - Category does not exist", ConnectorData.Type, Id);
-                    return new GetDataResult(GetDataResultCode.Failed);
+                    return new GetDataResult(GetDataResultCode.Failure);
             }
         }
         catch (JsonException ex)
@@ -168,7 +168,7 @@ public class UnivergeBlue : RestConnector
             // message.
             var endMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Data retrieval failed with the following error: {ex.Message}";
             Logger.LogError(ex, endMessage);
-            return new GetDataResult(GetDataResultCode.Failed, null, endMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, endMessage);
         }
 
         // check if we have data before starting the process
@@ -176,7 +176,7 @@ public class UnivergeBlue : RestConnector
         {
             // An empty list counts as a failure, not an empty success. For daily statistics this
             // happens only when both the statistics and the queue listing are empty.
-            return new GetDataResult(GetDataResultCode.Failed, null,
+            return new GetDataResult(GetDataResultCode.Failure, null,
                 $"{ConnectorData.Type} {ConnectorData.Id} - No data retrieved");
         }
 
@@ -199,10 +199,10 @@ public class UnivergeBlue : RestConnector
         filledDataTable = BaseConnectorHelper.ApplyPaging(filledDataTable, pageIndex, pageAmount);
 
         // Create JSON if we only receive a datatable
-        var endData = JsonConvert.SerializeObject(dataTable);
+        var endData = JsonConvert.SerializeObject(filledDataTable);
 
         // availableEntries is the row count after filtering but before paging. For example, 40
         // matching rows with a page size of 10 still report 40.
-        return new GetDataResult(GetDataResultCode.Success, dataTable, endData, availableEntries);
+        return new GetDataResult(GetDataResultCode.Success, filledDataTable, endData, availableEntries);
     }
 }

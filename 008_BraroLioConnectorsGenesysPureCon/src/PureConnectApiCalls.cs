@@ -71,14 +71,9 @@ public class PureConnectApiCalls
                 return false;
             }
             
-            // Keeps only the part of Set-Cookie before the first ';' and splits it on '='. The
-            // cookie is rebuilt from pieces 1 to 3, so the header text must hold at least three
-            // '=' before the first ';'. With fewer, the indexing throws and the catch returns
-            // false.
-            var cookieSplit = setCookieHeader.ToString().Split(";")[0]
-                                             .Split("=");
-            
-            var cookie = $"{cookieSplit[1]}={cookieSplit[2]}={cookieSplit[3]}";
+            // Keeps the cookie's name=value as it comes: the part of the Set-Cookie value before
+            // the first ';'.
+            var cookie = setCookieHeader.Value!.ToString()!.Split(";")[0];
             
             _token = new()
             {

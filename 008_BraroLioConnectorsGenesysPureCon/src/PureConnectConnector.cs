@@ -91,13 +91,13 @@ public class PureConnectConnector : RestConnector
         // A dropped bridge makes every data request fail, even when tables were filled before.
         if (!_iceLibDataRetriever.BridgeConnected)
         {
-            return Task.FromResult(new GetDataResult(GetDataResultCode.Error, null, $"{ConnectorData.Type} {ConnectorData.Id} - PureConnect bridge not connected"));
+            return Task.FromResult(new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - PureConnect bridge not connected"));
         }
         try
         {
             var table = BaseConnectorHelper.GetDefaultTable(connectorDataStructure);
 
-            // The category decides which table is built. An unknown category returns an Error
+            // The category decides which table is built. An unknown category returns a Failure
             // result with no message.
             switch (((Dictionary<string, object>)connectorDataStructure.Properties)["category"] as string) 
             {
@@ -111,7 +111,7 @@ public class PureConnectConnector : RestConnector
                     table = _agentDataTableCreator.CreateAndFillAgentDataTable(table, connectorDataStructure);
                     break;
                 default:
-                    return Task.FromResult(new GetDataResult(GetDataResultCode.Error));
+                    return Task.FromResult(new GetDataResult(GetDataResultCode.Failure));
             }
             
             if(queryParameters != null)
@@ -131,7 +131,7 @@ public class PureConnectConnector : RestConnector
         {
             var message = $"{ConnectorData.Type} {ConnectorData.Id} - An error occured while retrieving data";
             Logger.LogError(ex, message);
-            return Task.FromResult(new GetDataResult(GetDataResultCode.Error, null, message));
+            return Task.FromResult(new GetDataResult(GetDataResultCode.Failure, null, message));
         }
     }
     public override void Close()

@@ -91,7 +91,7 @@ namespace BraroLio.Connectors.PureRest
                         // ExpiresIn is read as whole seconds from now; "3600" gives an expiry one
                         // hour after this call. A non-numeric value makes int.Parse throw, which
                         // Connect catches and reports as a failed connection.
-                        token.ExpireDate = DateTime.Now.AddSeconds(int.Parse(token.ExpiresIn));
+                        token.ExpireDate = DateTime.UtcNow.AddSeconds(int.Parse(token.ExpiresIn));
                     }
                     break;
                 default:
@@ -111,14 +111,14 @@ namespace BraroLio.Connectors.PureRest
 
             if (requestUrl.IsNullOrEmpty() || requestUrl == null)
             {
-                return new GetDataResult(GetDataResultCode.ConnectorError, null, $"{ConnectorData.Type} {ConnectorData.Id} - No request URL provided");
+                return new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - No request URL provided");
             }
 
             string data = await GetRequest(requestUrl);
 
             if (data.IsNullOrEmpty())
             {
-                return new GetDataResult(GetDataResultCode.ConnectorError, null, $"{ConnectorData.Type} {ConnectorData.Id} - JSON response data is null or empty");
+                return new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - JSON response data is null or empty");
             }
 
             // The response must be a JSON object at the top level; a JSON array fails to
@@ -127,7 +127,7 @@ namespace BraroLio.Connectors.PureRest
 
             if (dataList == null)
             {
-                return new GetDataResult(GetDataResultCode.ConnectorError, null, $"{ConnectorData.Type} {ConnectorData.Id} - No data retrieved");
+                return new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - No data retrieved");
             }
 
             dataTable = RestConnectorHelper.FillDataTable(dataList, connectorDataStructure, dataTable);
@@ -146,7 +146,7 @@ namespace BraroLio.Connectors.PureRest
             var previewTable = BaseConnectorHelper.ApplyPaging(dataTable, pageIndex, pageAmount);
 
 
-            return new GetDataResult(GetDataResultCode.Ok, previewTable, JsonConvert.SerializeObject(previewTable), totalRows);
+            return new GetDataResult(GetDataResultCode.Success, previewTable, JsonConvert.SerializeObject(previewTable), totalRows);
         }
     }
 }

@@ -106,7 +106,7 @@ namespace BraroLio.Connectors.Genesys
 
                 // ExpiresIn arrives as seconds in a string, for example "86400" gives an expiry
                 // one day from now; a non-numeric value throws and ends up in the catch below.
-                genesysApiToken.ExpireDate = DateTime.Now.AddSeconds(int.Parse(genesysApiToken.ExpiresIn));
+                genesysApiToken.ExpireDate = DateTime.UtcNow.AddSeconds(int.Parse(genesysApiToken.ExpiresIn));
                 SetApiToken(genesysApiToken);
                 Logger.LogInformation("{ConnectorType} {ConnectorId} - Started", ConnectorData.Type, Id);
                 // Queues, websockets and the polling loop are only set up when an access token
@@ -157,7 +157,7 @@ namespace BraroLio.Connectors.Genesys
                 var dataTable = new DataTable();
               
                 // The category property picks which in-memory table is copied; any other category
-                // is answered with DataStructureNotFound.
+                // is answered with Failure.
                 switch (connectorDataStructure.Properties["category"] as string)
                 {
                     case "GenesysPureCloud.historicQueue":
@@ -167,7 +167,7 @@ namespace BraroLio.Connectors.Genesys
                         dataTable = CreateAndFillDataTable(connectorDataStructure, _genesysConnectorDataTables.RealtimeQueueData);
                         break;
                     default:
-                        return Task.FromResult(new GetDataResult(GetDataResultCode.DataStructureNotFound,
+                        return Task.FromResult(new GetDataResult(GetDataResultCode.Failure,
                             null,
                             $"{ConnectorData.Type} {ConnectorData.Id} - Data type not supported"));
                 }
@@ -187,14 +187,14 @@ namespace BraroLio.Connectors.Genesys
 
                 var jsonReturnData = JsonConvert.SerializeObject(dataTable);
 
-                return Task.FromResult(new GetDataResult(GetDataResultCode.Ok,
+                return Task.FromResult(new GetDataResult(GetDataResultCode.Success,
                     dataTable,
                     jsonReturnData, rowCount));
             }
             catch (Exception ex)
             {
                 Logger.LogError(ex, ex.Message);
-                return Task.FromResult(new GetDataResult(GetDataResultCode.DataStructureNotFound, null, ex.Message));
+                return Task.FromResult(new GetDataResult(GetDataResultCode.Failure, null, ex.Message));
             }
         }
 
@@ -415,6 +415,7 @@ namespace BraroLio.Connectors.Genesys
 
         public override void Close()
         {
+            cts.Cancel();
             foreach (var webSocket in webSocketManager.WebSockets)
             {
                 webSocket.Close();

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 using Renci.SshNet.Common;
 using System.Data;
 using System.Text;
-using static BraroLio.Shared.Database.Models;
+using BraroLio.Shared.Database.Models;
 using Newtonsoft.Json;
 
 namespace BraroLio.Connectors.AvayaSSH
@@ -67,7 +67,7 @@ namespace BraroLio.Connectors.AvayaSSH
                 // opens a session.
                 if (!connectorDataStructure.Properties.ContainsKey("menuItem"))
                 {
-                    return new GetDataResult(GetDataResultCode.Failed, ErrorMessage: "Menu item not found in properties");
+                    return new GetDataResult(GetDataResultCode.Failure, ErrorMessage: "Menu item not found in properties");
                 }
 
                 // A stream from a dropped session cannot be reused, so the connection is rebuilt
@@ -78,7 +78,7 @@ namespace BraroLio.Connectors.AvayaSSH
 
                     if (!connectResult.Connected)
                     {
-                        return new GetDataResult(GetDataResultCode.Failed, ErrorMessage: connectResult.ErrorMessage);
+                        return new GetDataResult(GetDataResultCode.Failure, ErrorMessage: connectResult.ErrorMessage);
                     }
                 }
 
@@ -305,7 +305,7 @@ namespace BraroLio.Connectors.AvayaSSH
                 // still returns Failed.
                 if (errorMessage != null)
                 {
-                    return new GetDataResult(GetDataResultCode.Failed, ErrorMessage: errorMessage);
+                    return new GetDataResult(GetDataResultCode.Failure, ErrorMessage: errorMessage);
                 }
 
                 return new GetDataResult(GetDataResultCode.Success, dataTable, JsonConvert.SerializeObject(dataTable), dataTable.Rows.Count);
@@ -313,7 +313,7 @@ namespace BraroLio.Connectors.AvayaSSH
             }
             catch (Exception ex)
             {
-                return new GetDataResult(GetDataResultCode.Failed, ErrorMessage: $"Data retrieval failed with the following error: {ex.Message}");
+                return new GetDataResult(GetDataResultCode.Failure, ErrorMessage: $"Data retrieval failed with the following error: {ex.Message}");
             }
 
 
@@ -402,7 +402,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                         switch (dataStructure.Columns[i].Type)
                                         {
 
-                                            case DataType.TimeSpan:
+                                            case DataType.Time:
                                                 {
                                                     var timeSpanList = new List<TimeSpan>();
                                                     // Values that fail to parse are left out of the list
@@ -438,7 +438,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                                     continue;
                                                 }
 
-                                            case DataType.Numeric:
+                                            case DataType.Number:
                                                 {
                                                     var numList = new List<double>();
                                                     foreach (var x in list)
@@ -491,7 +491,7 @@ namespace BraroLio.Connectors.AvayaSSH
 
                                         switch (dataStructure.Columns[i].Type)
                                         {
-                                            case DataType.TimeSpan:
+                                            case DataType.Time:
                                                 {
                                                     // A missing or unparsable value becomes zero or
                                                     // false for typed columns; string columns keep null.
@@ -520,7 +520,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                                     break;
                                                 }
 
-                                            case DataType.Numeric:
+                                            case DataType.Number:
                                                 {
                                                     if (double.TryParse(value, out var dbl))
                                                     {

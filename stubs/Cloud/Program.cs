@@ -77,7 +77,17 @@ app.MapPost("/api/commands/{command}", async (string command, HttpRequest reques
 
     // The client result is read as its own type, so the DataTable converter reads the hub's data.
     var invoke = typeof(CloudState).GetMethod(nameof(CloudState.Invoke)).MakeGenericMethod(resultType);
-    var result = await (Task<object>)invoke.Invoke(null, new object[] { client, command, arguments.Cast<object>().ToArray(), timeout.Token });
+    object result;
+    try
+    {
+        result = await (Task<object>)invoke.Invoke(null, new object[] { client, command, arguments.Cast<object>().ToArray(), timeout.Token });
+    }
+    catch (Exception ex)
+    {
+        // The hub's handler failed: its error is the answer.
+        Console.WriteLine($"[cloud] {command} failed: {ex.Message}");
+        return Results.Problem(ex.Message, statusCode: StatusCodes.Status502BadGateway);
+    }
     Console.WriteLine($"[cloud] {command} answered {JsonConvert.SerializeObject(result, jsonSettings)}");
     return Results.Content(JsonConvert.SerializeObject(result, jsonSettings), "application/json");
 });

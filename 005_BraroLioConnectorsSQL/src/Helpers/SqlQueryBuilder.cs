@@ -611,6 +611,10 @@ public class SqlQueryBuilder : IDisposable
         StringBuilder sqlString = new StringBuilder();
         foreach (Column childDataStructureColumn in dataStructure.Columns.Where(x => x.Type == DataType.DataStructure))
         {
+            // The join columns are not serialized, so a structure received as JSON names them by
+            // id only: the foreign column in the child structure, the source column in this one.
+            childDataStructureColumn.ChildDataStructureForeignColumn ??= childDataStructureColumn.ChildDataStructure?.Columns.FirstOrDefault(x => x.Id == childDataStructureColumn.ChildDataStructureForeignColumnId);
+            childDataStructureColumn.ChildDataStructureSourceColumn ??= dataStructure.Columns.FirstOrDefault(x => x.Id == childDataStructureColumn.ChildDataStructureSourceColumnId);
             // A child is joined only when its structure and both join columns are set. Otherwise
             // its columns are still selected by CreateSelectStatement but have no matching join.
             if (childDataStructureColumn.ChildDataStructure != null && 
@@ -727,11 +731,11 @@ public class SqlQueryBuilder : IDisposable
         sqlString.Append(primaryKeyColumns); // WHERE (Foo_24b4af28-da42-4e58-b094-a4fa1c8e3f25.Foo, Foo_24b4af28-da42-4e58-b094-a4fa1c8e3f25.Bar
         
         sqlString.Append(") IN (");
-        sqlString.Append("SELECT DISTINCT ");
-        // Inside the subquery the key columns are written without the table prefix, because the
-        // subquery selects from the same root table.
-        sqlString.Append(string.Join(", ", primaryKeys
-            .Select(pk => _commandBuilder.QuoteIdentifier(pk.OriginalName)))); // SELECT DISTINCT Foo, Bar
+        // MySQL/MariaDB take no LIMIT in an IN subquery, but do in a derived table inside it.
+        sqlString.Append(_databaseType == SqlDatabaseType.MySql ? "SELECT * FROM (SELECT DISTINCT " : "SELECT DISTINCT ");
+        // Inside the subquery the key columns keep the table prefix, as a joined child table may
+        // have a column of the same name.
+        sqlString.Append(primaryKeyColumns); // SELECT DISTINCT Foo_24b4af28-da42-4e58-b094-a4fa1c8e3f25.Foo, ...
         sqlString.Append($" FROM {_schemaWithSeparator}{parentTableName}"); // FROM Foo_24b4af28-da42-4e58-b094-a4fa1c8e3f25
         sqlString.Append(joinStatement);
         if (queryParameters != null)
@@ -742,7 +746,7 @@ public class SqlQueryBuilder : IDisposable
         // The subquery has its own ORDER BY so that OFFSET skips a fixed set of keys.
         sqlString.Append(CreateOrderByStatement(dataStructure, parentTableName));
         sqlString.Append(CreateOffsetAndLimit(pageIndex, pageAmount));
-        sqlString.Append(")");
+        sqlString.Append(_databaseType == SqlDatabaseType.MySql ? ") AS P)" : ")");
 
         return sqlString.ToString();
     }
@@ -764,6 +768,8 @@ public class SqlQueryBuilder : IDisposable
                 // the OFFSET/LIMIT form.
                 return $" OFFSET {pageIndex * pageAmount} ROWS FETCH NEXT {pageAmount} ROWS ONLY";
             case SqlDatabaseType.MySql:
+                // MySQL/MariaDB take LIMIT first; OFFSET alone is not valid there.
+                return $" LIMIT {pageAmount} OFFSET {pageIndex * pageAmount}";
             case SqlDatabaseType.Informix:
             default:
                 return $" OFFSET {pageIndex * pageAmount} LIMIT {pageAmount}";
@@ -834,7 +840,7 @@ public class SqlQueryBuilder : IDisposable
                                 continue;
                             }
 
-                            // NotEquals, GreaterThan, LessThan and In use only the first value.
+                            // NotEquals, GreaterThan, LessThan and Contains use only the first value.
                             str = NotEquals(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
                             break;
                         case QueryParameterType.GreaterThan:
@@ -853,8 +859,8 @@ public class SqlQueryBuilder : IDisposable
 
                             str = LessThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
                             break;
-                        case QueryParameterType.Between:
-                            // Between with both bounds gives BETWEEN. With only a lower bound it
+                        case QueryParameterType.InBetween:
+                            // InBetween with both bounds gives BETWEEN. With only a lower bound it
                             // becomes >=, and with only an upper bound it becomes <=. With neither
                             // bound the filter is skipped.
                             if (queryParameter.Data.Count >= 2 && !string.IsNullOrEmpty(queryParameter.Data[0]) && !string.IsNullOrEmpty(queryParameter.Data[1]))
@@ -876,7 +882,7 @@ public class SqlQueryBuilder : IDisposable
                             }
 
                             break;
-                        case QueryParameterType.In:
+                        case QueryParameterType.Contains:
                             if (string.IsNullOrEmpty(queryParameter.Data[0]))
                             {
                                 continue;
@@ -966,9 +972,9 @@ public class SqlQueryBuilder : IDisposable
     private string Equals(DataType dataType, string parentTableName, string columnOriginalName, string data)
     {
         string paramName = AddParameter(data, dataType);
-        // For Text and Extended columns, equality is a lower-cased LIKE. It ignores case, and any
+        // For Text columns, equality is a lower-cased LIKE. It ignores case, and any
         // % or _ in the value act as wildcards.
-        if (dataType is DataType.Text or DataType.Extended)
+        if (dataType is DataType.Text)
         {
             // case insensitive check
             return $"LOWER({_schemaWithSeparator}{parentTableName}.{columnOriginalName}) LIKE LOWER({paramName})";
@@ -988,7 +994,7 @@ public class SqlQueryBuilder : IDisposable
     {
         string paramName = AddParameter(data, dataType);
         // NotEquals uses the same lower-cased LIKE test, negated.
-        if (dataType is DataType.Text or DataType.Extended)
+        if (dataType is DataType.Text)
         {
             // case insensitive check
             return $"LOWER({_schemaWithSeparator}{parentTableName}.{columnOriginalName}) NOT LIKE LOWER({paramName})";
@@ -1009,15 +1015,16 @@ public class SqlQueryBuilder : IDisposable
         // The value is wrapped in % so it matches anywhere in the column. For example, "ab"
         // becomes "%ab%".
         string paramName = AddParameter("%"+data+"%", dataType);
-        if (dataType is DataType.Text or DataType.Extended)
+        if (dataType is DataType.Text)
         {
             return $"LOWER({_schemaWithSeparator}{parentTableName}.{columnOriginalName}) LIKE LOWER({paramName})";
         }
 
-        // Non-text columns are cast to Text so the substring match works on their printed form.
-        // The parameter was added with the column's type, so its parse usually fails and it stays
-        // a string.
-        return $"CAST({_schemaWithSeparator}{parentTableName}.{columnOriginalName} as Text) LIKE {paramName}";
+        // Non-text columns are cast to Text (CHAR on MySQL/MariaDB, which has no CAST to Text) so
+        // the substring match works on their printed form. The parameter was added with the
+        // column's type, so its parse usually fails and it stays a string.
+        string textType = _databaseType == SqlDatabaseType.MySql ? "CHAR" : "Text";
+        return $"CAST({_schemaWithSeparator}{parentTableName}.{columnOriginalName} as {textType}) LIKE {paramName}";
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ namespace BraroLio.Shared.Connectors
         public override void Close()
         {
             // Turns off queue processing
-            _queueThreadCts.Cancel();
+            _queueThreadCts?.Cancel();
 
             // Disconnects client and disposes of the instance
             if (_sshClient != null)

@@ -72,12 +72,13 @@ namespace BraroLio.Shared.Helpers
 
                 // The type name is resolved by Type.GetType and then checked by IsColumnDataType.
                 // Only the types that check allows can become column types, and any other name
-                // ends the read with an exception.
+                // ends the read with an exception. DataTable is named directly, because
+                // Type.GetType does not search its assembly.
                 jt = c.SelectToken("DataType");
                 if (jt != null)
                 {
                     var typeName = jt.Value<string>();
-                    var dataType = typeName == null ? null : Type.GetType(typeName);
+                    var dataType = typeName == null ? null : typeName == typeof(DataTable).FullName ? typeof(DataTable) : Type.GetType(typeName);
                     if (!IsColumnDataType(dataType))
                         throw new ApplicationException("Invalid data type.");
                     col.DataType = dataType;
@@ -206,10 +207,15 @@ namespace BraroLio.Shared.Helpers
                     for (int i = 0; i < itemArray.Length; i++)
                     {
                         // Nested JSON arrays come back as JArray, so they are converted to the
-                        // column's own type before being stored.
+                        // column's own type before being stored; a nested table is read by this
+                        // converter.
                         if (itemArray[i] is JArray j)
                         {
                             itemArray[i] = j.ToObject(dt.Columns[i].DataType);
+                        }
+                        else if (itemArray[i] is JObject childTable && dt.Columns[i].DataType == typeof(DataTable))
+                        {
+                            itemArray[i] = ReadJson(childTable.CreateReader(), typeof(DataTable), null, serializer);
                         }
                     }
                     row.ItemArray = itemArray;
@@ -334,8 +340,8 @@ namespace BraroLio.Shared.Helpers
         }
 
         /// <summary>
-        /// Allows primitives, enums, object, string and a few core value types. An array is
-        /// accepted when its element type is accepted.
+        /// Allows primitives, enums, object, string, DataTable and a few core value types. An
+        /// array is accepted when its element type is accepted.
         /// </summary>
         private static bool IsColumnDataType(Type? type)
         {
@@ -364,6 +370,7 @@ namespace BraroLio.Shared.Helpers
                 || type.IsEnum
                 || type == typeof(object)
                 || type == typeof(string)
+                || type == typeof(DataTable)
                 || type == typeof(decimal)
                 || type == typeof(DateTime)
                 || type == typeof(DateTimeOffset)

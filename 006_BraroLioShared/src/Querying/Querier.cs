@@ -134,6 +134,11 @@ namespace BraroLio.Shared.Querying
                 if (filter.FilterColumn == "")
                     continue;
 
+                // A true result joined with OR stays true, also after a "{business_hours}" row,
+                // which skips the check at the end of the loop.
+                if (j > 0 && rowFullfilled && filter.ConjunctiveOperator == ConjunctiveOperator.OR)
+                    break;
+
                 // The first row is always evaluated. After that, an AND row after a false result
                 // is skipped, because the conjunction cannot become true.
                 if (j == 0 || filter.ConjunctiveOperator != ConjunctiveOperator.AND || rowFullfilled)
@@ -186,9 +191,6 @@ namespace BraroLio.Shared.Querying
                                 rawValueObject = getColumnValue(filter.FilterColumn);
                                 break;
                         }
-
-                        if (filterRows.Count > j + 1 && rowFullfilled && filterRows[j + 1].ConjunctiveOperator == ConjunctiveOperator.OR)
-                            break;
 
                         // Columns missing from the dictionary are skipped, including the "child_"
                         // columns that GetColumnsFromTable leaves out.
@@ -542,15 +544,15 @@ namespace BraroLio.Shared.Querying
         }
 
         /// <summary>
-        /// A list column counts as empty unless it holds a non-empty List&lt;object&gt;. Any other
-        /// value type also counts as empty. For scalar columns, null or an empty string counts as
-        /// empty.
+        /// A list column counts as empty unless it holds a non-empty list, such as the List&lt;T&gt;
+        /// of the default tables. Any other value type also counts as empty. For scalar columns,
+        /// null or an empty string counts as empty.
         /// </summary>
         private static bool IsEmpty(object rawValueObject, bool isList)
         {
             if (isList)
             {
-                return rawValueObject is not List<object> rawValueAsList || !rawValueAsList.Any();
+                return rawValueObject is not System.Collections.IList rawValueAsList || rawValueAsList.Count == 0;
             }
             return rawValueObject is null || rawValueObject.ToString() == string.Empty;
         }

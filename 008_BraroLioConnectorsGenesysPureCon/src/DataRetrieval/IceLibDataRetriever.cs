@@ -136,11 +136,10 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                             ServiceController bridgeController = new ServiceController("BraroLioGenesysPureConnectBridge");
                             bridgeController.Refresh();
 
-                            // This condition is always true, since Status cannot equal both
-                            // values, so BridgeConnected becomes false on every socket error on
-                            // Windows.
+                            // BridgeConnected becomes false only when the bridge service is
+                            // neither running nor starting.
                             if (bridgeController.Status != ServiceControllerStatus.Running
-                                || bridgeController.Status != ServiceControllerStatus.StartPending)
+                                && bridgeController.Status != ServiceControllerStatus.StartPending)
                                 BridgeConnected = false;
                         }
 

@@ -25,7 +25,7 @@ public class HubFixture : IDisposable
     {
     }
 
-    public HubFixture(string configFile, params string[] hubArguments)
+    protected HubFixture(string configFile, params string[] hubArguments)
     {
         var cloudPort = FreePort();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{cloudPort}"), Timeout = TimeSpan.FromSeconds(90) };

@@ -92,9 +92,13 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
                 var aggregateCols = _aggregateColumns;
                 foreach (var slot in aggregateCols)
                 {
-                    // Only DateTime, Time and Number columns are combined; other columns keep the
-                    // value from the earlier batch.
-                    if (slot.DataType != DataType.DateTime &&
+                    // Row counts add up like sums whatever their data type.
+                    var isCount = slot.Type is Database.Aggregation.AggregationColumnType.CountRows or Database.Aggregation.AggregationColumnType.FilterColumn;
+
+                    // Only counts and DateTime, Time and Number columns are combined; other
+                    // columns keep the value from the earlier batch.
+                    if (!isCount &&
+                        slot.DataType != DataType.DateTime &&
                         slot.DataType != DataType.Time &&
                         slot.DataType != DataType.Number)
                         continue;
@@ -104,7 +108,7 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
                     var oldValue = existing[slot.Id].Value;
                     var newValue = row[slot.Id].Value;
 
-                    switch (slot.Function)
+                    switch (isCount ? Database.Aggregation.AggregationFunction.Sum : slot.Function)
                     {
                         case Database.Aggregation.AggregationFunction.Sum:
                             existing[slot.Id].Value = DataAggregator.ParseValueFromObject(DataAggregator.GetValue(oldValue, slot.DataType) + DataAggregator.GetValue(newValue, slot.DataType), slot.DataType);
