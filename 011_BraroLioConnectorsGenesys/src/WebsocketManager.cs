@@ -1,5 +1,6 @@
 using BraroLio.Connectors.Genesys.DataModels;
 using BraroLio.Connectors.Genesys.DataModels.Websocket;
+using System.Security.Authentication;
 using log4net;
 using Newtonsoft.Json;
 using WebSocketSharp;
@@ -38,6 +39,8 @@ public class WebsocketManager
         foreach (var webSocketInfo in webSocketInfoList)
         {
             var webSocket = new WebSocket(webSocketInfo.ConnectUri);
+            // The library asks for SSL 3 / TLS 1.0 by default; None lets the system pick.
+            webSocket.SslConfiguration.EnabledSslProtocols = SslProtocols.None;
             webSocket.OnMessage += (_, e) => HandleMessage(e.Data);
             // A close handshake the server started (our own Close sends no status code) leaves the
             // channel without a client, so the sockets are built anew.

@@ -302,7 +302,7 @@ namespace BraroLio.Connectors.AvayaSSH
                 }
 
                 // Any recorded error wins over data parsed before it, so a timeout during logout
-                // still returns Failed.
+                // still returns Failure.
                 if (errorMessage != null)
                 {
                     return new GetDataResult(GetDataResultCode.Failure, ErrorMessage: errorMessage);

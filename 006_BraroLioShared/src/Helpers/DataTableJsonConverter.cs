@@ -96,10 +96,11 @@ namespace BraroLio.Shared.Helpers
                 if (col.AutoIncrement != true)
                 {
                     jt = c.SelectToken("DefaultValue");
-                    if (jt != null)
+                    if (jt != null && jt.Type != JTokenType.Null)
                     {
-                        // A text that does not parse leaves the default unset instead of failing
-                        // the read. Types not listed here never get a default from JSON.
+                        // A text that does not parse, or a null such as the written DBNull, leaves
+                        // the default unset instead of failing the read. Types not listed here
+                        // never get a default from JSON.
                         switch (col.DataType.Name)
                         {
                             case "Boolean":

@@ -1,4 +1,5 @@
 using BraroLio.Shared;
+using BraroLio.Shared.BusinessHoursNS.Models.Settings;
 using BraroLio.Shared.Database.Models;
 using BraroLio.Shared.Models;
 using BraroLio.Shared.Repositories;
@@ -114,6 +115,29 @@ public class DbContextTests
         context.DataSets.Add(new ConnectDataSet { Name = "quiet" });
         context.SaveChangesWithoutDataServiceUpdate();
         Assert.Equal(1, dataService.Updates);
+    }
+
+    [Fact]
+    public void Json_converted_dictionary_comes_back_with_plain_values_and_in_place_changes_are_saved()
+    {
+        var tenant = DatabaseFixture.NewTenant();
+        using (var context = _db.Context(tenant))
+        {
+            context.BusinessHoursSettings.Add(new BusinessHoursSettings
+            {
+                Properties = new Dictionary<string, object> { ["department"] = "sales", ["offset"] = 2, ["ratio"] = 0.5, ["open"] = true, ["days"] = new[] { 1, 2 } }
+            });
+            context.SaveChanges();
+            context.BusinessHoursSettings.Single().Properties["offset"] = 3;
+            context.SaveChanges();
+        }
+
+        var properties = _db.Context(tenant).BusinessHoursSettings.Single().Properties;
+        Assert.Equal("sales", properties["department"]);
+        Assert.Equal(3L, properties["offset"]);
+        Assert.Equal(0.5, properties["ratio"]);
+        Assert.Equal(true, properties["open"]);
+        Assert.Equal(new List<object> { 1L, 2L }, properties["days"]);
     }
 
     private class CountingDataService : IDataService

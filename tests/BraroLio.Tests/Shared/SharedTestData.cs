@@ -48,6 +48,8 @@ internal static class SharedTestData
     public static DataTable Table(params (string Name, double Calls, string Talk, string Start, bool Active, string[] Tags)[] rows)
     {
         var table = ConnectorHelper().GetDefaultTable(new ConnectorDataStructureDTO { Id = 7, DataStructure = new DataStructure { Columns = Columns() } });
+        // Rows of one agent may repeat, e.g. one per call.
+        table.PrimaryKey = [];
         foreach (var row in rows)
             table.Rows.Add(row.Name, row.Calls, TimeSpan.Parse(row.Talk), DateTime.Parse(row.Start), row.Active, row.Tags.ToList());
         return table;
