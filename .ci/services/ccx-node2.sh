@@ -16,8 +16,9 @@ version=$(ls /usr/lib/postgresql | sort -V | tail -n 1)
 bin="/usr/lib/postgresql/$version/bin"
 data=/var/lib/postgresql/ccx-node2
 sockets=/var/run/postgresql/ccx-node2
-mkdir -p "$sockets"
-chown postgres:postgres "$sockets"
+# /var/run/postgresql as Debian makes it (the shared cluster's sockets go there too).
+[ -d /var/run/postgresql ] || install -d -o postgres -g postgres -m 2775 /var/run/postgresql
+install -d -o postgres -g postgres -m 2775 "$sockets"
 
 if [ ! -f "$data/PG_VERSION" ]; then
     mkdir -p "$data"

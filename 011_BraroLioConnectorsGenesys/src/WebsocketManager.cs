@@ -1,9 +1,8 @@
 using BraroLio.Connectors.Genesys.DataModels;
 using BraroLio.Connectors.Genesys.DataModels.Websocket;
-using System.Security.Authentication;
 using log4net;
 using Newtonsoft.Json;
-using WebSocketSharp;
+using WebSocket4Net;
 
 namespace BraroLio.Connectors.Genesys;
 
@@ -17,6 +16,9 @@ public class WebsocketManager
     private static readonly ILog _log = LogManager.GetLogger(typeof(WebsocketManager));
     private readonly Action<WebsocketJsonModel> _updateObservations;
     private readonly Action<WebsocketDetailsJsonModel> _updateDetails;
+    /// <summary>
+    /// The connector's CreateWebsockets, which makes new channels and sockets.
+    /// </summary>
     private readonly Func<Task<bool>> _createWebsockets;
 
     public List<WebSocket> WebSockets { get; private set; } = new();
@@ -39,19 +41,10 @@ public class WebsocketManager
         foreach (var webSocketInfo in webSocketInfoList)
         {
             var webSocket = new WebSocket(webSocketInfo.ConnectUri);
-            // The library asks for SSL 3 / TLS 1.0 by default; None lets the system pick.
-            webSocket.SslConfiguration.EnabledSslProtocols = SslProtocols.None;
-            webSocket.OnMessage += (_, e) => HandleMessage(e.Data);
-            // A close handshake the server started (our own Close sends no status code) leaves the
-            // channel without a client, so the sockets are built anew.
-            webSocket.OnClose += (_, e) =>
-            {
-                if (e.WasClean && e.Code != (ushort)CloseStatusCode.NoStatus) _createWebsockets();
-            };
+            webSocket.MessageReceived += (_, e) => HandleMessage(e.Message);
             WebSockets.Add(webSocket);
 
-            webSocket.Connect();
-            if (webSocket.ReadyState != WebSocketState.Open) return false;
+            if (!webSocket.OpenAsync().Result) return false;
         }
 
         return true;

@@ -14,7 +14,12 @@ var builder = WebApplication.CreateBuilder(args);
 var jsonSettings = new JsonSerializerSettings { Converters = { new DataTableJsonConverter(new JObjectWrapper()) } };
 
 builder.Services.AddSingleton<CloudState>();
-builder.Services.AddSignalR(options => options.MaximumParallelInvocationsPerClient = 4)
+builder.Services.AddSignalR(options =>
+    {
+        options.MaximumParallelInvocationsPerClient = 4;
+        // GetData answers carry their table twice (Data and RawData), far past the 32 KB default.
+        options.MaximumReceiveMessageSize = null;
+    })
     .AddNewtonsoftJsonProtocol(options => options.PayloadSerializerSettings.Converters.Add(new DataTableJsonConverter(new JObjectWrapper())));
 
 var app = builder.Build();

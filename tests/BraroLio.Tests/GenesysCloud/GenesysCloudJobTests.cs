@@ -94,7 +94,8 @@ public class GenesysCloudJobTests : IClassFixture<GenesysCloudHub>
     [Fact]
     public void Stop_EndsThePollingAndTheWebsocket()
     {
-        Assert.True((bool)_cloud.Command("ConnectConnector", 9)["Connected"]);
+        var connected = _cloud.Command("ConnectConnector", 9);
+        Assert.True((bool)connected["Connected"], connected.ToString() + _cloud.Output);
         _cloud.WaitUntil(() => _cloud.Lines("second-client POST api.genesys.test") >= 3 && _cloud.Lines("(second-client): websocket open") == 1,
             "connector 9 to poll and open its channel");
 
@@ -102,7 +103,7 @@ public class GenesysCloudJobTests : IClassFixture<GenesysCloudHub>
         _cloud.WaitUntil(() => _cloud.Lines("(second-client): websocket closed") == 1, "the websocket to close");
         // Close drops the token, so a polling loop still running after it would call without one.
         Thread.Sleep(7000);
-        Assert.True(_cloud.Lines("[genesys] - GET api.") + _cloud.Lines("[genesys] - POST api.") == 0, _cloud.StandIn.Output);
+        Assert.DoesNotContain(_cloud.StandIn.Output.Split('\n'), line => line.StartsWith("[genesys] - ") && line.Contains("/api/v2/"));
     }
 
     /// <summary>

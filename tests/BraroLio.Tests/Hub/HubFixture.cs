@@ -37,6 +37,10 @@ public class HubFixture : IDisposable
         _hub = Start(Path.Combine(Root, $"010_OnPremiseConnectorHub/bin/{Configuration}/net10.0"), "OnPremiseConnectorHub.dll",
             $"--urls http://127.0.0.1:{FreePort()} --BaseUrl http://127.0.0.1:{cloudPort} " + string.Join(" ", hubArguments));
         WaitUntil(() => Status()?["configFetches"]?.Value<int>() > 0, "the hub to fetch its config");
+        // The hub reports each connector of its config as Inactive just before it creates it.
+        var ids = JArray.Parse(File.ReadAllText(configFile)).Select(x => x["Id"].Value<int>()).ToList();
+        WaitUntil(() => ids.All(id => Received("states").Any(x => x["connectorId"].Value<int>() == id)), "the hub to create its connectors");
+        Thread.Sleep(500);
     }
 
     public JToken Status()
