@@ -9,6 +9,7 @@ using BraroLio.Shared.Wrappers;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 
 var builder = WebApplication.CreateBuilder(args);
 var jsonSettings = new JsonSerializerSettings { Converters = { new DataTableJsonConverter(new JObjectWrapper()) } };
@@ -20,7 +21,12 @@ builder.Services.AddSignalR(options =>
         // GetData answers carry their table twice (Data and RawData), far past the 32 KB default.
         options.MaximumReceiveMessageSize = null;
     })
-    .AddNewtonsoftJsonProtocol(options => options.PayloadSerializerSettings.Converters.Add(new DataTableJsonConverter(new JObjectWrapper())));
+    .AddNewtonsoftJsonProtocol(options =>
+    {
+        options.PayloadSerializerSettings.Converters.Add(new DataTableJsonConverter(new JObjectWrapper()));
+        // Connector properties keep the names they have in the config file (e.g. PageSize).
+        options.PayloadSerializerSettings.ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy { ProcessDictionaryKeys = false } };
+    });
 
 var app = builder.Build();
 var tenant = app.Configuration["Tenant"];

@@ -11,6 +11,7 @@ using System.Globalization;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using BraroLio.GenesysCloudStandIn;
 
@@ -25,7 +26,7 @@ var channels = new ConcurrentDictionary<string, Channel>();
 const int topicLimit = 1000;
 const string topicPrefix = "v2.analytics.queues.";
 
-JsonObject Data() => JsonNode.Parse(File.ReadAllText(dataFile)).AsObject();
+JsonObject Data() => JsonNode.Parse(File.ReadAllText(dataFile), documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }).AsObject();
 IEnumerable<JsonNode> Queues() => Data()["queues"].AsArray();
 IResult Error(int status, string code, string message) => Results.Json(new { message, code, status }, statusCode: status);
 
@@ -200,7 +201,7 @@ app.Map("/channels/{id}", async (string id, HttpContext context) =>
                 messages.Add(message);
             }
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is IOException or JsonException)
         {
             // The data file is being written; the next round reads it again.
         }

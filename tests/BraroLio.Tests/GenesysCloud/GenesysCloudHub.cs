@@ -110,7 +110,6 @@ public class GenesysCloudHub : HubFixture, IDisposable
     private GenesysCloudHub(GenesysCloudStandIn standIn) : base(standIn.ConfigFile)
     {
         StandIn = standIn;
-        WaitUntil(() => Received("logs").Any(x => x["Message"].Value<string>() == "Fetched configuration for connectors from Cloud"), "the connectors to be made");
         _connected = new Lazy<JToken>(() => Command("ConnectConnector", 8));
     }
 

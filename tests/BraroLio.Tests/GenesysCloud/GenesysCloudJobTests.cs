@@ -95,7 +95,7 @@ public class GenesysCloudJobTests : IClassFixture<GenesysCloudHub>
     public void Stop_EndsThePollingAndTheWebsocket()
     {
         var connected = _cloud.Command("ConnectConnector", 9);
-        Assert.True((bool)connected["Connected"], connected.ToString() + _cloud.Output);
+        Assert.True((bool)connected["Connected"], connected.ToString());
         _cloud.WaitUntil(() => _cloud.Lines("second-client POST api.genesys.test") >= 3 && _cloud.Lines("(second-client): websocket open") == 1,
             "connector 9 to poll and open its channel");
 
