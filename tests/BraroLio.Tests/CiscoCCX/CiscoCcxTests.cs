@@ -22,7 +22,7 @@ public class CiscoCcxFixture : HubFixture, IDisposable
 {
     public static readonly string Database = SqlDatabases.NewName("ccx");
     private static readonly string NodesFile = Path.Combine(Path.GetTempPath(), $"brarolio-ccx-{Guid.NewGuid():N}.json");
-    private static readonly int[] Ports = [SqlDatabases.FreePort(), SqlDatabases.FreePort()];
+    private static readonly int[] Ports = [HubFixture.FreePort(), HubFixture.FreePort()];
     private static Process _standIn;
     public static JArray Config;
 

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using BraroLio.Tests.Hub;
 using Newtonsoft.Json.Linq;
@@ -16,7 +14,6 @@ namespace BraroLio.Tests.GenesysCloud;
 /// </summary>
 public class GenesysCloudStandIn : IDisposable
 {
-    private static readonly string Configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
     private readonly string _directory = Directory.CreateTempSubdirectory("genesyscloud").FullName;
     private readonly StringBuilder _output = new();
     private readonly Process _process;
@@ -29,25 +26,9 @@ public class GenesysCloudStandIn : IDisposable
         var dataFile = Path.Combine(_directory, "data.json");
         File.WriteAllText(dataFile, data.ToString());
 
-        var listener = new TcpListener(IPAddress.Parse("127.0.0.81"), 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        _process = new Process
-        {
-            StartInfo = new ProcessStartInfo("dotnet", $"BraroLio.GenesysCloudStandIn.dll --urls \"https://127.0.0.81:{port};https://127.0.0.82:{port}\" --DataFile {dataFile}")
-            {
-                WorkingDirectory = Path.Combine(HubFixture.Root, $"stubs/GenesysCloud/bin/{Configuration}/net10.0"),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            }
-        };
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.Start();
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
+        var port = HubFixture.FreePort("127.0.0.81");
+        _process = HubFixture.StartBuilt("stubs/GenesysCloud", "BraroLio.GenesysCloudStandIn.dll",
+            $"--urls \"https://127.0.0.81:{port};https://127.0.0.82:{port}\" --DataFile {dataFile}", _output);
 
         var example = JArray.Parse(File.ReadAllText(Path.Combine(HubFixture.Root, "stubs/Cloud/genesys-config.json")))[0];
         example["Properties"]["authorizationUrl"] = $"https://login.genesys.test:{port}/oauth/token";

@@ -15,17 +15,16 @@ namespace BraroLio.Tests.GenesysPureConnect;
 /// </summary>
 public class PureConnectStandIns : IDisposable
 {
-    private static readonly string Configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
     private readonly string _directory = Directory.CreateTempSubdirectory("pureconnect").FullName;
     private readonly List<(Process Process, StringBuilder Output)> _processes = new();
     public readonly string IcwsData, BridgeData, ConfigFile;
-    public readonly Dictionary<int, int> SocketPorts = new() { [1] = FreePort(), [2] = FreePort(), [4] = FreePort() };
+    public readonly Dictionary<int, int> SocketPorts = new() { [1] = HubFixture.FreePort(), [2] = HubFixture.FreePort(), [4] = HubFixture.FreePort() };
 
     public PureConnectStandIns()
     {
         IcwsData = Copy("stubs/Icws/example-data.json");
         BridgeData = Copy("stubs/IceLibBridge/example-data.json");
-        var icwsPort = FreePort();
+        var icwsPort = HubFixture.FreePort();
         Icws = Start("stubs/Icws", "BraroLio.IcwsStandIn.dll", $"--urls http://127.0.0.1:{icwsPort} --DataFile {IcwsData}");
         Bridge = Start("stubs/IceLibBridge", "BraroLio.IceLibBridgeStandIn.dll", $"--port {SocketPorts[1]} --DataFile {BridgeData}");
 
@@ -68,32 +67,8 @@ public class PureConnectStandIns : IDisposable
     private Func<string> Start(string project, string assembly, string arguments)
     {
         var output = new StringBuilder();
-        var process = new Process
-        {
-            StartInfo = new ProcessStartInfo("dotnet", $"{assembly} {arguments}")
-            {
-                WorkingDirectory = Path.Combine(HubFixture.Root, project, "bin", Configuration, "net10.0"),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            }
-        };
-        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.Start();
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        _processes.Add((process, output));
+        _processes.Add((HubFixture.StartBuilt(project, assembly, arguments, output), output));
         return () => { lock (output) return output.ToString(); };
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     public void Dispose()

@@ -30,12 +30,12 @@ public class HubFixture : IDisposable
         var cloudPort = FreePort();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{cloudPort}"), Timeout = TimeSpan.FromSeconds(90) };
 
-        _cloud = Start(Path.Combine(Root, $"stubs/Cloud/bin/{Configuration}/net10.0"), "BraroLio.CloudStandIn.dll",
-            $"--urls http://127.0.0.1:{cloudPort} --ConfigFile {configFile}");
+        _cloud = StartBuilt("stubs/Cloud", "BraroLio.CloudStandIn.dll",
+            $"--urls http://127.0.0.1:{cloudPort} --ConfigFile {configFile}", _output);
         WaitUntil(() => Status() != null, "the stand-in cloud to start");
 
-        _hub = Start(Path.Combine(Root, $"010_OnPremiseConnectorHub/bin/{Configuration}/net10.0"), "OnPremiseConnectorHub.dll",
-            $"--urls http://127.0.0.1:{FreePort()} --BaseUrl http://127.0.0.1:{cloudPort} " + string.Join(" ", hubArguments));
+        _hub = StartBuilt("010_OnPremiseConnectorHub", "OnPremiseConnectorHub.dll",
+            $"--urls http://127.0.0.1:{FreePort()} --BaseUrl http://127.0.0.1:{cloudPort} " + string.Join(" ", hubArguments), _output);
         WaitUntil(() => Status()?["configFetches"]?.Value<int>() > 0, "the hub to fetch its config");
         // The hub reports each connector of its config as Inactive just before it creates it.
         var ids = JArray.Parse(File.ReadAllText(configFile)).Select(x => x["Id"].Value<int>()).ToList();
@@ -90,29 +90,32 @@ public class HubFixture : IDisposable
         }
     }
 
-    private Process Start(string directory, string assembly, string arguments)
+    /// <summary>
+    /// Starts a program of this repository from its build folder, its output collected.
+    /// </summary>
+    public static Process StartBuilt(string project, string assembly, string arguments, StringBuilder output)
     {
         var process = new Process
         {
             StartInfo = new ProcessStartInfo("dotnet", $"{assembly} {arguments}")
             {
-                WorkingDirectory = directory,
+                WorkingDirectory = Path.Combine(Root, project, "bin", Configuration, "net10.0"),
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false
             }
         };
-        process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         return process;
     }
 
-    private static int FreePort()
+    public static int FreePort(string address = "127.0.0.1")
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(IPAddress.Parse(address), 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();

@@ -1,6 +1,5 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using System.Text;
 using BraroLio.Tests.Hub;
 using Newtonsoft.Json.Linq;
 
@@ -29,21 +28,9 @@ public class RestServicesFixture : HubFixture, IDisposable
 
     private static (Process, string) StartStandIn()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        var configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-        var process = Process.Start(new ProcessStartInfo("dotnet",
-            $"BraroLio.RestServicesStandIn.dll --urls http://127.0.0.1:{port} --DataFile {Path.Combine(Root, "stubs/RestServices/example-data.json")}")
-        {
-            WorkingDirectory = Path.Combine(Root, $"stubs/RestServices/bin/{configuration}/net10.0"),
-            RedirectStandardOutput = true,
-            UseShellExecute = false
-        });
-        process.OutputDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
+        var port = FreePort();
+        var process = StartBuilt("stubs/RestServices", "BraroLio.RestServicesStandIn.dll",
+            $"--urls http://127.0.0.1:{port} --DataFile {Path.Combine(Root, "stubs/RestServices/example-data.json")}", new StringBuilder());
         using (var http = new HttpClient())
         {
             var stopwatch = Stopwatch.StartNew();

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using BraroLio.Connectors.SQL;
 using BraroLio.Shared.Connectors;
 using BraroLio.Shared.DTOs;
@@ -68,15 +66,6 @@ public static class SqlDatabases
 
     public static SqlConnector SqlConnector(ConnectorDTO connector) =>
         new(connector, NullLogger<BaseConnector>.Instance, new MemoryCache(new MemoryCacheOptions()), new BaseConnectorHelper(null));
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     public static string Seed(string path) => Path.Combine(HubFixture.Root, path);
 
