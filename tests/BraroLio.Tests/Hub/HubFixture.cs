@@ -14,7 +14,7 @@ namespace BraroLio.Tests.Hub;
 public class HubFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
-    private static readonly string Configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+    public static readonly string Configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
 
     private readonly Process _cloud;
     private readonly Process _hub;

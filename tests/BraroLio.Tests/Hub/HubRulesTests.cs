@@ -26,8 +26,7 @@ namespace BraroLio.Tests.Hub;
 /// </summary>
 public class HubRulesTests
 {
-    private static readonly string ModulesFolder = Path.Combine(HubFixture.Root, "010_OnPremiseConnectorHub/bin",
-        AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug", "net10.0/Modules");
+    private static readonly string ModulesFolder = Path.Combine(HubFixture.Root, "010_OnPremiseConnectorHub/bin", HubFixture.Configuration, "net10.0/Modules");
 
     private static readonly BaseConnectorHelper Helper = new(new Querier(new BusinessHoursOperations()));
 
