@@ -15,6 +15,8 @@ public class RequiredIfInAttribute : ValidationAttribute
     public bool AllowEmptyStrings { get; set; }
     private readonly RequiredAttribute _required;
 
+    // Each instance is its own TypeId, so the Validator keeps every one applied to a property.
+    public override object TypeId => this;
 
     public RequiredIfInAttribute(string propertyName, params object[] desiredValues)
     {

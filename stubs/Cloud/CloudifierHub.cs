@@ -14,6 +14,8 @@ public class CloudState
     public string ConnectionId { get; set; }
     public HubCallerContext Connection { get; set; }
     public int MasterChecks;
+    // The answer to CheckIfMaster, set by POST /api/master.
+    public bool Master = true;
     public int ConfigFetches;
     public ConcurrentQueue<LogLine> Logs { get; } = new();
     public ConcurrentQueue<object> States { get; } = new();
@@ -55,7 +57,7 @@ public class CloudifierHub : Hub
     public bool CheckIfMaster()
     {
         Interlocked.Increment(ref _state.MasterChecks);
-        return true;
+        return _state.Master;
     }
 
     /// <summary>

@@ -103,10 +103,18 @@ app.MapPost("/api/commands/{command}", async (string command, HttpRequest reques
     return Results.Content(JsonConvert.SerializeObject(result, jsonSettings), "application/json");
 });
 
+// POST /api/master with true or false: what CheckIfMaster answers from now on.
+app.MapPost("/api/master", async (HttpRequest request, CloudState state) =>
+{
+    using var reader = new StreamReader(request.Body);
+    state.Master = JToken.Parse(await reader.ReadToEndAsync()).Value<bool>();
+    return Results.Json(new { master = state.Master });
+});
+
 // What the hub has sent: its log lines, connector states and data.
 app.MapGet("/api/logs", (CloudState state) => Results.Content(JsonConvert.SerializeObject(state.Logs.ToArray(), jsonSettings), "application/json"));
 app.MapGet("/api/states", (CloudState state) => Results.Content(JsonConvert.SerializeObject(state.States.ToArray(), jsonSettings), "application/json"));
 app.MapGet("/api/data", (CloudState state) => Results.Content(JsonConvert.SerializeObject(state.Data.ToArray(), jsonSettings), "application/json"));
-app.MapGet("/api/status", (CloudState state) => Results.Json(new { connected = state.ConnectionId != null, masterChecks = state.MasterChecks, configFetches = state.ConfigFetches }));
+app.MapGet("/api/status", (CloudState state) => Results.Json(new { connected = state.ConnectionId != null, master = state.Master, masterChecks = state.MasterChecks, configFetches = state.ConfigFetches }));
 
 app.Run();

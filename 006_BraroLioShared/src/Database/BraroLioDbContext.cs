@@ -116,6 +116,9 @@ public class BraroLioDbContext : IdentityDbContext<ApplicationUser>, IMultiTenan
         _tenant = _serviceProvider?.GetService<Tenant>();
         _mapper = mapper;
         _modulesManager = modulesManager;
+        // Cascades wait for the save, so SoftDeleteItems turns a removed parent into an update
+        // before its loaded dependents are marked Deleted.
+        ChangeTracker.CascadeDeleteTiming = CascadeTiming.OnSaveChanges;
     }
 
     /// <summary>

@@ -250,12 +250,13 @@ namespace OnPremiseConnectorHub.Services
                 await StopConnector(connectorId);
             }
 
-            // The connector is rebuilt from the stored definition. Without a definition nothing is
-            // created, but true is still returned.
+            // The connector is rebuilt from the stored definition. Without a definition, or for a
+            // type that no module holds, nothing is created, but true is still returned.
             var result2 = _connectorDataDict.TryGetValue(connectorId, out var connectorData);
             if(result2) {
                 var newConnector = await CreateConnectorObject(connectorData);
-                _currentConnectors.AddOrUpdate(connectorData.Id, newConnector, (index, oldConnectorData) => newConnector);
+                if (newConnector != null)
+                    _currentConnectors.AddOrUpdate(connectorData.Id, newConnector, (index, oldConnectorData) => newConnector);
             }
 
             return true;

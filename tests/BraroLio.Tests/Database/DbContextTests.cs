@@ -82,6 +82,24 @@ public class DbContextTests
     }
 
     [Fact]
+    public void Removing_a_loaded_data_set_flags_its_tables_and_structures_and_keeps_their_editor_rows()
+    {
+        var tenant = DatabaseFixture.NewTenant();
+        using (var context = _db.Context(tenant))
+        {
+            var seed = Seed.Create(context);
+            context.DataSets.Remove(seed.DataSet);
+            context.SaveChanges();
+        }
+
+        using var read = _db.Context(tenant);
+        Assert.Empty(read.DataTableDataStructures.ToList());
+        Assert.True(read.DataTables.IgnoreQueryFilters().Single().IsDeleted);
+        Assert.Equal(2, read.DataTableDataStructures.IgnoreQueryFilters().Count(x => x.IsDeleted));
+        Assert.Equal(new[] { 1, 1, 1 }, new[] { read.DataEditorRows.Count(), read.DataEditorRowValues.Count(), read.DataEditorColumns.Count() });
+    }
+
+    [Fact]
     public void Module_entity_is_added_and_keeps_both_the_tenant_and_the_soft_delete_filter()
     {
         var tenant = DatabaseFixture.NewTenant();

@@ -21,11 +21,21 @@ public class HubFixture : IDisposable
     private readonly StringBuilder _output = new();
     public readonly HttpClient Http;
 
-    public HubFixture() : this(Path.Combine(Root, "stubs/Cloud/example-config.json"))
+    /// <summary>What the stand-in cloud had served when it confirmed the hub as master.</summary>
+    public int ConfigFetchesBeforeMaster;
+
+    /// <summary>
+    /// The README's example; the cloud confirms the hub as master only after it has asked twice.
+    /// </summary>
+    public HubFixture() : this(Path.Combine(Root, "stubs/Cloud/example-config.json"), true)
     {
     }
 
-    protected HubFixture(string configFile, params string[] hubArguments)
+    protected HubFixture(string configFile, params string[] hubArguments) : this(configFile, false, hubArguments)
+    {
+    }
+
+    private HubFixture(string configFile, bool masterLater, params string[] hubArguments)
     {
         var cloudPort = FreePort();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{cloudPort}"), Timeout = TimeSpan.FromSeconds(90) };
@@ -33,15 +43,26 @@ public class HubFixture : IDisposable
         _cloud = StartBuilt("stubs/Cloud", "BraroLio.CloudStandIn.dll",
             $"--urls http://127.0.0.1:{cloudPort} --ConfigFile {configFile}", _output);
         WaitUntil(() => Status() != null, "the stand-in cloud to start");
+        if (masterLater)
+            SetMaster(false);
 
         _hub = StartBuilt("010_OnPremiseConnectorHub", "OnPremiseConnectorHub.dll",
             $"--urls http://127.0.0.1:{FreePort()} --BaseUrl http://127.0.0.1:{cloudPort} " + string.Join(" ", hubArguments), _output);
+        if (masterLater)
+        {
+            WaitUntil(() => Status()?["masterChecks"]?.Value<int>() >= 2, "the hub to ask twice whether it is master");
+            ConfigFetchesBeforeMaster = Status()["configFetches"].Value<int>();
+            SetMaster(true);
+        }
         WaitUntil(() => Status()?["configFetches"]?.Value<int>() > 0, "the hub to fetch its config");
         // The hub reports each connector of its config as Inactive just before it creates it.
         var ids = JArray.Parse(File.ReadAllText(configFile)).Select(x => x["Id"].Value<int>()).ToList();
         WaitUntil(() => ids.All(id => Received("states").Any(x => x["connectorId"].Value<int>() == id)), "the hub to create its connectors");
         Thread.Sleep(500);
     }
+
+    public void SetMaster(bool master) =>
+        Http.PostAsync("/api/master", new StringContent(master ? "true" : "false", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
 
     public JToken Status()
     {

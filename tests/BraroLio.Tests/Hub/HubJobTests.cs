@@ -24,11 +24,10 @@ public class HubJobTests : IClassFixture<HubFixture>
     private static JArray Rows(JToken result) => (JArray)result["Data"]["Rows"];
 
     [Fact]
-    public void Hub_is_confirmed_master_fetches_its_config_and_creates_the_mock_connector()
+    public void Hub_waits_until_it_is_confirmed_master_then_fetches_its_config_and_creates_the_mock_connector()
     {
-        var status = _hub.Status();
-        Assert.True(status["masterChecks"].Value<int>() > 0);
-        Assert.True(status["configFetches"].Value<int>() > 0);
+        Assert.Equal(0, _hub.ConfigFetchesBeforeMaster);
+        Assert.True(_hub.Status()["configFetches"].Value<int>() > 0);
         _hub.WaitUntil(() => _hub.Command("ConnectConnector", 1)["Connected"].Value<bool>(), "the Mock connector");
     }
 

@@ -154,14 +154,16 @@ public class HubRulesTests
     }
 
     [Fact]
-    public async Task ConnectorService_keeps_a_connector_of_unknown_type_only_as_its_definition()
+    public async Task ConnectorService_keeps_a_connector_of_unknown_type_only_as_its_definition_also_after_a_restart()
     {
         var (service, _) = CreateService();
         var unknown = new ConnectorDTO { Id = 4, Type = "Nothing", ConnectorDataStructures = { Structure() } };
 
         Assert.False(await service.AddOrUpdateConnector(unknown));
+        Assert.True(await service.RestartConnector(4));
         Assert.Null(service.GetConnector(4));
         Assert.False((await service.ConnectConnector(4)).Connected);
+        await service.StopAllConnectors();
         Assert.Same(unknown.ConnectorDataStructures[0], service.GetConnectorDataStructure(4, 11));
         Assert.True(service.RemoveConnectorDataStructure(4, 11));
         Assert.Null(service.GetConnectorDataStructure(4, 11));

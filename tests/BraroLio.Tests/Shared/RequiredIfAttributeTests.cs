@@ -14,6 +14,10 @@ public class RequiredIfAttributeTests
 
         [RequiredIfIn(nameof(Kind), null, "sms", "call")]
         public string Phone { get; set; }
+
+        [RequiredIfIn(nameof(Kind), "post")]
+        [RequiredIfIn(nameof(Kind), "parcel")]
+        public string Zip { get; set; }
     }
 
     // The attributes name the member only in their messages, e.g. "Address is required.".
@@ -21,7 +25,7 @@ public class RequiredIfAttributeTests
     {
         var results = new List<ValidationResult>();
         Validator.TryValidateObject(contact, new ValidationContext(contact), results, validateAllProperties: true);
-        return results.Select(x => x.ErrorMessage.Contains("Address") ? "Address" : "Phone").ToArray();
+        return results.Select(x => new[] { "Address", "Phone", "Zip" }.First(x.ErrorMessage.Contains)).ToArray();
     }
 
     [Fact]
@@ -39,5 +43,13 @@ public class RequiredIfAttributeTests
     public void RequiredIfIn_MatchesAnyOfItsValues(string kind, string phone, bool phoneInvalid)
     {
         Assert.Equal(phoneInvalid, Invalid(new Contact { Kind = kind, Phone = phone }).Contains("Phone"));
+    }
+
+    [Fact]
+    public void RequiredIfIn_AppliedTwice_ChecksEachOfThem()
+    {
+        Assert.Equal(["Zip"], Invalid(new Contact { Kind = "post" }));
+        Assert.Equal(["Zip"], Invalid(new Contact { Kind = "parcel" }));
+        Assert.Empty(Invalid(new Contact { Kind = "parcel", Zip = "1000" }));
     }
 }
