@@ -15,7 +15,7 @@ printf '[mysqld]\nbind-address = 127.0.0.1\nport = 3306\n' > /etc/mysql/mariadb.
 if ! mariadb-admin ping >/dev/null 2>&1; then
     mkdir -p /run/mysqld
     chown mysql:mysql /run/mysqld
-    (cd / && nohup mariadbd-safe >/dev/null 2>&1 &)
+    (cd / && nohup mariadbd-safe &) >/dev/null 2>&1
 fi
 
 for _ in $(seq 1 60); do

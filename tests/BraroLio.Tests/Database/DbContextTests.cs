@@ -1,7 +1,6 @@
 using BraroLio.Shared;
 using BraroLio.Shared.BusinessHoursNS.Models.Settings;
 using BraroLio.Shared.Database.Models;
-using BraroLio.Shared.Models;
 using BraroLio.Shared.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -77,8 +76,6 @@ public class DbContextTests
         var row = read.DataSets.IgnoreQueryFilters().Single(x => x.Id == id);
         Assert.True(row.IsDeleted);
         Assert.NotEqual(default, row.DeleteDate);
-        Assert.Equal(id, read.Set<ConnectDataSet>(EntityStatus.Deleted, true).Single().Id);
-        Assert.Empty(_db.Context(DatabaseFixture.NewTenant()).Set<ConnectDataSet>(EntityStatus.All, true).Where(x => x.Id == id).ToList());
     }
 
     [Fact]

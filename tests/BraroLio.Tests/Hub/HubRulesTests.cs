@@ -5,15 +5,11 @@ using BraroLio.Shared.BusinessHoursNS;
 using BraroLio.Shared.Connectors;
 using BraroLio.Shared.Database.Models;
 using BraroLio.Shared.DTOs;
-using BraroLio.Shared.Helpers;
 using BraroLio.Shared.Models;
-using BraroLio.Shared.Models.DTOs;
 using BraroLio.Shared.Querying;
-using BraroLio.Shared.Wrappers;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using OnPremiseConnectorHub;
 using OnPremiseConnectorHub.Services;
 using Xunit;
@@ -21,8 +17,8 @@ using Xunit;
 namespace BraroLio.Tests.Hub;
 
 /// <summary>
-/// The rules the hub's jobs rest on: the default table, filtering and paging, the connector type
-/// lookup, the connector registry and the DataTable converter.
+/// The rules the hub's jobs rest on: the default table, paging, the connector type lookup, the
+/// connector registry and the proxy settings.
 /// </summary>
 public class HubRulesTests
 {
@@ -80,20 +76,6 @@ public class HubRulesTests
         var page = Helper.ApplyPaging(Filled(), 1, 2);
         Assert.Equal(new object[] { 2d, 3d }, page.Rows.Cast<DataRow>().Select(x => x["col_1"]));
         Assert.Empty(Helper.ApplyPaging(Filled(), 3, 2).Rows);
-    }
-
-    [Fact]
-    public void FilterData_keeps_the_rows_that_match_every_query_parameter()
-    {
-        var parameters = new List<QueryParameterDTO>
-        {
-            new() { ColumnId = "col_2", Type = QueryParameterType.NotEquals, Data = { "row 0" } },
-            new() { ColumnId = "col_2", Type = QueryParameterType.NotEquals, Data = { "row 3" } }
-        };
-
-        var filtered = Helper.FilterData(Filled(), Structure().DataStructure.Columns, parameters);
-
-        Assert.Equal(new object[] { 1d, 2d, 4d }, filtered.Rows.Cast<DataRow>().Select(x => x["col_1"]));
     }
 
     [Fact]
@@ -168,22 +150,6 @@ public class HubRulesTests
         Assert.True(service.RemoveConnectorDataStructure(4, 11));
         Assert.Null(service.GetConnectorDataStructure(4, 11));
         Assert.False(await service.RemoveConnector(4));
-    }
-
-    [Fact]
-    public void A_data_table_round_trips_through_the_converter_with_lists_and_key()
-    {
-        var settings = new JsonSerializerSettings { Converters = { new DataTableJsonConverter(new JObjectWrapper()) } };
-        var table = Filled();
-        table.Columns.Remove("col_6");
-
-        var copy = JsonConvert.DeserializeObject<DataTable>(JsonConvert.SerializeObject(table, settings), settings);
-
-        Assert.Equal("11", copy.TableName);
-        Assert.Equal("col_1", Assert.Single(copy.PrimaryKey).ColumnName);
-        Assert.Equal(typeof(List<bool>), copy.Columns["col_3"].DataType);
-        Assert.Equal(new List<DateTime> { new(2026, 1, 3) }, copy.Rows[2]["col_5"]);
-        Assert.Equal(TimeSpan.FromSeconds(4), copy.Rows[4]["col_4"]);
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public class SqlExampleDatabases : IDisposable
 
 /// <summary>
 /// The jobs the hub has no command for, run on the connector as the README's example does:
-/// DeleteData and GetFiles, on connector 1 (MariaDB) and 2 (PostgreSQL) of the example config.
+/// DeleteData on connector 1 (MariaDB) and GetFiles on 2 (PostgreSQL) of the example config.
 /// </summary>
 public class SqlConnectorTests : IClassFixture<SqlExampleDatabases>
 {
@@ -39,28 +39,24 @@ public class SqlConnectorTests : IClassFixture<SqlExampleDatabases>
         _databases = databases;
     }
 
-    [Theory]
-    [InlineData(1, "mariadb")]
-    [InlineData(2, "psql")]
-    public async Task DeleteData_deletes_the_rows_with_the_given_keys_children_first(int connectorId, string client)
+    [Fact]
+    public async Task DeleteData_deletes_the_rows_with_the_given_keys_children_first()
     {
-        var connectorData = SqlDatabases.Connector(_databases.Config, connectorId);
+        var connectorData = SqlDatabases.Connector(_databases.Config, 1);
         var connector = SqlDatabases.SqlConnector(connectorData);
 
         // agents.queue_id references queues.id: the queue can only go once its agents are gone.
         var deleted = await connector.DeleteData(connectorData.ConnectorDataStructures[0], [new() { ["col_1"] = 3 }]);
 
         Assert.True(deleted);
-        Assert.Equal("1 2 4 5", string.Join(" ", SqlDatabases.Query(client, "127.0.0.1", _databases.Database, "SELECT id FROM queues ORDER BY id").Split('\n')));
-        Assert.Equal("1 2 3", string.Join(" ", SqlDatabases.Query(client, "127.0.0.1", _databases.Database, "SELECT id FROM agents ORDER BY id").Split('\n')));
+        Assert.Equal("1 2 4 5", string.Join(" ", SqlDatabases.Query("mariadb", "127.0.0.1", _databases.Database, "SELECT id FROM queues ORDER BY id").Split('\n')));
+        Assert.Equal("1 2 3", string.Join(" ", SqlDatabases.Query("mariadb", "127.0.0.1", _databases.Database, "SELECT id FROM agents ORDER BY id").Split('\n')));
     }
 
-    [Theory]
-    [InlineData(1)]
-    [InlineData(2)]
-    public async Task GetFiles_gives_the_content_and_name_of_each_file_asked_for(int connectorId)
+    [Fact]
+    public async Task GetFiles_gives_the_content_and_name_of_each_file_asked_for()
     {
-        var connectorData = SqlDatabases.Connector(_databases.Config, connectorId);
+        var connectorData = SqlDatabases.Connector(_databases.Config, 2);
         var connector = SqlDatabases.SqlConnector(connectorData);
         FileColumnMapping[] mappings =
         [

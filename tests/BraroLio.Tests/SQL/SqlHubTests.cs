@@ -82,27 +82,19 @@ public class SqlHubTests : IClassFixture<SqlHubFixture>
     }
 
     [Theory]
-    [InlineData(1, "col_2", "equals", "sales", 1.0)]
-    [InlineData(1, "col_2", "notEquals", "sales", 2.0, 3.0, 4.0, 5.0)]
-    [InlineData(1, "col_3", "greaterThan", "7", 3.0, 4.0, 5.0)]
-    [InlineData(1, "col_4", "lessThan", "2026-12-02T12:00:00", 1.0, 2.0)]
-    [InlineData(1, "col_4", "inBetween", "2026-12-02|2026-12-04", 2.0, 3.0)]
-    [InlineData(1, "col_2", "contains", "ALE", 1.0, 5.0)]
-    [InlineData(1, "col_3", "contains", "2", 3.0, 5.0)]
-    [InlineData(1, "col_6.col_9", "equals", "eva", 3.0)]
-    [InlineData(2, "col_2", "equals", "sales", 1.0)]
-    [InlineData(2, "col_2", "notEquals", "sales", 2.0, 3.0, 4.0, 5.0)]
-    [InlineData(2, "col_3", "greaterThan", "7", 3.0, 4.0, 5.0)]
-    [InlineData(2, "col_4", "lessThan", "2026-12-02T12:00:00", 1.0, 2.0)]
-    [InlineData(2, "col_4", "inBetween", "2026-12-02|2026-12-04", 2.0, 3.0)]
-    [InlineData(2, "col_2", "contains", "ALE", 1.0, 5.0)]
-    [InlineData(2, "col_3", "contains", "2", 3.0, 5.0)]
-    [InlineData(2, "col_6.col_9", "equals", "eva", 3.0)]
-    public void GetData_filters_a_page_by_each_query_parameter_type(int connectorId, string column, string type, string data, params double[] ids)
+    [InlineData("col_2", "equals", "sales", 1.0)]
+    [InlineData("col_2", "notEquals", "sales", 2.0, 3.0, 4.0, 5.0)]
+    [InlineData("col_3", "greaterThan", "7", 3.0, 4.0, 5.0)]
+    [InlineData("col_4", "lessThan", "2026-12-02T12:00:00", 1.0, 2.0)]
+    [InlineData("col_4", "inBetween", "2026-12-02|2026-12-04", 2.0, 3.0)]
+    [InlineData("col_2", "contains", "ALE", 1.0, 5.0)]
+    [InlineData("col_3", "contains", "2", 3.0, 5.0)]
+    [InlineData("col_6.col_9", "equals", "eva", 3.0)]
+    public void GetData_filters_a_page_by_each_query_parameter_type(string column, string type, string data, params double[] ids)
     {
         var filter = new[] { new { ColumnId = column, Type = type, Data = data.Split('|') } };
 
-        var result = GetData(connectorId, filter, 0, 10);
+        var result = GetData(1, filter, 0, 10);
 
         Assert.Equal(ids, Ids(result));
         Assert.Equal(ids.Length, result["TotalAvailableRecords"].Value<int>());

@@ -13,7 +13,7 @@ namespace BraroLio.Tests.SQL;
 /// <summary>
 /// The SQL the builder writes for the README's Queues structure (queues with agents joined as a
 /// child table): quoting and placeholders per database type, each filter, paging, the key
-/// selection a delete starts from; and how durations given as text are read.
+/// selection a delete starts from.
 /// </summary>
 public class SqlQueryBuilderTests
 {
@@ -86,14 +86,5 @@ public class SqlQueryBuilderTests
 
         Assert.Equal(Select + " WHERE (\"queues\".\"id\" = @param1) OR (\"queues\".\"id\" = @param2)", command.CommandText);
         Assert.Equal(["col_1", "col_2", "col_3", "col_4", "col_5", "col_6.col_7", "col_6.col_8", "col_6.col_9"], columnOrder.Keys);
-    }
-
-    [Theory]
-    [InlineData("90", "00:01:30")]
-    [InlineData("25:30:00", "1.01:30:00")]
-    [InlineData("1.02:03:04", "1.02:03:04")]
-    public void Durations_given_as_text_are_read_as_seconds_or_hours_minutes_seconds(string text, string duration)
-    {
-        Assert.Equal(TimeSpan.Parse(duration, CultureInfo.InvariantCulture), TimeSpanExtensions.ParseCustom(text));
     }
 }

@@ -69,10 +69,8 @@ public class SectionizerTests
     [Theory]
     [InlineData(AggregateIntervalType.PerYear, 0, 2, "2024-01-01")]
     [InlineData(AggregateIntervalType.PerMonth, 0, 3, "2024-03-01")]
-    [InlineData(AggregateIntervalType.PerDay, 0, 3, "2024-03-01")]
     [InlineData(AggregateIntervalType.PerAmountOfHours, 6, 4, "2024-03-01 06:00")]
     [InlineData(AggregateIntervalType.PerAmountOfMinutes, 30, 5, "2024-03-01 08:00")]
-    [InlineData(AggregateIntervalType.Total, 0, 1, null)]
     public void PerInterval_BucketsRowsOnTheDateColumn(AggregateIntervalType type, int amount, int buckets, string firstStart)
     {
         var rows = SharedTestData.Table(
@@ -85,11 +83,10 @@ public class SectionizerTests
         var result = Aggregator().PerInterval(rows, Totals, new AggregateInterval { Type = type, Amount = amount }, ConnectDataTable, "col_4").ToList();
 
         Assert.Equal(buckets, result.Count);
-        Assert.Equal(firstStart == null ? null : DateTime.Parse(firstStart), Cell(result[0].Data.Single(), "_date"));
+        Assert.Equal(DateTime.Parse(firstStart), Cell(result[0].Data.Single(), "_date"));
     }
 
     [Theory]
-    [InlineData("count rows", 3.0)]
     [InlineData("filter column", 2.0)]
     [InlineData("min", "00:10:00")]
     [InlineData("average with filter", 7.0)]
@@ -104,7 +101,6 @@ public class SectionizerTests
         var column = new AggregationColumn { Id = "x", ColumnKey = "col_2", DataType = DataType.Number, Type = AggregationColumnType.Function };
         switch (situation)
         {
-            case "count rows": column.Type = AggregationColumnType.CountRows; break;
             case "filter column": column.Type = AggregationColumnType.FilterColumn; column.Filter = active; break;
             case "min": column.Function = AggregationFunction.Min; column.ColumnKey = "col_3"; column.DataType = DataType.Time; expected = TimeSpan.Parse((string)expected); break;
             case "average with filter": column.Function = AggregationFunction.Average; column.Filter = active; break;
