@@ -6,6 +6,7 @@ using BraroLio.Shared.Cloudifiers;
 using BraroLio.Shared.Connectors;
 using BraroLio.Shared.Helpers;
 using BraroLio.Shared.Wrappers;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -104,11 +105,10 @@ app.MapPost("/api/commands/{command}", async (string command, HttpRequest reques
 });
 
 // POST /api/master with true or false: what CheckIfMaster answers from now on.
-app.MapPost("/api/master", async (HttpRequest request, CloudState state) =>
+app.MapPost("/api/master", ([FromBody] bool master, CloudState state) =>
 {
-    using var reader = new StreamReader(request.Body);
-    state.Master = JToken.Parse(await reader.ReadToEndAsync()).Value<bool>();
-    return Results.Json(new { master = state.Master });
+    state.Master = master;
+    return Results.Json(new { master });
 });
 
 // What the hub has sent: its log lines, connector states and data.

@@ -61,7 +61,7 @@ public class HubFixture : IDisposable
         Thread.Sleep(500);
     }
 
-    public void SetMaster(bool master) =>
+    private void SetMaster(bool master) =>
         Http.PostAsync("/api/master", new StringContent(master ? "true" : "false", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
 
     public JToken Status()
