@@ -58,13 +58,22 @@ public partial class MockConnector : BaseConnector
 
         if (connectorDataStructure.Properties.TryGetValue("mockData", out var mockDataObject))
         {
-            JArray mockData;
+            JArray mockData = null;
 
             if (mockDataObject is string mockDataString && !mockDataString.IsNullOrEmpty())
-                mockData = JArray.Parse(mockDataString);
+            {
+                try
+                {
+                    mockData = JArray.Parse(mockDataString);
+                }
+                catch (JsonReaderException)
+                {
+                }
+            }
             else if (mockDataObject is JArray mockDataArray)
                 mockData = mockDataArray;
-            else
+
+            if (mockData == null)
                 return Task.FromResult(new GetDataResult
                 {
                     Data = null,

@@ -7,6 +7,12 @@ public static class MockFunctions
     public const string Random = "RANDOM";
     public const string Counter = "COUNTER";
 
+    private delegate bool TryParser<T>(string text, out T value);
+
+    // A parameter that does not parse keeps the default it would have replaced.
+    private static T ParseOrKeep<T>(string parameter, T defaultValue, TryParser<T> tryParse) =>
+        tryParse(parameter, out var value) ? value : defaultValue;
+
     public static object? RandomFunction(DataType dataType, ICollection<string>? functionParameters = null,
         object? oldValue = null)
     {
@@ -26,22 +32,22 @@ public static class MockFunctions
                 // only one parameter: 0, x => RANDOM(x)
                 if (functionParameters is { Count: 1 })
                 {
-                    int.TryParse(functionParameters.ElementAt(0), out decimalMaxDefault);
+                    decimalMaxDefault = ParseOrKeep(functionParameters.ElementAt(0), decimalMaxDefault, int.TryParse);
                 }
 
                 // RANDOM(x,y) => min 
                 if (functionParameters is { Count: 2 })
                 {
-                    int.TryParse(functionParameters.ElementAt(0), out decimalMinDefault);
-                    int.TryParse(functionParameters.ElementAt(1), out decimalMaxDefault);
+                    decimalMinDefault = ParseOrKeep(functionParameters.ElementAt(0), decimalMinDefault, int.TryParse);
+                    decimalMaxDefault = ParseOrKeep(functionParameters.ElementAt(1), decimalMaxDefault, int.TryParse);
                 }
 
                 // RANDOM(a,b,c) => min, max, range
                 if (functionParameters is { Count: 3 })
                 {
-                    int.TryParse(functionParameters.ElementAt(0), out decimalMinDefault);
-                    int.TryParse(functionParameters.ElementAt(1), out decimalMaxDefault);
-                    int.TryParse(functionParameters.ElementAt(2), out decimalRange);
+                    decimalMinDefault = ParseOrKeep(functionParameters.ElementAt(0), decimalMinDefault, int.TryParse);
+                    decimalMaxDefault = ParseOrKeep(functionParameters.ElementAt(1), decimalMaxDefault, int.TryParse);
+                    decimalRange = ParseOrKeep(functionParameters.ElementAt(2), decimalRange, int.TryParse);
                 }
                 decimalMaxDefault++;
                 //RANDOM as a random walk because oldValue is present
@@ -63,20 +69,20 @@ public static class MockFunctions
                 
                 if (functionParameters is { Count: 1 })
                 {
-                    TimeSpan.TryParse(functionParameters.ElementAt(0), out timespanMaxDefault);
+                    timespanMaxDefault = ParseOrKeep(functionParameters.ElementAt(0), timespanMaxDefault, TimeSpan.TryParse);
                 }
 
                 if (functionParameters is { Count: 2})
                 {
-                    TimeSpan.TryParse(functionParameters.ElementAt(0), out timespanMinDefault);
-                    TimeSpan.TryParse(functionParameters.ElementAt(1), out timespanMaxDefault);
+                    timespanMinDefault = ParseOrKeep(functionParameters.ElementAt(0), timespanMinDefault, TimeSpan.TryParse);
+                    timespanMaxDefault = ParseOrKeep(functionParameters.ElementAt(1), timespanMaxDefault, TimeSpan.TryParse);
                 }
 
                 if (functionParameters is { Count: 3 }) 
                 {
-                    TimeSpan.TryParse(functionParameters.ElementAt(0), out timespanMinDefault);
-                    TimeSpan.TryParse(functionParameters.ElementAt(1), out timespanMaxDefault);
-                    TimeSpan.TryParse(functionParameters.ElementAt(2), out timespanRange);
+                    timespanMinDefault = ParseOrKeep(functionParameters.ElementAt(0), timespanMinDefault, TimeSpan.TryParse);
+                    timespanMaxDefault = ParseOrKeep(functionParameters.ElementAt(1), timespanMaxDefault, TimeSpan.TryParse);
+                    timespanRange = ParseOrKeep(functionParameters.ElementAt(2), timespanRange, TimeSpan.TryParse);
                 }
                 
                 //RANDOM as a random walk because oldValue is present
@@ -97,20 +103,20 @@ public static class MockFunctions
                 
                 if (functionParameters is { Count: 1 })
                 {
-                    DateTime.TryParse(functionParameters.ElementAt(0), out dateTimeMaxDefault);
+                    dateTimeMaxDefault = ParseOrKeep(functionParameters.ElementAt(0), dateTimeMaxDefault, DateTime.TryParse);
                 }
 
                 if (functionParameters is { Count: 2 })
                 {
-                    DateTime.TryParse(functionParameters.ElementAt(0), out dateTimeMinDefault);
-                    DateTime.TryParse(functionParameters.ElementAt(1), out dateTimeMaxDefault);
+                    dateTimeMinDefault = ParseOrKeep(functionParameters.ElementAt(0), dateTimeMinDefault, DateTime.TryParse);
+                    dateTimeMaxDefault = ParseOrKeep(functionParameters.ElementAt(1), dateTimeMaxDefault, DateTime.TryParse);
                 }
 
                 if (functionParameters is { Count: 3 }) 
                 {
-                    DateTime.TryParse(functionParameters.ElementAt(0), out dateTimeMinDefault);
-                    DateTime.TryParse(functionParameters.ElementAt(1), out dateTimeMaxDefault);
-                    TimeSpan.TryParse(functionParameters.ElementAt(2), out dateTimeRange);
+                    dateTimeMinDefault = ParseOrKeep(functionParameters.ElementAt(0), dateTimeMinDefault, DateTime.TryParse);
+                    dateTimeMaxDefault = ParseOrKeep(functionParameters.ElementAt(1), dateTimeMaxDefault, DateTime.TryParse);
+                    dateTimeRange = ParseOrKeep(functionParameters.ElementAt(2), dateTimeRange, TimeSpan.TryParse);
                 }
                 
                 //RANDOM as a random walk because oldValue is present

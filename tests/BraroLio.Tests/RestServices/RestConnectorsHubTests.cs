@@ -41,6 +41,7 @@ public class RestConnectorsHubTests : IClassFixture<RestServicesFixture>
 
     [Theory]
     [InlineData(1, 11, "col_11109", "equals", "Voice", 0, 2, 3, 2, 1, "Sales")]
+    [InlineData(1, 12, "col_11242", "greaterThan", "30", 0, 5, 2, 2, 43, "MediaServer01")]
     [InlineData(2, 21, "col_12105", "greaterThan", "2", 0, 5, 2, 2, 1, "Sales")]
     [InlineData(2, 22, "col_12203", "equals", "false", 0, 1, 2, 1, 4, "[\"Sales\",\"Support\"]")]
     [InlineData(3, 31, "col_13103", "equals", "1", 1, 2, 3, 1, 1, "Billing")]
