@@ -102,7 +102,9 @@ public class CalculatorValidator : ICalculatorValidator
         catch (Exception e)
         {
             // Error messages are collected in the exception's Data under the column id, so callers
-            // can map every failure to its editor column before the exception is rethrown.
+            // can map every failure to its editor column before the exception is rethrown. Data
+            // takes no null key, so a null id stands for the default -1.
+            dataEditorRowColumnId ??= -1;
             if (!e.Data.Contains(dataEditorRowColumnId))
                 e.Data.Add(dataEditorRowColumnId, new List<string>());
 

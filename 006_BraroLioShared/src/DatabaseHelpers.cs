@@ -254,7 +254,7 @@ namespace BraroLio.Shared
                     .Include(x => x.ConnectorDataStructure.DataStructure.Columns)
                     .ThenInclude(x => x.ChildDataStructureForeignColumn)
                     .Include(x => x.SourceDataStructure)
-                    .ToListAsync());
+                    .ToListAsync(), dataStructureEntityStatus);
             }
             
             // Child structures are resolved after Targets are assigned, because each recursive

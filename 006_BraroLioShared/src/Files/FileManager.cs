@@ -92,13 +92,23 @@ public class FileManager : IFileManager
         await _context.Set<FileNode>().AddAsync(fileNode);
         await _context.SaveChangesAsync();
 
-        // The tenant folder is created on first upload; CreateDirectory does nothing if it already
-        // exists.
-        Directory.CreateDirectory(Path.Combine(_rootPath, _tenant.Id));
-        var path = Path.Combine(_rootPath, _tenant.Id, $"{fileNode.Id}{fileNode.Extension}");
+        try
+        {
+            // The tenant folder is created on first upload; CreateDirectory does nothing if it
+            // already exists.
+            Directory.CreateDirectory(Path.Combine(_rootPath, _tenant.Id));
+            var path = Path.Combine(_rootPath, _tenant.Id, $"{fileNode.Id}{fileNode.Extension}");
 
-        using FileStream stream = new FileStream(path, FileMode.Create);
-        await formFile.CopyToAsync(stream);
+            using FileStream stream = new FileStream(path, FileMode.Create);
+            await formFile.CopyToAsync(stream);
+        }
+        catch
+        {
+            // Without its file on disk the record is removed again before the error is passed on.
+            _context.Set<FileNode>().Remove(fileNode);
+            await _context.SaveChangesAsync();
+            throw;
+        }
 
         return fileNode;
     }

@@ -29,8 +29,9 @@ namespace BraroLio.Shared.Helpers
             {
                 isOwner = true;
             }
-            // Assumes a "sub" claim is present; without one this throws before any query runs.
-            var userId = user.Claims.FirstOrDefault(x => x.Type == "sub").Value;
+            // Without a "sub" claim, e.g. for a service token, the user id is null and only the
+            // caller's owner permission or groups give access.
+            var userId = user.Claims.FirstOrDefault(x => x.Type == "sub")?.Value;
             var groups = user.Claims.Where(x => x.Type == "group").Select(x => x.Value).ToArray();
             T[] filteredList;
 
@@ -66,7 +67,7 @@ namespace BraroLio.Shared.Helpers
                     {
                         // A direct user entry sets a starting level, and group entries may only
                         // raise it. Example: user Read, group Write gives Write.
-                        if (resource.Users != null && resource.Users.ContainsKey(userId))
+                        if (resource.Users != null && userId != null && resource.Users.ContainsKey(userId))
                         {
                             var temp = resource.Users[userId];
                             if (temp != null)

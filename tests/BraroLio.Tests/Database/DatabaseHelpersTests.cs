@@ -1,5 +1,8 @@
 using BraroLio.Shared;
+using BraroLio.Shared.Database.Aggregation;
 using BraroLio.Shared.Database.Models;
+using BraroLio.Shared.DataManipulation.DataEditing;
+using BraroLio.Shared.Models;
 using Xunit;
 
 namespace BraroLio.Tests.Database;
@@ -61,5 +64,81 @@ public class DatabaseHelpersTests
         var value = byTable.DataEditorRows.Single().DataEditorRowValues.Single();
         Assert.Equal("\"hello\"", value.Value);
         Assert.Equal("note", byTable.DataEditorColumns.Single().Name);
+    }
+
+    [Fact]
+    public async Task A_status_reaches_every_level_of_the_target_chain()
+    {
+        var tenant = DatabaseFixture.NewTenant();
+        var seed = Seed.Create(_db.Context(tenant));
+        int deletedId;
+        using (var context = _db.Context(tenant))
+        {
+            // A merge into the child target, two levels below the base, removed again.
+            var deleted = new ConnectDataTableDataStructure
+            {
+                Name = "removed", DataTableId = seed.Table.Id, ConnectorDataStructureId = seed.ChildCds.Id,
+                Type = ConnectDataTableDataStructureType.Merge, SourceDataStructureId = seed.ChildTarget.Id
+            };
+            context.DataTableDataStructures.Add(deleted);
+            context.SaveChanges();
+            deletedId = deleted.Id;
+            context.DataTableDataStructures.Remove(deleted);
+            context.SaveChanges();
+        }
+
+        using var read = _db.Context(tenant);
+        var all = Assert.Single(await DatabaseHelpers.GetDataStructuresAsync(read, seed.Table.Id, EntityStatus.All));
+        Assert.Equal(deletedId, Assert.Single(Assert.Single(all.Targets).Targets).Id);
+        var active = Assert.Single(await DatabaseHelpers.GetDataStructuresAsync(read, seed.Table.Id));
+        Assert.Empty(Assert.Single(active.Targets).Targets);
+    }
+
+    [Fact]
+    public async Task Columns_list_a_merges_editor_column_once_and_only_with_merges()
+    {
+        var tenant = DatabaseFixture.NewTenant();
+        var seed = Seed.Create(_db.Context(tenant));
+        using (var context = _db.Context(tenant))
+        {
+            context.DataTableDataStructures.Add(new ConnectDataTableDataStructure
+            {
+                Name = "merged", DataTableId = seed.Table.Id, ConnectorDataStructureId = seed.ChildCds.Id,
+                Type = ConnectDataTableDataStructureType.Merge, SourceDataStructureId = seed.Base.Id,
+                DataEditorColumns = new() { new DataEditorColumn { Name = "comment", Type = DataType.Text } }
+            });
+            context.SaveChanges();
+        }
+
+        using var read = _db.Context(tenant);
+        var structure = Assert.Single(await DatabaseHelpers.GetDataStructuresAsync(read, seed.Table.Id));
+
+        Assert.Equal(new[] { "amount", "comment", "items", "merged.grand", "merged.price", "name", "note" }, structure.GetColumns().Select(x => x.Name).Order());
+        Assert.Equal(new[] { "amount", "items", "name", "note" }, structure.GetColumns(false).Select(x => x.Name).Order());
+    }
+
+    [Fact]
+    public async Task Clones_of_a_loaded_structure_and_column_keep_editor_aggregation_and_dictionary_settings()
+    {
+        var tenant = DatabaseFixture.NewTenant();
+        var seed = Seed.Create(_db.Context(tenant));
+        var countKey = $"col_{seed.Amount.Id}";
+        using (var context = _db.Context(tenant))
+        {
+            var stored = context.DataTableDataStructures.Single(x => x.Id == seed.Base.Id);
+            stored.AggregationCountColumnKey = countKey;
+            stored.AggregationColumns = new() { new AggregationColumn { Name = "calls", ColumnKey = countKey } };
+            context.Columns.Single(x => x.Id == seed.Amount.Id).IsDictionary = true;
+            context.SaveChanges();
+        }
+
+        using var read = _db.Context(tenant);
+        var clone = Assert.Single(await DatabaseHelpers.GetDataStructuresAsync(read, seed.Table.Id)).Clone();
+
+        Assert.Equal("note", Assert.Single(clone.DataEditorColumns).Name);
+        Assert.Equal("\"hello\"", Assert.Single(Assert.Single(clone.DataEditorRows).DataEditorRowValues).Value);
+        Assert.Equal(countKey, clone.AggregationCountColumnKey);
+        Assert.Equal("calls", Assert.Single(clone.AggregationColumns).Name);
+        Assert.True(Find(clone.ConnectorDataStructure.DataStructure, seed.Amount.Id).Clone().IsDictionary);
     }
 }

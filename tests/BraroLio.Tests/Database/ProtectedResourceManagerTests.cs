@@ -63,6 +63,9 @@ public class ProtectedResourceManagerTests
             ["all users read"] = AccessLevel.Read
         }, levels);
         Assert.Equal(new[] { "all users read" }, (await Filter(tenant, User("u3"))).Keys);
+        // A caller without a "sub" claim, such as a service token, gets what its groups give.
+        var service = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("group", "g1") }));
+        Assert.Equal(new[] { "all users read", "own read, group write" }, (await Filter(tenant, service)).Keys.OrderBy(x => x));
     }
 
     [Fact]
@@ -76,6 +79,8 @@ public class ProtectedResourceManagerTests
         var owner = await Filter(tenant, User("u9", "permission=dashboards.manage"), AccessLevel.Owner, "dashboards.manage");
         Assert.Equal(4, owner.Count);
         Assert.All(owner.Values, level => Assert.Equal(AccessLevel.Owner, level));
+        var service = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("permission", "dashboards.manage") }));
+        Assert.Equal(4, (await Filter(tenant, service, AccessLevel.Owner, "dashboards.manage")).Count);
         Assert.Empty(await Filter(DatabaseFixture.NewTenant(), User("u9", "permission=dashboards.manage"), AccessLevel.Read, "dashboards.manage"));
     }
 }

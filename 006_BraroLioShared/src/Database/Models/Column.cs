@@ -162,8 +162,7 @@ public class Column : ICloneable<Column>, IColumn
     public Column Clone()
 	{
 		// This is a shallow copy: ChildDataStructure and the foreign and source columns stay
-		// shared with the original. IsDictionary is not copied, so a clone always has it set to
-		// false.
+		// shared with the original.
 		return new Column()
 		{
 			Id = this.Id,
@@ -177,6 +176,7 @@ public class Column : ICloneable<Column>, IColumn
 			PrimaryKey = this.PrimaryKey,
 			NameKey = this.NameKey,
 			IsList = this.IsList,
+			IsDictionary = this.IsDictionary,
 			ChildDataStructureId = this.ChildDataStructureId,
 			ChildDataStructure = this.ChildDataStructure,
 			ChildDataStructureForeignColumnId = this.ChildDataStructureForeignColumnId,

@@ -265,10 +265,9 @@ public class ConnectDataTableDataStructure : ICloneable<ConnectDataTableDataStru
 
 		if(structure.DataEditorColumns != null && structure.DataEditorColumns.Any())
 		{
-			// Editor columns are always gathered with merges included and children excluded,
-			// whatever flags were passed in. Merge editor columns are added here, so they appear
-			// twice when includeMerges is true.
-			cols.AddRange(structure.GetDataEditorColumns(true, false));
+			// Only this structure's own editor columns: those of its merges and children were
+			// added by the recursive calls above, as the flags ask.
+			cols.AddRange(structure.DataEditorColumns);
 		}
 
 		return cols;
@@ -320,10 +319,9 @@ public class ConnectDataTableDataStructure : ICloneable<ConnectDataTableDataStru
 	/// </summary>
 	public ConnectDataTableDataStructure Clone()
 	{
-		// This is a shallow copy: Targets, Filter and the navigation objects are shared with the
-		// source. DataEditorColumns, DataEditorRows, AggregationColumns,
-		// AggregationCountColumnKey, the soft delete fields and TenantId are not copied and start
-		// at their defaults.
+		// This is a shallow copy: Targets, Filter, the editor columns and rows, the aggregation
+		// columns and the navigation objects are shared with the source. The soft delete fields
+		// and TenantId are not copied and start at their defaults.
 		return new ConnectDataTableDataStructure
 		{
 			Column = this.Column,
@@ -340,7 +338,11 @@ public class ConnectDataTableDataStructure : ICloneable<ConnectDataTableDataStru
 			SourceDataStructure = this.SourceDataStructure,
 			SourceDataStructureId = this.SourceDataStructureId,
 			Targets = this.Targets,
-			Type = this.Type
+			Type = this.Type,
+			DataEditorColumns = this.DataEditorColumns,
+			DataEditorRows = this.DataEditorRows,
+			AggregationColumns = this.AggregationColumns,
+			AggregationCountColumnKey = this.AggregationCountColumnKey
 		};
 	}
 
