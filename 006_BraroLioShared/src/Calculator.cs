@@ -67,7 +67,7 @@ public class Calculator : ICalculator
                 if (!data.Tables[dataTableTableString].Columns.Contains(dataTableId))
                     throw new KeyNotFoundException($"No column found for column ID '{dataTableId}'");
 
-                var result = CalculateFunction(match.Groups[1].Value.ToUpper(), data.Tables[dataTableTableString], dataTableId);
+                var result = CalculateFunction(match.Groups[1].Value.ToUpperInvariant(), data.Tables[dataTableTableString], dataTableId);
 
                 // Replace swaps every occurrence of the same aggregate text, so a repeated
                 // aggregate is computed once per match but already replaced after the first.
@@ -234,7 +234,7 @@ public class Calculator : ICalculator
             if (!childTable.Columns.Contains(childTableColumnString))
                 throw new KeyNotFoundException($"Column with ID '{childTableColumnString}' does not exist in child table '{childTableIdString}'");
 
-            var result = CalculateFunction(match.Groups[1].Value.ToUpper(), childTable, childTableColumnString);
+            var result = CalculateFunction(match.Groups[1].Value.ToUpperInvariant(), childTable, childTableColumnString);
 
             parsedCalculationString = parsedCalculationString.Replace(match.Value, result.ToString(CultureInfo.InvariantCulture.NumberFormat));
         }

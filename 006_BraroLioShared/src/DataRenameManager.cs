@@ -31,7 +31,7 @@ namespace BraroLio.Shared
                 if(split.Length == 2 && int.TryParse(split[1], out var baseDataStructureId) && baseStructures.TryGetValue(baseDataStructureId, out var baseDataStructure))
                 {
                     // rename the table
-                    newDataSet.Tables.Add(RenameTable(dataSet, dataTable, baseDataStructure, split[0]));
+                    newDataSet.Tables.Add(RenameTable(newDataSet, dataTable, baseDataStructure, split[0]));
                 }
             }
             
@@ -57,8 +57,8 @@ namespace BraroLio.Shared
                 var renamedName = name;
                 
                 int appendix = 1;
-                // Uniqueness is checked against the source data set, so a table named "Orders"
-                // there turns the new name into "Orders_1", then "Orders_2".
+                // Uniqueness is checked against the new data set, so a table already renamed to
+                // "Orders" there turns the new name into "Orders_1", then "Orders_2".
                 while (dataSet.Tables.Contains(renamedName))
                 {
                     renamedName = $"{name}_{appendix++}";

@@ -74,6 +74,9 @@ public class JsonDataTableHelper : IJsonDataTableHelper
             switch (columns[index].Type)
             {
                 case DataType.Time:
+                    // A JSON null is stored as it came, like the other scalar types below.
+                    if (row[key] is null)
+                        break;
                     var timeSpan = new TimeSpan(0);
                     var result = false;
                     // Values with a colon are parsed as a time span text first; anything else, or
@@ -113,6 +116,9 @@ public class JsonDataTableHelper : IJsonDataTableHelper
     {
         var dataTable = _baseConnectorHelper.GetDefaultChildDataTable(column);
         var columns = column.ChildDataStructure.Columns;
+        // A JSON null gives the child table without rows.
+        if (row is null)
+            return dataTable;
         if (column.IsList)
         {
             var rows = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(row.ToString());

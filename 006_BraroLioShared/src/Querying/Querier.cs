@@ -438,9 +438,10 @@ namespace BraroLio.Shared.Querying
                             rowFullfilled = InString(row[column.Key].ToString(), queryParameter.Data[0], true);
                             break;
 
-                        // InBetween needs both bounds, so Data must hold at least two entries.
+                        // InBetween needs both bounds, so a parameter with fewer than two entries
+                        // is skipped.
                         case QueryParameterType.InBetween:
-                            if (queryParameter.Data[0].ToString().IsNullOrEmpty() || queryParameter.Data[1].ToString().IsNullOrEmpty())
+                            if (queryParameter.Data.Count < 2 || queryParameter.Data[0].ToString().IsNullOrEmpty() || queryParameter.Data[1].ToString().IsNullOrEmpty())
                                 continue;
                             rowFullfilled = InBetween(row[column.Key].ToString(), queryParameter.Data, column.Type, true);
                             break;
@@ -661,7 +662,8 @@ namespace BraroLio.Shared.Querying
         /// <summary>
         /// The bounds may come in either order, because min and max are taken. For example
         /// ["10","2"] gives the range 2 to 10, so 5 is in range. Both ends are inclusive. Fewer
-        /// than two values, or any empty value, gives false for both wantedResult settings.
+        /// than two values, any empty value, or bounds that do not parse as the column's type give
+        /// false for both wantedResult settings.
         /// </summary>
         private static bool InBetween(string rowValueString, List<string> comparisonValues, DataType type, bool wantedResult)
         {
@@ -702,11 +704,20 @@ namespace BraroLio.Shared.Querying
 
 
                 default:
-                    var successfullyParsedDoubleRowItem = double.TryParse(rowValueString, out var rowItemAsDouble);
-                    var comparisonListDouble = JsonConvert.DeserializeObject<List<double>>(comparisonString);
-                    var minComparisonItemAsDouble = comparisonListDouble.Min();
-                    var maxComparisonItemAsDouble = comparisonListDouble.Max();
-                    return successfullyParsedDoubleRowItem && comparisonListDouble != null && (rowItemAsDouble >= minComparisonItemAsDouble && rowItemAsDouble <= maxComparisonItemAsDouble) == wantedResult;
+                    // Every other type is compared as a number, like IsGreaterThanOrEqual; bounds
+                    // that are not numbers are caught and end in false.
+                    try
+                    {
+                        var successfullyParsedDoubleRowItem = double.TryParse(rowValueString, out var rowItemAsDouble);
+                        var comparisonListDouble = JsonConvert.DeserializeObject<List<double>>(comparisonString);
+                        var minComparisonItemAsDouble = comparisonListDouble.Min();
+                        var maxComparisonItemAsDouble = comparisonListDouble.Max();
+                        return successfullyParsedDoubleRowItem && comparisonListDouble != null && (rowItemAsDouble >= minComparisonItemAsDouble && rowItemAsDouble <= maxComparisonItemAsDouble) == wantedResult;
+                    }
+                    catch (Exception)
+                    {
+                        break;
+                    }
 
             }
             return false;
@@ -786,7 +797,14 @@ namespace BraroLio.Shared.Querying
         /// </summary>
         private static bool TryParseTimeSpanList(string timeSpansString, out List<TimeSpan> timeSpans)
         {
-            timeSpans = JsonConvert.DeserializeObject<List<TimeSpan>>(timeSpansString);
+            try
+            {
+                timeSpans = JsonConvert.DeserializeObject<List<TimeSpan>>(timeSpansString);
+            }
+            catch (Exception)
+            {
+                timeSpans = null;
+            }
             if (timeSpans == null)
                 return false;
 

@@ -60,17 +60,25 @@ public class DataRenameManagerTests
         Assert.Same(child, table.Rows[0]["base_1.child_3"]);
     }
 
+    /// <summary>
+    /// Base structures 1 and 2 both belong to table "Agents"; the source's own "Agents" table is
+    /// left out and takes no name.
+    /// </summary>
     [Fact]
     public void RenameDataSet_AppendsASuffixOnNameCollisions()
     {
+        var connectDataSet = ConnectDataSet();
+        var table = connectDataSet.DataTables[0];
+        table.DataStructures.Add(new ConnectDataTableDataStructure { Id = 2, Type = ConnectDataTableDataStructureType.Base, DataTable = table });
         var dataSet = new DataSet();
         dataSet.Tables.Add(Table("Agents"));
         dataSet.Tables.Add(Table("base_1", "Name", "a.col_1", "b.col_2", "c.col_2"));
+        dataSet.Tables.Add(Table("base_2"));
 
-        var agents = DataRenameManager.RenameDataSet(dataSet, ConnectDataSet()).Tables[0];
+        var renamed = DataRenameManager.RenameDataSet(dataSet, connectDataSet);
 
-        Assert.Equal("Agents_1", agents.TableName);
-        Assert.Equal(["Name", "Name_1", "Calls", "Calls_1"], agents.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
+        Assert.Equal(["Agents", "Agents_1"], renamed.Tables.Cast<DataTable>().Select(x => x.TableName));
+        Assert.Equal(["Name", "Name_1", "Calls", "Calls_1"], renamed.Tables[0].Columns.Cast<DataColumn>().Select(x => x.ColumnName));
     }
 
     [Fact]

@@ -38,7 +38,8 @@ public class JsonDataTableTests
         foreach (var json in new[]
         {
             """{"name":"ann","calls":5,"talk":"00:01:30","start":"2024-03-01T08:00:00","active":true,"tags":["vip","de"],"legs":[{"dur":90},{"dur":"00:02:00"}]}""",
-            """{"name":"bob","calls":null,"talk":75}"""
+            """{"name":"bob","calls":null,"talk":75}""",
+            """{"name":"cy","talk":null,"legs":null}"""
         })
             table.Rows.Add(helper.FillDataRow(JsonConvert.DeserializeObject<Dictionary<string, object>>(json), columns));
         return table;
@@ -55,6 +56,8 @@ public class JsonDataTableTests
         Assert.Equal([TimeSpan.FromSeconds(90), TimeSpan.FromMinutes(2)], legs.Rows.Cast<DataRow>().Select(x => x["col_9"]));
         Assert.Equal(["bob", DBNull.Value, TimeSpan.FromSeconds(75), new DateTime(), false], table.Rows[1].ItemArray.Take(5));
         Assert.Equal([""], (List<string>)table.Rows[1]["col_6"]);
+        Assert.Equal(DBNull.Value, table.Rows[2]["col_3"]);
+        Assert.Empty(((DataTable)table.Rows[2]["col_8"]).Rows);
     }
 
     [Fact]

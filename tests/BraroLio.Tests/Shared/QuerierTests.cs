@@ -26,6 +26,7 @@ public class QuerierTests
             new() { ColumnId = "col_3", Type = QueryParameterType.InBetween, Data = ["00:05:00", "00:20:00"] },
             new() { ColumnId = "col_1", Type = QueryParameterType.NotEquals, Data = ["cid"] },
             new() { ColumnId = "col_1", Type = QueryParameterType.Equals, Data = [""] },
+            new() { ColumnId = "col_2", Type = QueryParameterType.InBetween, Data = ["5"] },
         };
 
         var result = SharedTestData.ConnectorHelper().FilterData(Agents(), SharedTestData.Columns(), parameters);
@@ -96,6 +97,8 @@ public class QuerierTests
     [InlineData("col_1", ComparisonSign.NotIn, new[] { "bob" }, true)]
     [InlineData("col_4", ComparisonSign.InBetween, new[] { "2024-12-31", "2024-01-01" }, true)]
     [InlineData("col_2", ComparisonSign.NotInBetween, new[] { "1", "4" }, true)]
+    [InlineData("col_1", ComparisonSign.InBetween, new[] { "a", "m" }, false)]
+    [InlineData("col_3", ComparisonSign.InBetween, new[] { "soon", "00:20:00" }, false)]
     [InlineData("col_6", ComparisonSign.IsEmpty, new string[0], false)]
     [InlineData("col_6", ComparisonSign.IsNotEmpty, new string[0], true)]
     [InlineData("col_1", ComparisonSign.StartsWith, new[] { "AN" }, true)]

@@ -81,7 +81,7 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
                 var dateKey = row.ContainsKey("_date") ? row["_date"].Value : null;
 
                 var existing = target.Data.FirstOrDefault(r =>
-                    Equals(r["_date"].Value, dateKey));
+                    Equals(r.GetValueOrDefault("_date")?.Value, dateKey));
 
                 if (existing == null)
                 {
@@ -157,7 +157,7 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
             }
 
             // Non-DateTime dates sort as DateTime.MinValue, so rows without a date come first.
-            target.Data.Sort((a, b) => (a["_date"].Value as DateTime? ?? DateTime.MinValue).CompareTo(b["_date"].Value as DateTime? ?? DateTime.MinValue));
+            target.Data.Sort((a, b) => (a.GetValueOrDefault("_date")?.Value as DateTime? ?? DateTime.MinValue).CompareTo(b.GetValueOrDefault("_date")?.Value as DateTime? ?? DateTime.MinValue));
         }
 
         /// <summary>
