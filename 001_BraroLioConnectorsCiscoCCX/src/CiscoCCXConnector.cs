@@ -151,7 +151,7 @@ public class CiscoCCXConnector : BaseConnector
 		try
 		{
 			var requestUrl = "http://" + ccxServer + "/uccx/isDBMaster";
-            var response = await httpClient.GetAsync(requestUrl);
+            using var response = await httpClient.GetAsync(requestUrl);
 			if (response.IsSuccessStatusCode)
 			{
 				var xml = await response.Content.ReadAsStringAsync();

@@ -109,7 +109,7 @@ namespace BraroLio.Connectors.SQL
             int? pageAmount = null,
             List<string>? orderBy = null)
         {
-            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
 
             try
             {
@@ -277,7 +277,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public override async Task<List<QueryFileDTO>?> GetFiles(ConnectorDataStructureDTO connectorDataStructure, IEnumerable<FileColumnMapping> fileColumnMappings)
         {
-            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
 
             try
             {
@@ -463,7 +463,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public async Task<InsertDataResult> UpsertDataTable(DataTable dataTable, IEnumerable<Column> columns, string tableName)
         {
-            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
 
             try
             {
@@ -480,7 +480,7 @@ namespace BraroLio.Connectors.SQL
             }
 
             // Every column key must exist in the DataTable. This check runs after the connection
-            // is opened, so the exception leaves that connection open.
+            // is opened; the exception leaves it to the using declaration to close.
             List<string> missingColumns = columns
                 .Select(c => c.Key)
                 .Where(k => !dataTable.Columns.Contains(k))
@@ -498,9 +498,10 @@ namespace BraroLio.Connectors.SQL
             var conflictColumnNames = string.Join(", ", columns.Where(c => c.PrimaryKey).Select(c => QuoteIdentifier(c.OriginalName)));
 
             // Builds the update part of the upsert. Example: for non-key columns a and b, the
-            // result is "a" = EXCLUDED."a", "b" = EXCLUDED."b". The ON CONFLICT / EXCLUDED form is
-            // PostgreSQL syntax.
-            var excludeClauseColumnNames = string.Join(", ", columns.Where(c => !c.PrimaryKey).Select(c => $"{QuoteIdentifier(c.OriginalName)} = EXCLUDED.{QuoteIdentifier(c.OriginalName)}"));
+            // result is "a" = EXCLUDED."a", "b" = EXCLUDED."b", the ON CONFLICT / EXCLUDED form of
+            // PostgreSQL; MySQL/MariaDB's ON DUPLICATE KEY UPDATE takes `a` = VALUES(`a`). A table
+            // of key columns only sets its keys to the same values, as the part may not be empty.
+            var excludeClauseColumnNames = string.Join(", ", columns.Where(c => !c.PrimaryKey || columns.All(x => x.PrimaryKey)).Select(c => _databaseType == SqlDatabaseType.MySql ? $"{QuoteIdentifier(c.OriginalName)} = VALUES({QuoteIdentifier(c.OriginalName)})" : $"{QuoteIdentifier(c.OriginalName)} = EXCLUDED.{QuoteIdentifier(c.OriginalName)}"));
 
             using (DbTransaction transaction = connection.BeginTransaction())
             {
@@ -556,7 +557,8 @@ namespace BraroLio.Connectors.SQL
 
             string columnParamsString = string.Join(", ", commandParameters.Keys.Select(k => "@" + k));
 
-            var conflictActionString = "ON CONFLICT (" + conflictColumnNames + ") DO UPDATE SET ";
+            // MySQL/MariaDB find the conflicting key themselves.
+            var conflictActionString = _databaseType == SqlDatabaseType.MySql ? "ON DUPLICATE KEY UPDATE " : "ON CONFLICT (" + conflictColumnNames + ") DO UPDATE SET ";
 
             string sql = $"INSERT INTO {QuoteIdentifier(tableName)} ({columnNamesSqlString}) VALUES ({columnParamsString}) {conflictActionString} {excludeClauseColumnNames};";
 
@@ -570,12 +572,13 @@ namespace BraroLio.Connectors.SQL
         }
 
         /// <summary>
-        /// Wraps the name in double quotes and doubles any quote inside it. Example: a"b becomes
-        /// "a""b".
+        /// Wraps the name in double quotes (backticks on MySQL/MariaDB) and doubles any such quote
+        /// inside it. Example: a"b becomes "a""b".
         /// </summary>
-        private static string QuoteIdentifier(string name)
+        private string QuoteIdentifier(string name)
         {
-            return "\"" + name.Replace("\"", "\"\"") + "\"";
+            string quote = _databaseType == SqlDatabaseType.MySql ? "`" : "\"";
+            return quote + name.Replace(quote, quote + quote) + quote;
         }
 
         /// <summary>
@@ -584,7 +587,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public async override Task<bool> DeleteData(ConnectorDataStructureDTO connectorDataStructure, List<Dictionary<string, object>>? primaryKeyList)
         {
-            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
 
             try
             {
@@ -603,9 +606,8 @@ namespace BraroLio.Connectors.SQL
             string? schema = ((Dictionary<string, object>)connectorDataStructure.Properties).TryGetValue("schema", out var schemaVal) ? schemaVal.ToString() : null;
             SqlQueryBuilder queryBuilder = new SqlQueryBuilder(_databaseType, schema);
 
-            // Unlike GetData, a null "table" value throws here on ToString instead of reaching the
-            // null check.
-            string? tableName = ((Dictionary<string, object>)connectorDataStructure.Properties)["table"].ToString();
+            // As in GetData, "table" must be present as a key, and a null value returns false.
+            string? tableName = ((Dictionary<string, object>)connectorDataStructure.Properties)["table"]?.ToString();
 
             if (tableName == null)
             {
@@ -741,7 +743,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public async Task<int> DeleteDataRaw(string deleteSql)
         {
-            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
 
             try
             {
@@ -758,8 +760,8 @@ namespace BraroLio.Connectors.SQL
                 return 0;
             }
 
-            // These checks run after the connection is opened, so a thrown exception leaves that
-            // connection open.
+            // These checks run after the connection is opened; a thrown exception leaves it to the
+            // using declaration to close.
             if (string.IsNullOrWhiteSpace(deleteSql))
             {
                 throw new ArgumentException("Delete SQL must be provided.", nameof(deleteSql));
@@ -981,7 +983,10 @@ namespace BraroLio.Connectors.SQL
                             // type, so the value fits a List-typed column.
                             if (columnValue.GetType().IsArray)
                             {
-                                IEnumerable<object> elements = ((Array)columnValue).Cast<object>();
+                                // Copied into an array of the element type first, widening
+                                // numbers such as int to the column's double.
+                                Array elements = Array.CreateInstance(elementType, ((Array)columnValue).Length);
+                                Array.Copy((Array)columnValue, elements, elements.Length);
 
                                 columnValue = typeof(System.Linq.Enumerable)
                                     .GetMethod("ToList")

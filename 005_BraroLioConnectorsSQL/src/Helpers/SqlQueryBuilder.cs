@@ -14,6 +14,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Odbc;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -389,7 +390,13 @@ public class SqlQueryBuilder : IDisposable
         {
             // The last ", " is cut off. The empty check keeps Remove from being called with a
             // negative length.
-            primaryKeys = primaryKeys.Remove(primaryKeys.Length - 2); // remove ", "
+            primaryKeys = "DISTINCT " + primaryKeys.Remove(primaryKeys.Length - 2); // remove ", "
+        }
+        else
+        {
+            // Without primary keys each joined row is a row of its own in GetData, so all are
+            // counted.
+            primaryKeys = $"{_schemaWithSeparator}{tableNameQuoted}.*";
         }
 
         string joinStatement = CreateJoinStatement(connectorDataStructure.DataStructure, tableNameQuoted);
@@ -398,7 +405,7 @@ public class SqlQueryBuilder : IDisposable
         {
             whereStatement = CreateWhereStatement(connectorDataStructure.DataStructure, tableNameQuoted, queryParameters);
         }
-        string selectQuery = $"SELECT DISTINCT {primaryKeys} FROM {_schemaWithSeparator}{tableNameQuoted}{joinStatement}{whereStatement}";
+        string selectQuery = $"SELECT {primaryKeys} FROM {_schemaWithSeparator}{tableNameQuoted}{joinStatement}{whereStatement}";
         // The alias "A" is given because a derived table in FROM needs a name on providers such as
         // MySQL and PostgreSQL.
         string sqlString = "SELECT COUNT(*) FROM (" + selectQuery + ") as A";
@@ -421,10 +428,11 @@ public class SqlQueryBuilder : IDisposable
         // This throws KeyNotFoundException when the structure's properties have no "table" entry.
         string? parentTableName = connectorDataStructure.Properties["table"].ToString();
         // parentDataStructure is set only when columnId has at least one dot. A plain key like
-        // "file" leaves it null, and the method then returns null.
+        // "file" is a column of the root table, whose structure is then used.
         Column? column = GetColumnFromString(columnId, connectorDataStructure.DataStructure, 
                                                             out string tableNameFromColumn, 
                                                             out DataStructure? parentDataStructure);
+        parentDataStructure ??= connectorDataStructure.DataStructure;
         // override the parent table name with the found table name, e.g. superTableName.ChildDataStructureColumn
         if (!string.IsNullOrEmpty(tableNameFromColumn))
         {
@@ -675,8 +683,8 @@ public class SqlQueryBuilder : IDisposable
                 object primaryKeyColumnValue = valuePair.Value;
                 // The key value is turned back into a string and then reparsed by the column's
                 // type in AddParameter. A value whose text form fails to parse is therefore bound
-                // as a string.
-                string paramName = AddParameter($"{primaryKeyColumnValue}", valuePair.Key.Type);
+                // as a string. A date keeps its fractional seconds.
+                string paramName = AddParameter(primaryKeyColumnValue is DateTime dateTime ? dateTime.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) : $"{primaryKeyColumnValue}", valuePair.Key.Type);
 
                 string columnNameQuoted = _commandBuilder.QuoteIdentifier(valuePair.Key.OriginalName);
                 sqlString.Append($"{_schemaWithSeparator}{tableName}.{columnNameQuoted} = {paramName}");
@@ -710,12 +718,11 @@ public class SqlQueryBuilder : IDisposable
                                                 int pageIndex,
                                                 int pageAmount)
     {
-        // Without primary keys there is nothing to page on, so the result is neither paged nor
-        // filtered.
+        // Without primary keys there is nothing to page on, so the result is only filtered.
         List<Column> primaryKeys = dataStructure.Columns.Where(x => x.PrimaryKey).ToList();
         if (primaryKeys.Count == 0)
         {
-            return string.Empty;
+            return CreateWhereStatement(dataStructure, parentTableName, queryParameters);
         }
 
         string primaryKeyColumns = string.Join(", ", primaryKeys

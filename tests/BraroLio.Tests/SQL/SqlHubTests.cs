@@ -7,7 +7,8 @@ namespace BraroLio.Tests.SQL;
 /// <summary>
 /// The README's SQL example (stubs/Cloud/sql-config.json) in databases of its own: connector 1 on
 /// MariaDB, 2 on PostgreSQL, 3 through the ODBC stand-in (databaseType 4), 4 with a wrong password
-/// and 5 without one.
+/// and 5 without one. Connector 2 also has the queues without a primary key or agents (13) and a
+/// table of array columns (14).
 /// </summary>
 public class SqlHubFixture : HubFixture, IDisposable
 {
@@ -23,7 +24,23 @@ public class SqlHubFixture : HubFixture, IDisposable
     {
         SqlDatabases.CreateMariaDb(Database, SqlDatabases.Seed("005_BraroLioConnectorsSQL/example/mariadb.sql"));
         SqlDatabases.CreatePostgres("127.0.0.1", Database, SqlDatabases.Seed("005_BraroLioConnectorsSQL/example/postgres.sql"));
-        return SqlDatabases.WriteTemp(SqlDatabases.Config("sql-config.json", Database));
+        SqlDatabases.Query("psql", "127.0.0.1", Database,
+            "CREATE TABLE queue_tags (queue_id INT PRIMARY KEY, tags TEXT[] NOT NULL, levels INT[] NOT NULL); INSERT INTO queue_tags VALUES (1, '{sales,voice}', '{1,2}')");
+        var config = SqlDatabases.Config("sql-config.json", Database);
+        var structures = (JArray)config.First(connector => connector["Id"].Value<int>() == 2)["ConnectorDataStructures"];
+        var unkeyed = structures[0].DeepClone();
+        unkeyed["Id"] = 13;
+        unkeyed["DataStructure"]["Columns"].Last.Remove();
+        foreach (var column in unkeyed["DataStructure"]["Columns"])
+            column["PrimaryKey"] = false;
+        structures.Add(unkeyed);
+        structures.Add(JToken.Parse("""
+            {"Id": 14, "Type": 1, "Properties": {"table": "queue_tags"}, "DataStructure": {"Id": 105, "Columns": [
+                {"Id": 21, "OriginalName": "queue_id", "Type": "Number", "PrimaryKey": true},
+                {"Id": 22, "OriginalName": "tags", "Type": "Text", "IsList": true},
+                {"Id": 23, "OriginalName": "levels", "Type": "Number", "IsList": true}]}}
+            """));
+        return SqlDatabases.WriteTemp(config);
     }
 
     public new void Dispose()
@@ -43,8 +60,8 @@ public class SqlHubTests : IClassFixture<SqlHubFixture>
         _hub = hub;
     }
 
-    private JToken GetData(int connectorId, object queryParameters = null, int? pageIndex = null, int? pageAmount = null) =>
-        _hub.Command("GetData", new { ConnectorId = connectorId, ConnectorDataStructureId = 11, QueryParameters = queryParameters, PageIndex = pageIndex, PageAmount = pageAmount });
+    private JToken GetData(int connectorId, object queryParameters = null, int? pageIndex = null, int? pageAmount = null, int structureId = 11) =>
+        _hub.Command("GetData", new { ConnectorId = connectorId, ConnectorDataStructureId = structureId, QueryParameters = queryParameters, PageIndex = pageIndex, PageAmount = pageAmount });
 
     private static double[] Ids(JToken result) => ((JArray)result["Data"]["Rows"]).Select(row => row[0].Value<double>()).ToArray();
 
@@ -98,6 +115,29 @@ public class SqlHubTests : IClassFixture<SqlHubFixture>
 
         Assert.Equal(ids, Ids(result));
         Assert.Equal(ids.Length, result["TotalAvailableRecords"].Value<int>());
+    }
+
+    [Fact]
+    public void GetData_filters_a_page_of_a_structure_without_a_primary_key_and_counts_its_rows()
+    {
+        var filter = new[] { new { ColumnId = "col_3", Type = "greaterThan", Data = new[] { "7" } } };
+
+        var result = GetData(2, filter, 0, 10, structureId: 13);
+
+        Assert.Equal(0, result["ResultCode"].Value<int>());
+        Assert.Equal(new[] { 3.0, 4.0, 5.0 }, Ids(result).Order());
+        Assert.Equal(3, result["TotalAvailableRecords"].Value<int>());
+    }
+
+    [Fact]
+    public void GetData_reads_array_columns_into_list_columns()
+    {
+        var result = GetData(2, structureId: 14);
+
+        Assert.Equal(0, result["ResultCode"].Value<int>());
+        var row = result["Data"]["Rows"][0];
+        Assert.Equal(new[] { "sales", "voice" }, row[1].Values<string>());
+        Assert.Equal(new[] { 1.0, 2.0 }, row[2].Values<double>());
     }
 
     [Fact]
