@@ -243,24 +243,26 @@ namespace BraroLio.Connectors.Genesys
 
         private void StartHistoricDataTask(Dictionary<string, object> properties)
         {
-            // Any earlier token source is disposed and replaced, so each setup runs one polling
-            // loop with a fresh token.
+            // Any earlier token source is cancelled, which ends its loop, and replaced, so each
+            // setup runs one polling loop with a fresh token.
+            cts.Cancel();
             cts.Dispose();
             cts = new CancellationTokenSource();
+            var token = cts.Token;
             
             Task.Factory.StartNew(async () =>
             {
-               await UpdateDataLoopAsync(properties);
-            }, cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+               await UpdateDataLoopAsync(properties, token);
+            }, token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         /// <summary>
         /// Runs every 3 seconds until cancelled. Queue and user checks throttle themselves through
         /// their own time stamps.
         /// </summary>
-        private async Task UpdateDataLoopAsync(Dictionary<string, object> properties)
+        private async Task UpdateDataLoopAsync(Dictionary<string, object> properties, CancellationToken token)
         {
-            while (!cts.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 await CheckNewQueues(properties);
                 
@@ -269,11 +271,10 @@ namespace BraroLio.Connectors.Genesys
                 CheckNewStatus();
                 
                 var historicQueueResponse = await _genesysApiCalls.GetHistoricQueueData(_apiServerUrl);
-                // A failed or empty historic response ends the loop for good, and nothing starts
-                // it again here.
-                if (historicQueueResponse == null || historicQueueResponse.Results == null) return;
-                
-                _genesysConnectorDataTables.UpdateHistoricQueueData(historicQueueResponse);
+                // A failed or empty historic response leaves the table as it is until the next
+                // pass.
+                if (historicQueueResponse != null && historicQueueResponse.Results != null)
+                    _genesysConnectorDataTables.UpdateHistoricQueueData(historicQueueResponse);
                     
                 await Task.Delay(3000);
             }
@@ -370,7 +371,7 @@ namespace BraroLio.Connectors.Genesys
             // Each inner list of topics gets its own websocket connection.
             var topicList = GenesysConnectorHelper.GetTopicList(queues);
 
-            await CreateWebSocketConnections(topicList);
+            if (!await CreateWebSocketConnections(topicList)) return false;
 
             await AddQueueTopics(topicList);
             

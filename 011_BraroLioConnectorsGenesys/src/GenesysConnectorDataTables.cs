@@ -224,7 +224,7 @@ public class GenesysConnectorDataTables
 
         foreach (var waitingData in oWaitingData)
         {
-            if (waitingData.Data.Observations != null)
+            if (waitingData.Data.Observations != null && waitingData.Data.Observations.Count > 0)
             {
                 // Only the first observation is used as the longest wait.
                 var observationDate = waitingData.Data.Observations[0].ObservationDate;

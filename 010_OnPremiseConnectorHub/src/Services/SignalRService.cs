@@ -135,7 +135,7 @@ namespace OnPremiseConnectorHub.Services
 
             try
             {
-                return await _hubConnection.InvokeAsync<bool>("CheckIfMaster");
+                return await _hubConnection.InvokeAsync<bool>("CheckIfMaster", _cancellationToken);
             }
             catch (Exception)
             {
@@ -342,16 +342,14 @@ namespace OnPremiseConnectorHub.Services
             return await connector.GetData(connectorDataStructure, queryParameters, pageIndex, pageAmount, orderBy);
         }
 
-        private ConfigUpdateResult TryAddOrUpdateConnectorInConfig(IConnectorService connectorService, IEnumerable<ConnectorDTO>? addedConnectors)
+        private async Task<ConfigUpdateResult> TryAddOrUpdateConnectorInConfig(IConnectorService connectorService, IEnumerable<ConnectorDTO>? addedConnectors)
         {
             if (addedConnectors == null || !addedConnectors.Any())
                 return new ConfigUpdateResult() { Success = false, ErrorMessage = $"The to be added connectors list is empty" };
 
             foreach (var addedConnector in addedConnectors)
             {
-                // The returned task is not awaited, so the success result may be sent before the
-                // update has finished, and errors from it are not seen here.
-                connectorService.AddOrUpdateConnector(addedConnector);
+                await connectorService.AddOrUpdateConnector(addedConnector);
                 _logger.LogInformation($"Connector with id {addedConnector.Id} added or updated in config");
             }
 
@@ -367,7 +365,7 @@ namespace OnPremiseConnectorHub.Services
 
             foreach (var removedConnectorId in removedConnectorIds)
             {
-                // Not awaited either, so Success is reported whether or not the removal succeeds.
+                // Not awaited, so Success is reported whether or not the removal succeeds.
                 connectorService.RemoveConnector(removedConnectorId);
                 _logger.LogInformation($"Connector with id {removedConnectorId} removed from config");
             }

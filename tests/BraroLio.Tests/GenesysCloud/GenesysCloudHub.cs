@@ -18,17 +18,18 @@ public class GenesysCloudStandIn : IDisposable
     private readonly StringBuilder _output = new();
     private readonly Process _process;
     public readonly string ConfigFile;
+    public readonly string DataFile;
 
     public GenesysCloudStandIn()
     {
         var data = JObject.Parse(File.ReadAllText(Path.Combine(HubFixture.Root, "stubs/GenesysCloud/genesys-data.json")));
         ((JArray)data["clients"]).Add(new JObject { ["id"] = "second-client", ["secret"] = "second-secret" });
-        var dataFile = Path.Combine(_directory, "data.json");
-        File.WriteAllText(dataFile, data.ToString());
+        DataFile = Path.Combine(_directory, "data.json");
+        File.WriteAllText(DataFile, data.ToString());
 
         var port = HubFixture.FreePort("127.0.0.81");
         _process = HubFixture.StartBuilt("stubs/GenesysCloud", "BraroLio.GenesysCloudStandIn.dll",
-            $"--urls \"https://127.0.0.81:{port};https://127.0.0.82:{port}\" --DataFile {dataFile}", _output);
+            $"--urls \"https://127.0.0.81:{port};https://127.0.0.82:{port}\" --DataFile {DataFile}", _output);
 
         var example = JArray.Parse(File.ReadAllText(Path.Combine(HubFixture.Root, "stubs/Cloud/genesys-config.json")))[0];
         example["Properties"]["authorizationUrl"] = $"https://login.genesys.test:{port}/oauth/token";
@@ -95,8 +96,7 @@ public class GenesysCloudHub : HubFixture, IDisposable
     }
 
     /// <summary>
-    /// Connector 8's connect result; it connects on first use only, as a second Connect would
-    /// start a second polling loop.
+    /// Connector 8's connect result; it connects on first use only.
     /// </summary>
     public JToken Connected => _connected.Value;
 

@@ -75,6 +75,30 @@ public class GenesysCloudJobTests : IClassFixture<GenesysCloudHub>
     }
 
     [Fact]
+    public void GetData_HistoricQueue_IsUpdatedAgainAfterAFailedAggregatesQuery()
+    {
+        Historic();
+        var data = File.ReadAllText(_cloud.StandIn.DataFile);
+        var changed = JObject.Parse(data);
+        changed["queues"][0]["historic"]["nOffered"]["count"] = 43;
+        try
+        {
+            // The stand-in cannot read the file, so it answers the next aggregates query with an error.
+            File.WriteAllText(_cloud.StandIn.DataFile, "{");
+            Thread.Sleep(1000);
+            int Queries() => _cloud.StandIn.Output.Split('\n').Count(line => line.Contains("brarolio-client POST") && line.Contains("/aggregates/query"));
+            var queries = Queries();
+            _cloud.WaitUntil(() => Queries() > queries, "a failed aggregates query");
+            File.WriteAllText(_cloud.StandIn.DataFile, changed.ToString());
+            _cloud.WaitUntil(() => (double?)Row(_cloud.GetData(81), Sales)?[2] == 43, "the aggregates after the failure", 15);
+        }
+        finally
+        {
+            File.WriteAllText(_cloud.StandIn.DataFile, data);
+        }
+    }
+
+    [Fact]
     public void GetData_FilteredAndPaged_GivesThePageAndTheTotal()
     {
         Historic();
