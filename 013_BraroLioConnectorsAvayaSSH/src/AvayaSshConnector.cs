@@ -28,6 +28,8 @@ namespace BraroLio.Connectors.AvayaSSH
 
         protected override async Task<ConnectResult> Connect(Dictionary<string, object> properties)
         {
+            // The shell stream of an earlier connect is closed before its client is replaced.
+            _stream?.Close();
             var result = await base.Connect(properties);
             if (!result.Connected)
             {
@@ -261,15 +263,18 @@ namespace BraroLio.Connectors.AvayaSSH
                                 if (line.Contains(SEPARATOR))
                                 {
                                     data.Append(line);
-                                    while (true)
+                                    // A dropped session ends the reading, and the loop below then
+                                    // reports the failure.
+                                    while (_sshClient.IsConnected)
                                     {
                                         var dt = await _reader.ReadToEndAsync();
                                         Logger.LogDebug("{ConnectorType} {ConnectorId} - Received data: {Data}", ConnectorData.Type, Id, dt);
                                         data.Append(dt);
-                                        // "+Exit" or "{ Successful }" marks the end of the report;
-                                        // without one of them this loop keeps reading, and only
-                                        // the outer exception handler can end it.
-                                        if (dt.Contains("+Exit") || dt.Contains("{ Successful }"))
+                                        // "+Exit" or "{ Successful }" marks the end of the report.
+                                        // It is looked for in all that was read, since a marker
+                                        // can arrive split over two reads.
+                                        var received = data.ToString();
+                                        if (received.Contains("+Exit") || received.Contains("{ Successful }"))
                                         {
                                             Logger.LogDebug("{ConnectorType} {ConnectorId} - End of data", ConnectorData.Type, Id);
                                             break;
@@ -299,6 +304,13 @@ namespace BraroLio.Connectors.AvayaSSH
                         line = await _reader.ReadLineAsync();
                     }
 
+                }
+
+                // The loop ends with running still set only when the session dropped; before the
+                // logout began, the report is not complete.
+                if (running && !loggingOut && !loggedOut && errorMessage == null)
+                {
+                    errorMessage = "SSH connection lost before the report was complete";
                 }
 
                 // Any recorded error wins over data parsed before it, so a timeout during logout

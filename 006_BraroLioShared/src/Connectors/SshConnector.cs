@@ -20,9 +20,11 @@ namespace BraroLio.Shared.Connectors
         private CancellationTokenSource _queueThreadCts;
         private BlockingCollection<SshConnectorDataRequest> _queue;
         /// <summary>
-        /// Multicast delegate that holds one handler per request still waiting for its result.
+        /// Multicast delegate that holds one handler per request still waiting for its result. As an
+        /// event its += and -= are atomic, so a caller subscribing while the consumer unsubscribes
+        /// another handler loses neither.
         /// </summary>
-        private Action<SshConnectorDataResponse> OnDataReceived;
+        private event Action<SshConnectorDataResponse> OnDataReceived;
 
         // Struct representing data to be queued
         private struct SshConnectorDataRequest
@@ -103,25 +105,34 @@ namespace BraroLio.Shared.Connectors
 
             try
             {
+                // A client from an earlier connect is released before it is replaced.
+                _sshClient?.Dispose();
                 _sshClient = new SshClient(connectionInfo);
                 _sshClient.Connect();
 
                 Logger.LogInformation("{ConnectorType} {ConnectorId} - Connection succeeded", ConnectorData.Type, Id);
 
-                // Create the queue and start consumer task
-                _queue = new BlockingCollection<SshConnectorDataRequest>();
-                // A fresh token source is made on every connect, because a cancelled one cannot be
-                // reused.
-                _queueThreadCts = new CancellationTokenSource();
+                // Create the queue and start consumer task, unless a consumer from an earlier
+                // connect still runs: a reconnect keeps its queue, so requests waiting in it are
+                // still answered, and one consumer stays.
+                if (_queueThreadCts == null || _queueThreadCts.IsCancellationRequested)
+                {
+                    _queue = new BlockingCollection<SshConnectorDataRequest>();
+                    // A fresh token source is made after Close, because a cancelled one cannot be
+                    // reused.
+                    _queueThreadCts = new CancellationTokenSource();
 
-                // The consumer runs in the background, and Connect returns without waiting for it.
-                // It stops when _queueThreadCts is cancelled in Close.
-                Task.Factory.StartNew(async () => { await ConsumeQueue(_queueThreadCts.Token); }, _queueThreadCts.Token);
+                    // The consumer runs in the background, and Connect returns without waiting for
+                    // it. It stops when _queueThreadCts is cancelled in Close.
+                    Task.Factory.StartNew(async () => { await ConsumeQueue(_queueThreadCts.Token); }, _queueThreadCts.Token);
+                }
 
                 return Task.FromResult(new ConnectResult {Connected = true});
             }
             catch (Exception ex)
             {
+                _sshClient?.Dispose();
+                _sshClient = null;
                 Logger.LogError(ex, "{ConnectorType} {ConnectorId} - SSH Client could not connect with the provided parameters", ConnectorData.Type, Id);
                 return Task.FromResult(new ConnectResult {Connected = false, ErrorMessage = $"{ConnectorData.Type} {Id} - SSH Client could not connect with the provided parameters"});
             }
@@ -140,7 +151,16 @@ namespace BraroLio.Shared.Connectors
                 {
                     // Requests are awaited in turn, so GetDataSsh never runs for two requests at
                     // the same time from this loop.
-                    var data = await GetDataSsh(sshConnectorDataRequest.ConnectorDataStructureDTO);
+                    // A request that throws gets a failure, and the loop goes on with the next.
+                    GetDataResult data;
+                    try
+                    {
+                        data = await GetDataSsh(sshConnectorDataRequest.ConnectorDataStructureDTO);
+                    }
+                    catch (Exception ex)
+                    {
+                        data = new GetDataResult(GetDataResultCode.Failure, ErrorMessage: $"Data retrieval failed with the following error: {ex.Message}");
+                    }
                     OnDataReceived?.Invoke(new SshConnectorDataResponse
                     {
                         RequestId = sshConnectorDataRequest.RequestId,
@@ -197,6 +217,7 @@ namespace BraroLio.Shared.Connectors
                 OnDataReceived -= HandleResponse;
 
                 tcs.TrySetResult(response.Result);
+                timeoutCts.Dispose();
             }
         }
 

@@ -1,4 +1,8 @@
+using BraroLio.Shared.Connectors;
+using BraroLio.Shared.Database.Models;
+using BraroLio.Shared.DTOs;
 using BraroLio.Tests.Hub;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -35,8 +39,28 @@ public class AvayaSshTests : IClassFixture<AvayaSshHubFixture>
 
     private static string Rows(JToken result) => result["Data"]["Rows"].ToString(Newtonsoft.Json.Formatting.None);
 
-    private void AddConnector(int id, object properties) =>
-        _hub.Command("AddOrUpdateConnectorInConfig", (object)new object[] { new { Id = id, Type = "AvayaSSH", Properties = properties, ConnectorDataStructures = new object[0] } });
+    private void AddConnector(int id, object properties, object structures = null) =>
+        _hub.Command("AddOrUpdateConnectorInConfig", (object)new object[] { new { Id = id, Type = "AvayaSSH", Properties = properties, ConnectorDataStructures = structures ?? new object[0] } });
+
+    /// <summary>
+    /// An SSH connector on the same sshd whose GetDataSsh answers at once with the structure's id,
+    /// and throws for structure 0.
+    /// </summary>
+    private class Echo : SshConnector
+    {
+        public Echo() : base(new ConnectorDTO { Id = 9, Type = "Echo", Properties = new() { ["host"] = "127.0.0.2", ["username"] = "cms", ["password"] = "cms-stand-in" } },
+            NullLogger<BaseConnector>.Instance, null, null)
+        {
+        }
+
+        public override Task<GetDataResult> GetDataSsh(ConnectorDataStructureDTO connectorDataStructureDTO) =>
+            connectorDataStructureDTO.Id == 0
+                ? throw new InvalidOperationException("no structure 0")
+                : Task.FromResult(new GetDataResult(GetDataResultCode.Success, message: connectorDataStructureDTO.Id.ToString()));
+
+        public Task<GetDataResult> Request(int structureId) =>
+            GetData(new ConnectorDataStructureDTO { Id = structureId, Type = DataRetrievalType.OnRequest });
+    }
 
     [Fact]
     public void Connect_is_true_with_good_credentials_and_false_with_its_message_otherwise()
@@ -140,5 +164,45 @@ public class AvayaSshTests : IClassFixture<AvayaSshHubFixture>
         Assert.Equal(0, result["ResultCode"].Value<int>());
         Assert.Equal(288, result["Data"]["Rows"].Count());
         Assert.Equal("[\"23:45\",3.0,14.0]", result["Data"]["Rows"].Last().ToString(Newtonsoft.Json.Formatting.None));
+    }
+
+    [Fact]
+    public void The_queue_answers_the_requests_after_one_that_threw_and_each_of_many_sent_at_once()
+    {
+        var connector = new Echo();
+        Assert.True(connector.Connect().Result.Connected);
+        try
+        {
+            var threw = connector.Request(0);
+            var next = connector.Request(1);
+            Assert.True(Task.WaitAll(new Task[] { threw, next }, TimeSpan.FromSeconds(10)), "the request after the one that threw was not answered");
+            Assert.Equal("Data retrieval failed with the following error: no structure 0", threw.Result.ErrorMessage);
+            Assert.Equal("1", next.Result.RawData);
+
+            var many = Enumerable.Range(1, 2000).Select(id => Task.Run(() => connector.Request(id))).ToArray();
+            Assert.True(Task.WaitAll(many, TimeSpan.FromSeconds(30)), $"{many.Count(x => !x.IsCompleted)} of 2000 requests were not answered");
+            Assert.Equal(Enumerable.Range(1, 2000).Select(id => id.ToString()), many.Select(x => x.Result.RawData));
+        }
+        finally
+        {
+            connector.Close();
+        }
+    }
+
+    [Fact]
+    public void Requests_waiting_when_the_connector_connects_again_get_their_whole_report_or_a_failure()
+    {
+        var structures = JArray.Parse(File.ReadAllText(Path.Combine(HubFixture.Root, "stubs/Cloud/avayassh-config.json")))[0]["ConnectorDataStructures"];
+        AddConnector(6, GoodLogin, structures);
+        _hub.WaitUntil(() => _hub.Command("ConnectConnector", 6)["Connected"].Value<bool>(), "connector 6 to connect", 20);
+
+        var rows = new Dictionary<int, int> { [16] = 288, [11] = 3, [12] = 1 };
+        var requests = rows.Keys.ToDictionary(id => id, id => Task.Run(() => GetData(6, id)));
+        Thread.Sleep(200);
+        _hub.Command("ConnectConnector", 6);
+
+        Assert.True(Task.WaitAll(requests.Values.ToArray(), TimeSpan.FromSeconds(40)), "a request was not answered");
+        foreach (var (id, request) in requests)
+            Assert.True(request.Result["ResultCode"].Value<int>() == 1 || request.Result["Data"]["Rows"].Count() == rows[id], $"{id}: {request.Result}");
     }
 }
