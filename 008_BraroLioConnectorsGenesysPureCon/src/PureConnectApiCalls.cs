@@ -231,8 +231,8 @@ public class PureConnectApiCalls
         }
     }
     /// <summary>
-    /// Returns only the user statuses of the first queued message. It returns an empty list on
-    /// failure or when no message is queued.
+    /// Returns the user statuses of every queued message that holds them, in the order queued. It
+    /// returns an empty list on failure or when no message is queued.
     /// </summary>
     public async Task<List<UserStatusResponse>> GetUserStatusResponses(string host)
     {
@@ -250,7 +250,7 @@ public class PureConnectApiCalls
             {
                 return new();
             }
-            return data[0].UserStatusList;
+            return data.Where(x => x.UserStatusList != null).SelectMany(x => x.UserStatusList).ToList();
         }
         catch (Exception ex)
         {

@@ -164,10 +164,8 @@ namespace BraroLio.Connectors.GenesysPureConnect
                 agent.Workgroups = agentResponse.Workgroups.Select(x => x.Id).ToList();
             }
 
-            if (agentResponse.Skills != null)
+            if (agentResponse.Skills != null && agentResponse.Skills.EffectiveValue != null)
             {
-                // Skills is checked for null but EffectiveValue is not, so a skills object without
-                // an effective value throws and fails the whole list update.
                 agent.Skills = agentResponse.Skills.EffectiveValue.Select(x => x.Id.Id).ToList();
             }
             agent.IceLibData = new Dictionary<string, object>();
@@ -189,7 +187,7 @@ namespace BraroLio.Connectors.GenesysPureConnect
                 agent.Workgroups = workgroups;
             }
 
-            if (agentResponse.Skills != null)
+            if (agentResponse.Skills != null && agentResponse.Skills.EffectiveValue != null)
             {
                 var skills = agentResponse.Skills.EffectiveValue.Select(x => x.Id.Id).ToList();
                 agent.Skills = skills;
@@ -241,8 +239,11 @@ namespace BraroLio.Connectors.GenesysPureConnect
                     return true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.LogError("The following error occured while updating the ICWS agent statuses: " + ex.Message);
+                _logger.LogError("Stack trace: " + ex.StackTrace);
+
                 return false;
             }
         }

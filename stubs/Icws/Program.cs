@@ -3,9 +3,9 @@
 // --DataFile (read anew on every call, so a change to it shows in the next answer): the login
 // checks the user and password and opens a session with a csrf token and a cookie, which every
 // later call must send; the configuration lists are paged by the Range header; a status
-// subscription is recorded and queues a message with the subscribed users' statuses, which the
-// messages call hands out once. Each call is logged on stdout as "[icws] <user> <method> <path>
-// <status>".
+// subscription is recorded and queues a message with the subscribed users' statuses, after any
+// messages of the data file's "otherMessages", which the messages call hands out once. Each call
+// is logged on stdout as "[icws] <user> <method> <path> <status>".
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -90,7 +90,7 @@ app.MapGet("/icws/{sessionId}/configuration/{list}", (HttpContext context, strin
 });
 
 // The status subscription: the watched users' statuses, with the asked properties, are queued as
-// one full (not delta) message.
+// one full (not delta) message, after the data file's "otherMessages" (as of other subscriptions).
 app.MapPut("/icws/{sessionId}/messaging/subscriptions/status/user-statuses", async (HttpContext context, string sessionId) =>
 {
     var session = Check(context, sessionId);
@@ -109,6 +109,8 @@ app.MapPut("/icws/{sessionId}/messaging/subscriptions/status/user-statuses", asy
         statuses.Add(item);
     }
 
+    foreach (var message in Data()["otherMessages"]?.AsArray() ?? new JsonArray())
+        session.Messages.Enqueue(message!.DeepClone().AsObject());
     session.Messages.Enqueue(new JsonObject { ["isDelta"] = false, ["userStatusList"] = statuses });
     return Results.NoContent();
 });

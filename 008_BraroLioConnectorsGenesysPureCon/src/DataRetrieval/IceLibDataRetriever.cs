@@ -45,16 +45,22 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
         public void StartIceLibDataRetriever()
         {
             _logger.LogInformation("Starting IceLib data retriever");
+            // A running loop keeps its listener: a second loop could never bind the port, and
+            // StopIceLibSocket would release only the second's listener.
+            if (listener != null && !cts.IsCancellationRequested)
+                return;
+
             // The previous source is disposed and replaced so a restart after StopIceLibSocket
-            // gets a token that is not already cancelled.
+            // gets a token that is not already cancelled; the stopped loop keeps its own token.
             cts.Dispose();
             cts = new CancellationTokenSource();
+            var cancellationToken = cts.Token;
             // StartNew with an async lambda returns as soon as the first await is hit, so the
             // returned task is not the socket loop and is not observed.
-            Task.Factory.StartNew(async () => await ExecuteIceLibSocket(), cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            Task.Factory.StartNew(async () => await ExecuteIceLibSocket(cancellationToken), cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
-        private async Task ExecuteIceLibSocket()
+        private async Task ExecuteIceLibSocket(CancellationToken cancellationToken)
         {
             IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Loopback, socketPort);
             listener = new Socket(IPAddress.Loopback.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -76,7 +82,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                     }
                 }
 
-                while (!cts.IsCancellationRequested)
+                while (!cancellationToken.IsCancellationRequested)
                 {
                     var aggregate = string.Empty;
 
@@ -87,16 +93,18 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                         clientSocket = listener.Accept();
                         BridgeConnected = true;
                         var bytes = new byte[1024];
+                        var chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Length)];
+                        var decoder = Encoding.UTF8.GetDecoder();
 
-                        while (!cts.IsCancellationRequested && clientSocket.Connected)
+                        while (!cancellationToken.IsCancellationRequested && clientSocket.Connected)
                         {
                             if (!IsSocketConnected(clientSocket))
                                 break;
 
                             var receivedAmount = clientSocket.Receive(bytes);
-                            // ASCII decoding is done per chunk of up to 1024 bytes, so a multibyte
-                            // character split across reads would be mangled.
-                            aggregate += Encoding.ASCII.GetString(bytes, 0, receivedAmount);
+                            // The decoder keeps the first bytes of a UTF-8 character split across
+                            // reads until its last byte arrives.
+                            aggregate += new string(chars, 0, decoder.GetChars(bytes, 0, receivedAmount, chars, 0));
 
                             // Pings can arrive between or inside frames and are stripped before
                             // frame detection so they never reach the JSON parser.
@@ -114,16 +122,27 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                                 var token = aggregate.Split(PureConnectConstants.EndOfFileIdentifier);
                                 var data = token[0];
 
-                                OnDataReceived(data);
+                                try
+                                {
+                                    OnDataReceived(data);
+                                }
+                                catch (Exception e)
+                                {
+                                    // A frame that cannot be read is skipped; the frames after it
+                                    // are still read.
+                                    _logger.LogError(e, "The following error occured while reading the IceLib data: " + e.Message);
+                                }
 
                                 // Removes just the consumed frame plus its marker, keeping a
                                 // partial next frame; for "A{<EOF>}B" the buffer becomes "B".
                                 if (token.Length > 1)
-                                    aggregate = aggregate.Replace(data + PureConnectConstants.EndOfFileIdentifier, string.Empty);
+                                    aggregate = aggregate.Remove(0, data.Length + PureConnectConstants.EndOfFileIdentifier.Length);
                                 else
                                     aggregate = string.Empty;
                             }
                         }
+
+                        clientSocket.Dispose();
 
                         // Waiting skill values are cleared when the bridge disconnects so stale
                         // queue figures are not reported.
@@ -133,7 +152,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                     {
                         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                         {
-                            ServiceController bridgeController = new ServiceController("BraroLioGenesysPureConnectBridge");
+                            using ServiceController bridgeController = new ServiceController("BraroLioGenesysPureConnectBridge");
                             bridgeController.Refresh();
 
                             // BridgeConnected becomes false only when the bridge service is

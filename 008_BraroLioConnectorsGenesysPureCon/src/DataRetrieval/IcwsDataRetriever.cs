@@ -30,12 +30,16 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
         public void StartGetDataTask()
         {
             _logger.LogInformation("Starting ICWS get data task");
+            // An earlier loop is cancelled and keeps its own token, so it ends after its delay
+            // instead of polling alongside the new one.
+            cts.Cancel();
             cts.Dispose();
             cts = new CancellationTokenSource();
-            Task.Factory.StartNew(async () => await GetIcwsData(), cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            var token = cts.Token;
+            Task.Factory.StartNew(async () => await GetIcwsData(token), token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
-        private async Task GetIcwsData()
+        private async Task GetIcwsData(CancellationToken token)
         {
             // The "host" property holds a semicolon-separated list, for example "a;b" gives two
             // fallback hosts tried in order.
@@ -43,51 +47,60 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
             var retryTimerInMs = 3000;
             string host = "";
 
-            while (!cts.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
-                var csrfResults = false;
-
-                // The last working host is tried first; only if its CSRF token fails are the other
-                // hosts tried.
-                if (!host.IsNullOrEmpty())
-                    csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken((Dictionary<string, object>)_connectorData.Properties, host);
-
-                if (!csrfResults)
+                try
                 {
-                    foreach (string possibleHost in hosts)
-                    {
-                        // The host that just failed is skipped so it is not retried twice in one
-                        // round.
-                        if (possibleHost != host)
-                        {
-                            csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken((Dictionary<string, object>)_connectorData.Properties, possibleHost);
+                    var csrfResults = false;
 
-                            if (csrfResults)
+                    // The last working host is tried first; only if its CSRF token fails are the
+                    // other hosts tried.
+                    if (!host.IsNullOrEmpty())
+                        csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken((Dictionary<string, object>)_connectorData.Properties, host);
+
+                    if (!csrfResults)
+                    {
+                        foreach (string possibleHost in hosts)
+                        {
+                            // The host that just failed is skipped so it is not retried twice in
+                            // one round.
+                            if (possibleHost != host)
                             {
-                                host = possibleHost;
-                                break;
+                                csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken((Dictionary<string, object>)_connectorData.Properties, possibleHost);
+
+                                if (csrfResults)
+                                {
+                                    host = possibleHost;
+                                    break;
+                                }
                             }
                         }
                     }
-                }
 
-                if (!csrfResults)
-                {
-                    _logger.LogError("None of the given hosts could create a CSRF token");
+                    if (!csrfResults)
+                    {
+                        _logger.LogError("None of the given hosts could create a CSRF token");
+                        await Task.Delay(retryTimerInMs);
+                        continue;
+                    }
+
+                    var configurationResults = await GetConfigurationData(host);
+
+                    if (!configurationResults)
+                    {
+                        _logger.LogError("Something went wrong while retrieving the configuration data");
+                        await Task.Delay(retryTimerInMs);
+                        continue;
+                    }
+
                     await Task.Delay(retryTimerInMs);
-                    continue;
                 }
-
-                var configurationResults = await GetConfigurationData(host);
-
-                if (!configurationResults)
+                catch (Exception ex)
                 {
-                    _logger.LogError("Something went wrong while retrieving the configuration data");
+                    // A fault in one round is logged and the next round is tried after the delay.
+                    _logger.LogError("The following error occured while retrieving the ICWS data: " + ex.Message);
                     await Task.Delay(retryTimerInMs);
-                    continue;
                 }
-
-                await Task.Delay(retryTimerInMs);
             }
         }
 

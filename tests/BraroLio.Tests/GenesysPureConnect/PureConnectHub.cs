@@ -100,8 +100,8 @@ public class PureConnectHub : HubFixture, IDisposable
     }
 
     /// <summary>
-    /// The answer of the connector's one ConnectConnector: a second Connect on the same instance
-    /// would start a second listener loop on its port.
+    /// The answer of the connector's first ConnectConnector, which the tests that share the
+    /// connector all take.
     /// </summary>
     public JToken Connect(int id)
     {
@@ -137,7 +137,7 @@ public class PureConnectHub : HubFixture, IDisposable
     }
 
     /// <summary>
-    /// Connects connector 4 with the test as its bridge, and sends the text as ASCII.
+    /// Connects connector 4 with the test as its bridge, and sends the text as UTF-8.
     /// </summary>
     public void SendAsBridge(string text)
     {
@@ -166,7 +166,7 @@ public class PureConnectHub : HubFixture, IDisposable
                     throw new InvalidOperationException($"Connector 4 did not connect: {connect.Result}");
             }
         }
-        _bridge.Write(Encoding.ASCII.GetBytes(text));
+        _bridge.Write(Encoding.UTF8.GetBytes(text));
         Thread.Sleep(300);
     }
 

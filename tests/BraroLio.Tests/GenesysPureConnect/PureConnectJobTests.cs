@@ -113,6 +113,46 @@ public class PureConnectJobTests : IClassFixture<PureConnectHub>
     }
 
     [Fact]
+    public void Users_whose_skills_have_no_effective_value_are_listed_with_the_others()
+    {
+        Filled();
+        var original = JObject.Parse(File.ReadAllText(_hub.StandIns.IcwsData));
+        var changed = (JObject)original.DeepClone();
+        // Agent 1 is updated and agent 5 added with a skills object that holds no effective value.
+        changed["users"].First(x => x["configurationId"]["id"].Value<string>() == "agent1")["skills"] = new JObject();
+        ((JArray)changed["users"]).Add(new JObject { ["configurationId"] = new JObject { ["id"] = "agent5", ["displayName"] = "Eva Peters" }, ["statusText"] = "Available", ["skills"] = new JObject() });
+        try
+        {
+            PureConnectStandIns.Write(_hub.StandIns.IcwsData, changed);
+            _hub.WaitUntil(() => Cell(_hub.GetData(1, 13), "agent5", 1302)?.Value<string>() == "Eva Peters", "agent 5 to be listed");
+            Assert.Empty(Cell(_hub.GetData(1, 13), "agent5", 1308));
+        }
+        finally
+        {
+            PureConnectStandIns.Write(_hub.StandIns.IcwsData, original);
+        }
+    }
+
+    [Fact]
+    public void User_statuses_are_taken_from_every_message_after_one_of_another_type()
+    {
+        Filled();
+        var original = JObject.Parse(File.ReadAllText(_hub.StandIns.IcwsData));
+        var changed = (JObject)original.DeepClone();
+        changed["otherMessages"] = new JArray(new JObject { ["__type"] = "urn:inin.com:status:statusMessagesMessage", ["isDelta"] = true, ["statusMessageList"] = new JArray() });
+        changed["userStatuses"].First(x => x["userId"].Value<string>() == "agent3")["notes"] = "Training";
+        try
+        {
+            PureConnectStandIns.Write(_hub.StandIns.IcwsData, changed);
+            _hub.WaitUntil(() => Cell(_hub.GetData(1, 13), "agent3", 1305).Value<string>() == "Training", "agent 3's notes");
+        }
+        finally
+        {
+            PureConnectStandIns.Write(_hub.StandIns.IcwsData, original);
+        }
+    }
+
+    [Fact]
     public void A_bridge_frame_that_changes_a_statistic_shows_in_the_next_GetData()
     {
         Filled();
@@ -128,6 +168,29 @@ public class PureConnectJobTests : IClassFixture<PureConnectHub>
         {
             PureConnectStandIns.Write(_hub.StandIns.BridgeData, original);
         }
+    }
+
+    [Fact]
+    public void After_a_second_Connect_Stop_still_closes_the_listener()
+    {
+        _hub.SendAsBridge("{<PING>}");
+        Assert.True(_hub.Command("ConnectConnector", 4)["Connected"].Value<bool>());
+
+        _hub.Command("SetPreferredConnectorState", 4, (int)BraroLio.Shared.DTOs.ConnectorState.Stopped);
+
+        _hub.WaitUntil(() =>
+        {
+            try
+            {
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, _hub.StandIns.SocketPorts[4]);
+                return false;
+            }
+            catch (SocketException)
+            {
+                return true;
+            }
+        }, "connector 4's port to be closed", 10);
     }
 
     [Fact]

@@ -48,6 +48,57 @@ public class PureConnectRulesTests : IClassFixture<PureConnectHub>
     }
 
     [Fact]
+    public void A_frame_that_is_no_JSON_is_skipped_and_the_next_frame_is_read()
+    {
+        _hub.SendAsBridge("[{\"Id\":\"Dutch\"{<EOF>}");
+        _hub.SendAsBridge(Frame("skill", ("Dutch", new JObject { ["ININ.Skill:InteractionsWaiting"] = 5 })));
+        _hub.SendAsBridge("{<PING>}");
+
+        _hub.WaitUntil(() => Cell(_hub.GetData(4, 11), "Dutch", 1107)?.Value<double>() == 5, "the frame after it", 10);
+    }
+
+    [Fact]
+    public void A_workgroup_named_beyond_ASCII_gets_the_statistics_of_its_frame()
+    {
+        var original = JObject.Parse(File.ReadAllText(_hub.StandIns.IcwsData));
+        var changed = (JObject)original.DeepClone();
+        ((JArray)changed["workgroups"]).Add(new JObject { ["configurationId"] = new JObject { ["id"] = "Zuid-België", ["displayName"] = "Zuid-België" } });
+        var workgroup = new JObject(LongestTimes.Select(x => new JProperty($"ININ.Workgroup:{x}", "00:00:00")));
+        workgroup["ININ.Workgroup:InteractionsWaiting"] = 7;
+        try
+        {
+            PureConnectStandIns.Write(_hub.StandIns.IcwsData, changed);
+            _hub.SendAsBridge("{<PING>}");
+            _hub.WaitUntil(() => Cell(_hub.GetData(4, 12), "Zuid-België", 1201) != null, "the workgroup from ICWS");
+
+            _hub.SendAsBridge(Frame("workgroup", ("Zuid-België", workgroup)));
+            _hub.SendAsBridge("{<PING>}");
+
+            _hub.WaitUntil(() => Cell(_hub.GetData(4, 12), "Zuid-België", 1208)?.Value<double>() == 7, "its statistics", 10);
+        }
+        finally
+        {
+            PureConnectStandIns.Write(_hub.StandIns.IcwsData, original);
+        }
+    }
+
+    [Fact]
+    public void A_second_Connect_leaves_one_ICWS_loop_polling()
+    {
+        int Logins() => _hub.StandIns.Icws().Split('\n').Count(x => x.Contains("POST /icws/connection"));
+        Skills();
+
+        Assert.True(_hub.Command("ConnectConnector", 4)["Connected"].Value<bool>());
+        Thread.Sleep(1000);
+        var logins = Logins();
+        Thread.Sleep(15000);
+
+        // One loop signs in once a round, and a round takes over four seconds; two would sign in
+        // six times or more.
+        Assert.InRange(Logins() - logins, 1, 4);
+    }
+
+    [Fact]
     public void Service_level_reads_numeric_text_and_a_count_that_is_no_number_fails_GetData_with_its_message()
     {
         try
