@@ -224,7 +224,7 @@ namespace BraroLio.Connectors.GenesysPureConnect
                 {
                     foreach (var status in userStatuses)
                         AgentData.AddOrUpdate(status.UserId,
-                            key => new Agent { Id = status.UserId },
+                            key => new Agent { Id = status.UserId, LoggedIn = status.LoggedIn, StatusChanged = GetDateTimeFromString(status.StatusChanged), Notes = status.Notes },
                             (key, oldValue) =>
                             {
                                 oldValue.LoggedIn = status.LoggedIn;

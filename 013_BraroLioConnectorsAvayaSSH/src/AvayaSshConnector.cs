@@ -365,9 +365,8 @@ namespace BraroLio.Connectors.AvayaSSH
                             {
                                 for (int i = 0; i < parts.Length; i++)
                                 {
-                                    // Header names must be unique. A repeated name makes Add
-                                    // throw, which is caught below, and then no rows are parsed.
-                                    headers.Add(parts[i], i);
+                                    // A repeated header name keeps its first position.
+                                    headers.TryAdd(parts[i], i);
                                 }
                                 first = true;
                                 continue;
@@ -396,7 +395,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                         {
                                             if (headers.ContainsKey(k))
                                             {
-                                                list.Add(parts[headers[k]]);
+                                                list.Add(parts.ElementAtOrDefault(headers[k]));
                                                 foundMatch = true;
                                                 found = true;
                                             }
@@ -489,7 +488,8 @@ namespace BraroLio.Connectors.AvayaSSH
                                         string value = null;
                                         if (headers.ContainsKey(originalName))
                                         {
-                                            value = parts[headers[originalName]];
+                                            // A row with fewer fields than the header gives null.
+                                            value = parts.ElementAtOrDefault(headers[originalName]);
                                             foundMatch = true;
                                         }
                                         else if (dataStructure.Columns[i].PrimaryKey)
