@@ -57,6 +57,25 @@ public class PureConnectStandIns : IDisposable
         File.Move(file + ".new", file, true);
     }
 
+    /// <summary>
+    /// Runs the check while the ICWS data file holds the change, and puts the file back after it.
+    /// </summary>
+    public void WithIcwsData(Action<JObject> change, Action check)
+    {
+        var original = JObject.Parse(File.ReadAllText(IcwsData));
+        var changed = (JObject)original.DeepClone();
+        change(changed);
+        try
+        {
+            Write(IcwsData, changed);
+            check();
+        }
+        finally
+        {
+            Write(IcwsData, original);
+        }
+    }
+
     private string Copy(string exampleFile)
     {
         var file = Path.Combine(_directory, Path.GetFileName(Path.GetDirectoryName(exampleFile)) + ".json");

@@ -116,40 +116,30 @@ public class PureConnectJobTests : IClassFixture<PureConnectHub>
     public void Users_whose_skills_have_no_effective_value_are_listed_with_the_others()
     {
         Filled();
-        var original = JObject.Parse(File.ReadAllText(_hub.StandIns.IcwsData));
-        var changed = (JObject)original.DeepClone();
-        // Agent 1 is updated and agent 5 added with a skills object that holds no effective value.
-        changed["users"].First(x => x["configurationId"]["id"].Value<string>() == "agent1")["skills"] = new JObject();
-        ((JArray)changed["users"]).Add(new JObject { ["configurationId"] = new JObject { ["id"] = "agent5", ["displayName"] = "Eva Peters" }, ["statusText"] = "Available", ["skills"] = new JObject() });
-        try
+        _hub.StandIns.WithIcwsData(changed =>
         {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, changed);
+            // Agent 1 is updated and agent 5 added with a skills object that holds no effective value.
+            changed["users"].First(x => x["configurationId"]["id"].Value<string>() == "agent1")["skills"] = new JObject();
+            ((JArray)changed["users"]).Add(new JObject { ["configurationId"] = new JObject { ["id"] = "agent5", ["displayName"] = "Eva Peters" }, ["statusText"] = "Available", ["skills"] = new JObject() });
+        }, () =>
+        {
             _hub.WaitUntil(() => Cell(_hub.GetData(1, 13), "agent5", 1302)?.Value<string>() == "Eva Peters", "agent 5 to be listed");
             Assert.Empty(Cell(_hub.GetData(1, 13), "agent5", 1308));
-        }
-        finally
-        {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, original);
-        }
+        });
     }
 
     [Fact]
     public void User_statuses_are_taken_from_every_message_after_one_of_another_type()
     {
         Filled();
-        var original = JObject.Parse(File.ReadAllText(_hub.StandIns.IcwsData));
-        var changed = (JObject)original.DeepClone();
-        changed["otherMessages"] = new JArray(new JObject { ["__type"] = "urn:inin.com:status:statusMessagesMessage", ["isDelta"] = true, ["statusMessageList"] = new JArray() });
-        changed["userStatuses"].First(x => x["userId"].Value<string>() == "agent3")["notes"] = "Training";
-        try
+        _hub.StandIns.WithIcwsData(changed =>
         {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, changed);
+            changed["otherMessages"] = new JArray(new JObject { ["__type"] = "urn:inin.com:status:statusMessagesMessage", ["isDelta"] = true, ["statusMessageList"] = new JArray() });
+            changed["userStatuses"].First(x => x["userId"].Value<string>() == "agent3")["notes"] = "Training";
+        }, () =>
+        {
             _hub.WaitUntil(() => Cell(_hub.GetData(1, 13), "agent3", 1305).Value<string>() == "Training", "agent 3's notes");
-        }
-        finally
-        {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, original);
-        }
+        });
     }
 
     [Fact]

@@ -60,14 +60,13 @@ public class PureConnectRulesTests : IClassFixture<PureConnectHub>
     [Fact]
     public void A_workgroup_named_beyond_ASCII_gets_the_statistics_of_its_frame()
     {
-        var original = JObject.Parse(File.ReadAllText(_hub.StandIns.IcwsData));
-        var changed = (JObject)original.DeepClone();
-        ((JArray)changed["workgroups"]).Add(new JObject { ["configurationId"] = new JObject { ["id"] = "Zuid-België", ["displayName"] = "Zuid-België" } });
         var workgroup = new JObject(LongestTimes.Select(x => new JProperty($"ININ.Workgroup:{x}", "00:00:00")));
         workgroup["ININ.Workgroup:InteractionsWaiting"] = 7;
-        try
+        _hub.StandIns.WithIcwsData(changed =>
         {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, changed);
+            ((JArray)changed["workgroups"]).Add(new JObject { ["configurationId"] = new JObject { ["id"] = "Zuid-België", ["displayName"] = "Zuid-België" } });
+        }, () =>
+        {
             _hub.SendAsBridge("{<PING>}");
             _hub.WaitUntil(() => Cell(_hub.GetData(4, 12), "Zuid-België", 1201) != null, "the workgroup from ICWS");
 
@@ -75,11 +74,7 @@ public class PureConnectRulesTests : IClassFixture<PureConnectHub>
             _hub.SendAsBridge("{<PING>}");
 
             _hub.WaitUntil(() => Cell(_hub.GetData(4, 12), "Zuid-België", 1208)?.Value<double>() == 7, "its statistics", 10);
-        }
-        finally
-        {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, original);
-        }
+        });
     }
 
     [Fact]
@@ -121,21 +116,16 @@ public class PureConnectRulesTests : IClassFixture<PureConnectHub>
     public void Agent_counts_follow_the_logged_in_flag_of_the_status_messages()
     {
         Skills();
-        var original = JObject.Parse(File.ReadAllText(_hub.StandIns.IcwsData));
-        var changed = (JObject)original.DeepClone();
-        changed["userStatuses"].First(x => x["userId"].Value<string>() == "agent1")["loggedIn"] = false;
-        try
+        _hub.StandIns.WithIcwsData(changed =>
         {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, changed);
+            changed["userStatuses"].First(x => x["userId"].Value<string>() == "agent1")["loggedIn"] = false;
+        }, () =>
+        {
             _hub.WaitUntil(() => Cell(_hub.GetData(4, 13), "agent1", 1304).Value<bool>() == false, "agent 1 to log out");
 
             var skills = _hub.GetData(4, 11);
             // Dutch keeps agent 2 (Away) by skill, and agents 2 and 3 (Available) by workgroup.
             Assert.Equal(new[] { 1.0, 0.0, 2.0, 1.0 }, new[] { 1103, 1104, 1105, 1106 }.Select(x => Cell(skills, "Dutch", x).Value<double>()));
-        }
-        finally
-        {
-            PureConnectStandIns.Write(_hub.StandIns.IcwsData, original);
-        }
+        });
     }
 }
