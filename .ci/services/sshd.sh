@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# SSH server for the AvayaSSH connector's tests (013): Debian's openssh-server, started without
+# SSH server for the AvayaSSH connector's tests: Debian's openssh-server, started without
 # systemd as a daemon of its own on 127.0.0.2:22 (its own config, so it clashes with no other
 # sshd), password login for the user "cms" (password "cms-stand-in", login shell /bin/sh, which
 # gives a plain "$ " prompt), and the stand-in reporting command line of stubs/AvayaCms/ installed

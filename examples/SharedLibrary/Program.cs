@@ -1,4 +1,4 @@
-// What a caller of the shared library (006) does, through its real classes: a tenant's
+// What a caller of the shared library does, through its real classes: a tenant's
 // BraroLioDbContext on PostgreSQL stores a connector structure and reads it back, and a few JSON
 // records of that structure are filtered, computed, aggregated, renamed and written as JSON.
 // Run: cd examples/SharedLibrary && dotnet run (database in BRAROLIO_PG, default brarolio_example).

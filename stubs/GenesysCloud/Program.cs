@@ -1,5 +1,5 @@
 // Stand-in for the Genesys Cloud API and its notification websockets, as the Genesys connector
-// (011) calls them: the client-credentials token (POST /oauth/token, Basic credentials), the
+// calls them: the client-credentials token (POST /oauth/token, Basic credentials), the
 // routing queues, notification channels and their subscriptions, the conversation aggregates and
 // queue observations queries (all with the bearer token it issued), and one websocket per channel
 // that pushes, for each topic subscribed to the channel, the queue's observations and the details

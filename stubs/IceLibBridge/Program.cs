@@ -1,4 +1,4 @@
-// Stand-in for the IceLib bridge service that feeds the GenesysPureConnect connector (008) with
+// Stand-in for the IceLib bridge service that feeds the GenesysPureConnect connector with
 // the telephony server's live statistics. It connects to the connector's listener on
 // 127.0.0.1:--port, retrying every half second until the listener is up (and again after the
 // connection drops), and sends the statistics of the data file given with --DataFile: a JSON array

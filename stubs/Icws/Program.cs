@@ -1,5 +1,5 @@
 // Stand-in for the ICWS web API of the telephony server that the GenesysPureConnect connector
-// (008) polls. It serves only the calls that connector makes, from the data file given with
+// polls. It serves only the calls that connector makes, from the data file given with
 // --DataFile (read anew on every call, so a change to it shows in the next answer): the login
 // checks the user and password and opens a session with a csrf token and a cookie, which every
 // later call must send; the configuration lists are paged by the Range header; a status

@@ -1,5 +1,5 @@
-// Stand-in for the outside REST services that the MiCC (002), MyConnect Telepo (004), Univerge Blue
-// (007) and PureRest (009) connectors call: an OAuth2 token endpoint that issues expiring bearer
+// Stand-in for the outside REST services that the MiCC, MyConnect Telepo, Univerge Blue
+// and PureRest connectors call: an OAuth2 token endpoint that issues expiring bearer
 // tokens, and the data endpoints of each service, which check their credentials (bearer token,
 // "t" query value, "token" header) and answer with the rows of the data file given by --DataFile
 // (example-data.json). The generic PureRest connector is pointed at the token endpoint and a MiCC

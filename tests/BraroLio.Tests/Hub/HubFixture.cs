@@ -46,7 +46,7 @@ public class HubFixture : IDisposable
         if (masterLater)
             SetMaster(false);
 
-        _hub = StartBuilt("010_OnPremiseConnectorHub", "OnPremiseConnectorHub.dll",
+        _hub = StartBuilt("src/OnPremiseConnectorHub", "OnPremiseConnectorHub.dll",
             $"--urls http://127.0.0.1:{FreePort()} --BaseUrl http://127.0.0.1:{cloudPort} " + string.Join(" ", hubArguments), _output);
         if (masterLater)
         {

@@ -22,7 +22,7 @@ namespace BraroLio.Tests.Hub;
 /// </summary>
 public class HubRulesTests
 {
-    private static readonly string ModulesFolder = Path.Combine(HubFixture.Root, "010_OnPremiseConnectorHub/bin", HubFixture.Configuration, "net10.0/Modules");
+    private static readonly string ModulesFolder = Path.Combine(HubFixture.Root, "src/OnPremiseConnectorHub/bin", HubFixture.Configuration, "net10.0/Modules");
 
     private static readonly BaseConnectorHelper Helper = new(new Querier(new BusinessHoursOperations()));
 

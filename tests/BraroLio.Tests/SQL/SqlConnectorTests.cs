@@ -19,8 +19,8 @@ public class SqlExampleDatabases : IDisposable
 
     public SqlExampleDatabases()
     {
-        SqlDatabases.CreateMariaDb(Database, SqlDatabases.Seed("005_BraroLioConnectorsSQL/example/mariadb.sql"));
-        SqlDatabases.CreatePostgres("127.0.0.1", Database, SqlDatabases.Seed("005_BraroLioConnectorsSQL/example/postgres.sql"));
+        SqlDatabases.CreateMariaDb(Database, SqlDatabases.Seed("src/BraroLio.Connectors.SQL/example/mariadb.sql"));
+        SqlDatabases.CreatePostgres("127.0.0.1", Database, SqlDatabases.Seed("src/BraroLio.Connectors.SQL/example/postgres.sql"));
         Config = SqlDatabases.Config("sql-config.json", Database);
     }
 

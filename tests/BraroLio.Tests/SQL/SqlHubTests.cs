@@ -22,8 +22,8 @@ public class SqlHubFixture : HubFixture, IDisposable
 
     private static string Prepare()
     {
-        SqlDatabases.CreateMariaDb(Database, SqlDatabases.Seed("005_BraroLioConnectorsSQL/example/mariadb.sql"));
-        SqlDatabases.CreatePostgres("127.0.0.1", Database, SqlDatabases.Seed("005_BraroLioConnectorsSQL/example/postgres.sql"));
+        SqlDatabases.CreateMariaDb(Database, SqlDatabases.Seed("src/BraroLio.Connectors.SQL/example/mariadb.sql"));
+        SqlDatabases.CreatePostgres("127.0.0.1", Database, SqlDatabases.Seed("src/BraroLio.Connectors.SQL/example/postgres.sql"));
         SqlDatabases.Query("psql", "127.0.0.1", Database,
             "CREATE TABLE queue_tags (queue_id INT PRIMARY KEY, tags TEXT[] NOT NULL, levels INT[] NOT NULL); INSERT INTO queue_tags VALUES (1, '{sales,voice}', '{1,2}')");
         var config = SqlDatabases.Config("sql-config.json", Database);
