@@ -57,11 +57,11 @@ namespace OnPremiseConnectorHub.Services
 
         public IConnector GetConnector(int id)
         {
-            var result = _currentConnectors.TryGetValue(id, out var connectorData);
+            var result = _currentConnectors.TryGetValue(id, out var connector);
             if (!result) {
                 return null;
             }
-            return connectorData;
+            return connector;
         }
 
         public async Task<bool> AddOrUpdateConnector(ConnectorDTO connectorData)
@@ -81,7 +81,7 @@ namespace OnPremiseConnectorHub.Services
                     return false;
                 }
 
-                _currentConnectors.AddOrUpdate(connectorData.Id, newConnector, (index, oldConnectorData) => newConnector);
+                _currentConnectors.AddOrUpdate(connectorData.Id, newConnector, (index, oldConnector) => newConnector);
                 return true;
             }
             catch (Exception ex)
@@ -93,7 +93,7 @@ namespace OnPremiseConnectorHub.Services
 
         private async Task<IConnector> CreateConnectorObject(ConnectorDTO connectorData) {
             
-            IConnector IConnector = null;
+            IConnector connector = null;
 
             var typeLogger = _loggerFactory.CreateLogger<BaseConnector>();
             // Takes the first type whose key matches. An unknown type gives null, and the caller
@@ -102,15 +102,15 @@ namespace OnPremiseConnectorHub.Services
             if (connectorType != null && connectorType.Type != null) {
                 // Each connector type needs a public constructor taking exactly these four
                 // arguments in this order. Otherwise Activator throws.
-                IConnector = (IConnector)Activator.CreateInstance(connectorType.Type, connectorData, typeLogger, _cache, _baseConnectorHelper);
+                connector = (IConnector)Activator.CreateInstance(connectorType.Type, connectorData, typeLogger, _cache, _baseConnectorHelper);
             }
             
-            if (IConnector == null)
+            if (connector == null)
             {
                 return null;
             }
 
-            return IConnector;
+            return connector;
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace OnPremiseConnectorHub.Services
         /// throwing.
         /// </summary>
         public async Task<ConnectResult> ConnectConnector(int connectorId) {
-            var result = _currentConnectors.TryGetValue(connectorId, out var IConnector);
+            var result = _currentConnectors.TryGetValue(connectorId, out var connector);
 
             if (!result)
             {
@@ -129,8 +129,7 @@ namespace OnPremiseConnectorHub.Services
                 };
             }
 
-            var testResult = await IConnector.Connect();
-            return testResult;           
+            return await connector.Connect();
         }
 
         public async Task<bool> RemoveConnector(int connectorId)
@@ -252,11 +251,11 @@ namespace OnPremiseConnectorHub.Services
 
             // The connector is rebuilt from the stored definition. Without a definition, or for a
             // type that no module holds, nothing is created, but true is still returned.
-            var result2 = _connectorDataDict.TryGetValue(connectorId, out var connectorData);
-            if(result2) {
+            var connectorDataFound = _connectorDataDict.TryGetValue(connectorId, out var connectorData);
+            if(connectorDataFound) {
                 var newConnector = await CreateConnectorObject(connectorData);
                 if (newConnector != null)
-                    _currentConnectors.AddOrUpdate(connectorData.Id, newConnector, (index, oldConnectorData) => newConnector);
+                    _currentConnectors.AddOrUpdate(connectorData.Id, newConnector, (index, oldConnector) => newConnector);
             }
 
             return true;
