@@ -70,20 +70,20 @@ public class ModulesManager : IModulesManager
     {
         // Host types from the assembly of the base type come first, then module types in folder
         // order.
-        IEnumerable<Type> modulesWithSameName = _baseType.Assembly.GetExportedTypes()
+        IEnumerable<Type> hostTypes = _baseType.Assembly.GetExportedTypes()
             .Where(x => !x.IsAbstract && x.IsClass && typeof(T).IsAssignableFrom(x));
 
-        var impl = _modules.Select(x => x.Assembly)
+        var moduleTypes = _modules.Select(x => x.Assembly)
             .SelectMany(x => x == null ? Array.Empty<Type>() : x.GetExportedTypes())
             .Where(x => !x.IsAbstract && x.IsClass && typeof(T).IsAssignableFrom(x));
-        return modulesWithSameName.Concat(impl);
+        return hostTypes.Concat(moduleTypes);
     }
 
     public IEnumerable<T> GetInstances<T>(params object[] args) where T : class
     {
-        var results = GetImplementations<T>();
+        var implementations = GetImplementations<T>();
         var instances = new List<T>();
-        foreach (var type in results)
+        foreach (var type in implementations)
         {
             // Every found type must have a public constructor matching args, or CreateInstance
             // throws and no instances are returned.
