@@ -10,10 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BraroLio.Shared.Extensions;
 using BraroLio.Shared.Database.Models;
-using ConnectResult = BraroLio.Shared.Connectors.ConnectResult;
-using GetDataResult = BraroLio.Shared.Connectors.GetDataResult;
-using GetDataResultCode = BraroLio.Shared.Connectors.GetDataResultCode;
-using DataType = BraroLio.Shared.Database.Models.DataType;
 
 namespace BraroLio.Connectors.Mock;
 
@@ -93,7 +89,7 @@ public partial class MockConnector : BaseConnector
 
                 for (var i = 0; i < dataStructure.Columns.Count; i++)
                 {
-                    var oldValue = prevRow?[dataStructure.Columns[i].Key] ?? null;
+                    var oldValue = prevRow?[dataStructure.Columns[i].Key];
 
                     var rowValue = row.Property(dataStructure.Columns[i].OriginalName);
 
@@ -142,16 +138,16 @@ public partial class MockConnector : BaseConnector
 
                                 if (decimalList.Count != 0)
                                 {
-                                    var tempList = new List<double>();
+                                    var numbers = new List<double>();
                                     foreach (var item in decimalList)
                                     {
                                         if (double.TryParse(item, out var dResult))
                                         {
-                                            tempList.Add(dResult);
+                                            numbers.Add(dResult);
                                         }
                                     }
 
-                                    newRow[i] = tempList;
+                                    newRow[i] = numbers;
                                 }
                                 else
                                 {

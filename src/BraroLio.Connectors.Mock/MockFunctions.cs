@@ -166,9 +166,9 @@ public static class MockFunctions
                 }
 
                 //available old value
-                if (oldValue is double oldInt)
+                if (oldValue is double oldDouble)
                 {
-                    var oldValueInt = Convert.ToInt32(oldInt);
+                    var oldValueInt = Convert.ToInt32(oldDouble);
                     //add or subtract if in range
                     if (decimalMinDefault < decimalMaxDefault)
                     {
