@@ -86,14 +86,12 @@ namespace BraroLio.Connectors.GenesysPureConnect
 
             if (skillResponse.WorkgroupAssignments != null)
             {
-                var groups = skillResponse.WorkgroupAssignments.Select(x => x.Id.Id).ToList();
-                skill.Workgroups = groups;
+                skill.Workgroups = skillResponse.WorkgroupAssignments.Select(x => x.Id.Id).ToList();
             }
 
             if (skillResponse.UserAssignments != null)
             {
-                var users = skillResponse.UserAssignments.Select(x => x.Id.Id).ToList();
-                skill.Users = users;
+                skill.Users = skillResponse.UserAssignments.Select(x => x.Id.Id).ToList();
             }
         }
 
@@ -183,20 +181,18 @@ namespace BraroLio.Connectors.GenesysPureConnect
 
             if (agentResponse.Workgroups != null)
             {
-                var workgroups = agentResponse.Workgroups.Select(x => x.Id).ToList();
-                agent.Workgroups = workgroups;
+                agent.Workgroups = agentResponse.Workgroups.Select(x => x.Id).ToList();
             }
 
             if (agentResponse.Skills != null && agentResponse.Skills.EffectiveValue != null)
             {
-                var skills = agentResponse.Skills.EffectiveValue.Select(x => x.Id.Id).ToList();
-                agent.Skills = skills;
+                agent.Skills = agentResponse.Skills.EffectiveValue.Select(x => x.Id.Id).ToList();
             }
 
             // Status and StatusChanged only move when the status text differs, so StatusChanged
             // keeps the time the agent entered the current status rather than the time of the last
             // list refresh.
-            if (agent.Status == null || agent.Status.ToString() != agentResponse.StatusText)
+            if (agent.Status == null || agent.Status != agentResponse.StatusText)
             {
                 agent.Status = agentResponse.StatusText;
                 agent.StatusChanged = DateTime.Now;
@@ -497,15 +493,15 @@ namespace BraroLio.Connectors.GenesysPureConnect
             // Codes outside 1 to 8 map to "Invalid" just as 0 does.
             return utilization.MediaType switch
             {
-                0 => "Invalid",
-                1 => "Call",
-                2 => "Chat",
-                3 => "Email",
-                4 => "Generic",
-                5 => "Callback",
-                6 => "WorkItem",
-                7 => "Social Direct Message",
-                8 => "Social Conversation",
+                PureConnectConstants.InvalidMediaType => "Invalid",
+                PureConnectConstants.CallMediaType => "Call",
+                PureConnectConstants.ChatMediaType => "Chat",
+                PureConnectConstants.EmailMediaType => "Email",
+                PureConnectConstants.GenericMediaType => "Generic",
+                PureConnectConstants.CallbackMediaType => "Callback",
+                PureConnectConstants.WorkItemMediaType => "WorkItem",
+                PureConnectConstants.SocialDirectMessageMediaType => "Social Direct Message",
+                PureConnectConstants.SocialConversationMediaType => "Social Conversation",
                 _ => "Invalid",
             };
         }
@@ -550,8 +546,7 @@ namespace BraroLio.Connectors.GenesysPureConnect
                 currentIceLibData.CurrentLongestWaitingTime[timeObjectKey] = longestWaitTime;
 
                 // .. so we need to calculate the new starttime.
-                var calcWaitTime = DateTime.Now - longestWaitTime;
-                currentIceLibData.CurrentLongestWaitingDate[timeObjectKey] = calcWaitTime;
+                currentIceLibData.CurrentLongestWaitingDate[timeObjectKey] = DateTime.Now - longestWaitTime;
             }
 
             return currentIceLibData;
