@@ -37,7 +37,7 @@ public class PureConnectConnector : RestConnector
         _agentDataTableCreator = new(ref _pureConnectData, restConnectorHelper, dataTableCreatorHelper);
         _workgroupDataTableCreator = new(ref _pureConnectData, restConnectorHelper, dataTableCreatorHelper);
         _icwsRetriever = new(ref _pureConnectData, ConnectorData, logger);
-        _iceLibDataRetriever = new(ref _pureConnectData, (Dictionary<string, object>)connector.Properties, logger);
+        _iceLibDataRetriever = new(ref _pureConnectData, connector.Properties, logger);
     }
 
     protected override async Task<ConnectResult> Connect(Dictionary<string, object> properties)
@@ -99,7 +99,7 @@ public class PureConnectConnector : RestConnector
 
             // The category decides which table is built. An unknown category returns a Failure
             // result with no message.
-            switch (((Dictionary<string, object>)connectorDataStructure.Properties)["category"] as string) 
+            switch (connectorDataStructure.Properties["category"] as string) 
             {
                 case "GenesysPureConnect.skill":
                     table = _skillDataTableCreator.CreateAndFillSkillDataTable(table, connectorDataStructure);

@@ -56,7 +56,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                     // The last working host is tried first; only if its CSRF token fails are the
                     // other hosts tried.
                     if (!host.IsNullOrEmpty())
-                        csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken((Dictionary<string, object>)_connectorData.Properties, host);
+                        csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken(_connectorData.Properties, host);
 
                     if (!csrfResults)
                     {
@@ -66,7 +66,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                             // one round.
                             if (possibleHost != host)
                             {
-                                csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken((Dictionary<string, object>)_connectorData.Properties, possibleHost);
+                                csrfResults = await _pureConnectApiCalls.CreateGenesysCsrfToken(_connectorData.Properties, possibleHost);
 
                                 if (csrfResults)
                                 {
@@ -152,9 +152,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
             if (!userStatusResponses.Any())
                 return false;
 
-            var agentStatusResult = _pureConnectData.UpdateAgentStatus(userStatusResponses);
-
-            return agentStatusResult;
+            return _pureConnectData.UpdateAgentStatus(userStatusResponses);
         }
 
         public void StopDataRetrieval()
