@@ -258,10 +258,10 @@ public class PureConnectApiCalls
             return new();
         }
     }
-    private async Task<RestResponse> PureConnectRequest(string tokenUrl, Method method, Dictionary<string, string>? extraHeaders = null, Dictionary<string, object>? postData = null)
+    private async Task<RestResponse> PureConnectRequest(string url, Method method, Dictionary<string, string>? extraHeaders = null, Dictionary<string, object>? postData = null)
     {
 
-        var request = new RestRequest(tokenUrl, method);
+        var request = new RestRequest(url, method);
 
         // Every request asks for Dutch-language responses and declares a JSON body, including GET
         // requests.
@@ -278,7 +278,6 @@ public class PureConnectApiCalls
         {
             request.AddBody(postData);
         }
-        var response = await _client.ExecuteAsync(request);
-        return response;
+        return await _client.ExecuteAsync(request);
     }
 }
