@@ -119,8 +119,8 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
                                 _logger.LogTrace("Received raw data");
                                 // Only the first complete frame is handled per read; any further
                                 // complete frames in the buffer wait for the next Receive.
-                                var token = aggregate.Split(PureConnectConstants.EndOfFileIdentifier);
-                                var data = token[0];
+                                var frames = aggregate.Split(PureConnectConstants.EndOfFileIdentifier);
+                                var data = frames[0];
 
                                 try
                                 {
@@ -135,7 +135,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
 
                                 // Removes just the consumed frame plus its marker, keeping a
                                 // partial next frame; for "A{<EOF>}B" the buffer becomes "B".
-                                if (token.Length > 1)
+                                if (frames.Length > 1)
                                     aggregate = aggregate.Remove(0, data.Length + PureConnectConstants.EndOfFileIdentifier.Length);
                                 else
                                     aggregate = string.Empty;
@@ -180,12 +180,12 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
         /// <summary>
         /// This function determines the connection status of the connected host
         /// </summary>
-        private bool IsSocketConnected(Socket s)
+        private bool IsSocketConnected(Socket socket)
         {
-            bool part1 = s.Poll(1000, SelectMode.SelectRead);
-            bool part2 = (s.Available == 0);
+            bool readable = socket.Poll(1000, SelectMode.SelectRead);
+            bool noDataAvailable = (socket.Available == 0);
 
-            if ((part1 && part2) || !s.Connected)
+            if ((readable && noDataAvailable) || !socket.Connected)
                 return false;
 
             return true;
@@ -196,9 +196,9 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataRetrieval
             _logger.LogDebug("Received data: " + data);
             // The first element's Type decides how the whole array is deserialized, so every
             // element in one frame must be of the same type.
-            var sktData = JsonConvert.DeserializeObject<List<IceLibSocketData>>(data)[0];
+            var firstItem = JsonConvert.DeserializeObject<List<IceLibSocketData>>(data)[0];
 
-            switch(sktData.Type)
+            switch(firstItem.Type)
             {
                 case PureConnectConstants.WorkgroupType:
                 {
