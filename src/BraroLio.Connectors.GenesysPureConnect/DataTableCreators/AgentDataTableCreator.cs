@@ -56,12 +56,12 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
         /// </summary>
         private Dictionary<string, object> GetDataDict(List<BraroLio.Shared.Database.Models.Column> columns, Agent agent)
         {
-            var dict = agent.IceLibData;
+            var iceLibData = agent.IceLibData;
             var defaultDataDict = _dataTableCreatorHelper.GetDefaultDataDict(columns, "ININ.Agent:");
 
-            foreach (var key in dict.Keys)
+            foreach (var key in iceLibData.Keys)
             {
-                defaultDataDict[key] = dict[key];
+                defaultDataDict[key] = iceLibData[key];
             }
 
             return defaultDataDict;

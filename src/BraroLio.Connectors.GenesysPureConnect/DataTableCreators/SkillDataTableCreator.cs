@@ -49,11 +49,11 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
 
         private Dictionary<string, object> GetDataDict(List<BraroLio.Shared.Database.Models.Column> columns, Skill skill)
         {
-            var dict = skill.IceLibData;
+            var iceLibData = skill.IceLibData;
             var defaultDataDict = _dataTableCreatorHelper.GetDefaultDataDict(columns, "ININ.Skill:");
 
             //In case of special rows step through below code, parse data to the right format and add to dict.
-            foreach (var key in dict.Keys)
+            foreach (var key in iceLibData.Keys)
             {
                 // Time fields are normalised to TimeSpan. A value that does not parse becomes
                 // TimeSpan.Zero, so the column keeps a single type.
@@ -62,7 +62,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
                     case "ININ.Skill:LongestWaitingStartTime":
                         // The start time is parsed and then turned into the time elapsed until
                         // now, not kept as a date.
-                        if (!DateTime.TryParse(dict[key].ToString(), out var longestWaitingStartTime))
+                        if (!DateTime.TryParse(iceLibData[key].ToString(), out var longestWaitingStartTime))
                         {
                             defaultDataDict[key] = TimeSpan.Zero;
                             // This continue moves on to the next key of the foreach, just as break
@@ -70,13 +70,12 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
                             continue;
                         }
 
-                        var longestWaitingStartTimeDifference = _dataTableCreatorHelper.GetTimeDifference(longestWaitingStartTime);
-                        defaultDataDict[key] = longestWaitingStartTimeDifference;
+                        defaultDataDict[key] = _dataTableCreatorHelper.GetTimeDifference(longestWaitingStartTime);
                         break;
                     case "ININ.Skill:TotalWaitTime":
                     case "ININ.Skill:AverageSpeedOfAnswer":
                     case "ININ.Skill:LongestWaitingOfTheDay":
-                        if (!TimeSpan.TryParse(dict[key].ToString(), out var timeSpan))
+                        if (!TimeSpan.TryParse(iceLibData[key].ToString(), out var timeSpan))
                         {
                             defaultDataDict[key] = TimeSpan.Zero;
                             continue;
@@ -85,7 +84,7 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
                         defaultDataDict[key] = timeSpan;
                         break;
                     default:
-                        defaultDataDict[key] = dict[key];
+                        defaultDataDict[key] = iceLibData[key];
                         break;
                 }
             }
@@ -97,9 +96,9 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
         /// The skill Id is compared with the agent's Skills entries. Only logged-in agents are
         /// counted.
         /// </summary>
-        private int GetActiveSkillUsers(string skillName) 
+        private int GetActiveSkillUsers(string skillId) 
         {
-            return _pureConnectData.AgentData.Where(agent => agent.Value.Skills != null && agent.Value.Skills.Contains(skillName) && agent.Value.LoggedIn).Count();
+            return _pureConnectData.AgentData.Where(agent => agent.Value.Skills != null && agent.Value.Skills.Contains(skillId) && agent.Value.LoggedIn).Count();
         }
 
         private int GetActiveWorkgroupUsers(List<string> skillWorkgroups)
@@ -109,10 +108,10 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
             return _pureConnectData.AgentData.Where(agent => agent.Value.LoggedIn && skillWorkgroups.Intersect(agent.Value.Workgroups).Any()).Count();
         }
 
-        private int GetAvailableSkillUsers(string skillName)
+        private int GetAvailableSkillUsers(string skillId)
         {
             // "Available" must match the status text exactly, including case.
-            return _pureConnectData.AgentData.Where(agent => agent.Value.Skills != null && agent.Value.Skills.Contains(skillName) && agent.Value.LoggedIn && agent.Value.Status == "Available").Count();
+            return _pureConnectData.AgentData.Where(agent => agent.Value.Skills != null && agent.Value.Skills.Contains(skillId) && agent.Value.LoggedIn && agent.Value.Status == "Available").Count();
         }
 
         private int GetAvailableWorkgroupUsers(List<string> skillWorkgroups)

@@ -47,10 +47,10 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
 
         private Dictionary<string, object> GetDataDict(List<Column> columns, Workgroup workgroup)
         {
-            var dict = workgroup.IceLibData;
+            var iceLibData = workgroup.IceLibData;
             var defaultDataDict = _dataTableCreatorHelper.GetDefaultDataDict(columns, "ININ.Workgroup:");
 
-            foreach (var key in dict.Keys)
+            foreach (var key in iceLibData.Keys)
             {
                 // For the Longest* statistics the value from the server is ignored. The time is
                 // computed instead from workgroup.CurrentLongestWaitingDate under the same key,
@@ -64,11 +64,10 @@ namespace BraroLio.Connectors.GenesysPureConnect.DataTableCreators
                     case "ININ.Workgroup:LongestInboundACDInteraction":
                     case "ININ.Workgroup:LongestNonACDInteraction":
                     case "ININ.Workgroup:LongestOutboundACDInteraction":
-                        var timeDifference = _dataTableCreatorHelper.GetLongestWaitTime(workgroup, key);
-                        defaultDataDict[key] = timeDifference;
+                        defaultDataDict[key] = _dataTableCreatorHelper.GetLongestWaitTime(workgroup, key);
                         break;
                     default:
-                        defaultDataDict[key] = dict[key];
+                        defaultDataDict[key] = iceLibData[key];
                         break;
                 }
             }
