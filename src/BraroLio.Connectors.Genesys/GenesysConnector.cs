@@ -137,11 +137,11 @@ namespace BraroLio.Connectors.Genesys
             var request = new RestRequest(tokenUrl, Method.Post);
             request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 
-            var concatenatedString = properties["clientId"] + ":" + properties["clientSecret"];
-            var encodedCredentials = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(concatenatedString));
-            var basicPrefix = "Basic " + encodedCredentials;
+            var credentials = properties["clientId"] + ":" + properties["clientSecret"];
+            var encodedCredentials = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(credentials));
+            var basicAuthorization = "Basic " + encodedCredentials;
 
-            request.AddHeader("Authorization", basicPrefix);
+            request.AddHeader("Authorization", basicAuthorization);
             request.AddParameter("grant_type", "client_credentials", ParameterType.GetOrPost);
             
             var response =  await Client.ExecuteAsync(request);
