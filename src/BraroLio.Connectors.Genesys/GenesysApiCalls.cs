@@ -84,7 +84,7 @@ namespace BraroLio.Connectors.Genesys
                 };
                 // Grouping by queueId gives one result group per queue, which matches the primary
                 // key of the historic table.
-                var by = new List<string>()
+                var groupBy = new List<string>()
                     {
                         "queueId"
                     };
@@ -135,14 +135,12 @@ namespace BraroLio.Connectors.Genesys
                 var body = new Dictionary<string, object>()
                         {
                             {"interval", $"{interval}"},
-                            {"groupBy", by},
+                            {"groupBy", groupBy},
                             {"metrics", metrics},
                             {"filter", queueFilter}
                         };
                 var response = await PostRequest(endpoint, null, body);
-                var historicQueueData = JsonConvert.DeserializeObject<HistoricQueueJsonModel>(response);
-
-                return historicQueueData;
+                return JsonConvert.DeserializeObject<HistoricQueueJsonModel>(response);
             }
             catch (Exception ex)
             {
@@ -185,14 +183,14 @@ namespace BraroLio.Connectors.Genesys
         {
             try
             {
-                var websocketId = 0;
-                while (websocketId < websocketInfoList.Count)
+                var websocketIndex = 0;
+                while (websocketIndex < websocketInfoList.Count)
                 {
-                    var endpoint = $"https://api.{apiServerAddress}/api/v2/notifications/channels/{websocketInfoList[websocketId].Id}/subscriptions";
+                    var endpoint = $"https://api.{apiServerAddress}/api/v2/notifications/channels/{websocketInfoList[websocketIndex].Id}/subscriptions";
                     // Sends a DELETE with no body to each channel's subscriptions endpoint. As in
                     // AddTopicsToWebSocket, the first failure stops the remaining deletions.
                     await DeleteRequest(endpoint, null, null);
-                    websocketId++;
+                    websocketIndex++;
                 }
             }
             catch (Exception ex)
@@ -212,9 +210,7 @@ namespace BraroLio.Connectors.Genesys
                 // An empty POST creates a new notification channel. The response describes that
                 // channel.
                 var response = await PostRequest(endpoint, null, null);
-                var websocketInfo = JsonConvert.DeserializeObject<GenesysWebSocketInfo>(response);
-
-                return websocketInfo;
+                return JsonConvert.DeserializeObject<GenesysWebSocketInfo>(response);
             }
             catch (Exception ex)
             {
@@ -247,16 +243,16 @@ namespace BraroLio.Connectors.Genesys
                     var queueFilterClauses = new List<GenesysObservationClause>();
                     try
                     {
-                        var resultJump = Convert.ToInt32((predicatesLimit * iteration));
-                        var resultToPick = Convert.ToInt32((predicatesLimit * (iteration + 1)));
+                        var batchStart = predicatesLimit * iteration;
+                        var batchEnd = predicatesLimit * (iteration + 1);
 
                         // Clamps the last batch to the end of the list, so the final partial batch
                         // never indexes past the last queue.
-                        if (resultToPick > genesysQueueResponse.Entities.Count)
+                        if (batchEnd > genesysQueueResponse.Entities.Count)
                         {
-                            resultToPick = genesysQueueResponse.Entities.Count;
+                            batchEnd = genesysQueueResponse.Entities.Count;
                         }
-                        for (var queuIndex = resultJump; queuIndex < resultToPick; queuIndex++)
+                        for (var queueIndex = batchStart; queueIndex < batchEnd; queueIndex++)
                         {
                             // Each clause pairs voice media with one queue id. The outer filter
                             // combines the clauses with "or", so one request covers the whole
@@ -271,7 +267,7 @@ namespace BraroLio.Connectors.Genesys
                             new()
                             {
                                 Dimension = "queueId",
-                                Value = genesysQueueResponse.Entities[queuIndex].Id
+                                Value = genesysQueueResponse.Entities[queueIndex].Id
                             }
                         };
                             var queueFilterClause = new GenesysObservationClause()
