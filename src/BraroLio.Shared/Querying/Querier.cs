@@ -109,7 +109,7 @@ namespace BraroLio.Shared.Querying
             tableOut.BeginLoadData();
             foreach (DataRow row in data.Rows)
             {
-                if (CheckFilterOnRow(filterColumn => row[filterColumn] ?? null, filterRowsToUse.ToList(), columns))
+                if (CheckFilterOnRow(filterColumn => row[filterColumn], filterRowsToUse.ToList(), columns))
                     tableOut.ImportRow(row);
             }
             tableOut.EndLoadData();
@@ -127,7 +127,7 @@ namespace BraroLio.Shared.Querying
         /// </summary>
         public bool CheckFilterOnRow(Func<string, object> getColumnValue, List<FilterRow> filterRows, Dictionary<string, IColumn> columns)
         {
-            var rowFullfilled = false;
+            var rowFulfilled = false;
             for (int j = 0; j < filterRows.Count; j++)
             {
                 var filter = filterRows[j];
@@ -136,12 +136,12 @@ namespace BraroLio.Shared.Querying
 
                 // A true result joined with OR stays true, also after a "{business_hours}" row,
                 // which skips the check at the end of the loop.
-                if (j > 0 && rowFullfilled && filter.ConjunctiveOperator == ConjunctiveOperator.OR)
+                if (j > 0 && rowFulfilled && filter.ConjunctiveOperator == ConjunctiveOperator.OR)
                     break;
 
                 // The first row is always evaluated. After that, an AND row after a false result
                 // is skipped, because the conjunction cannot become true.
-                if (j == 0 || filter.ConjunctiveOperator != ConjunctiveOperator.AND || rowFullfilled)
+                if (j == 0 || filter.ConjunctiveOperator != ConjunctiveOperator.AND || rowFulfilled)
                 {
                     // IsEmpty and IsNotEmpty need no comparison value. Every other sign is skipped
                     // when its value list is empty.
@@ -171,18 +171,18 @@ namespace BraroLio.Shared.Querying
                                 if (filter.ComparisonValues.Count == 1)
                                 {
                                     var businessHours = System.Text.Json.JsonSerializer.Deserialize<BusinessHours>(filter.ComparisonValues[0]);
-                                    rowFullfilled = _businessHoursOperations.CheckIfWithinBusinessHours(businessHours!, DateTime.Now);
+                                    rowFulfilled = _businessHoursOperations.CheckIfWithinBusinessHours(businessHours!, DateTime.Now);
                                     if (filter.ComparisonSign == ComparisonSign.NotIn)
-                                        rowFullfilled = !rowFullfilled;
+                                        rowFulfilled = !rowFulfilled;
                                     continue;
                                 }
                                 else if (filter.ComparisonValues.Count == 2)
                                 {
                                     var startBreakTime = System.Text.Json.JsonSerializer.Deserialize<BusinessHours>(filter.ComparisonValues[0]);
                                     var businessHours = System.Text.Json.JsonSerializer.Deserialize<BusinessHours>(filter.ComparisonValues[1]);
-                                    rowFullfilled = _businessHoursOperations.CheckIfWithinBusinessHours(businessHours, DateTime.Now, startBreakTime);
+                                    rowFulfilled = _businessHoursOperations.CheckIfWithinBusinessHours(businessHours, DateTime.Now, startBreakTime);
                                     if (filter.ComparisonSign == ComparisonSign.NotIn)
-                                        rowFullfilled = !rowFullfilled;
+                                        rowFulfilled = !rowFulfilled;
                                     continue;
                                 }
                                 continue;
@@ -203,59 +203,59 @@ namespace BraroLio.Shared.Querying
                                     // Only the first comparison value is used by the single-value
                                     // signs. In, NotIn, InBetween and NotInBetween use the whole
                                     // list.
-                                    rowFullfilled = IsEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
+                                    rowFulfilled = IsEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
                                     break;
                                 case ComparisonSign.NotEqual:
-                                    rowFullfilled = IsNotEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
+                                    rowFulfilled = IsNotEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
                                     break;
                                 case ComparisonSign.BiggerThanOrEqual:
-                                    rowFullfilled = IsGreaterThanOrEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
+                                    rowFulfilled = IsGreaterThanOrEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
                                     break;
                                 case ComparisonSign.LessThanOrEqual:
-                                    rowFullfilled = IsLessThanOrEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
+                                    rowFulfilled = IsLessThanOrEqual(rawValueObject.ToString()!, filter.ComparisonValues[0], column.Type);
                                     break;
                                 case ComparisonSign.Includes:
-                                    rowFullfilled = Includes(rawValueObject, filter.ComparisonValues[0], column.Type, true);
+                                    rowFulfilled = Includes(rawValueObject, filter.ComparisonValues[0], column.Type, true);
                                     break;
                                 case ComparisonSign.NotIncludes:
-                                    rowFullfilled = Includes(rawValueObject, filter.ComparisonValues[0], column.Type, false);
+                                    rowFulfilled = Includes(rawValueObject, filter.ComparisonValues[0], column.Type, false);
                                     break;
                                 case ComparisonSign.In:
-                                    rowFullfilled = In(rawValueObject, filter.ComparisonValues, column.Type, column.IsList, true);
+                                    rowFulfilled = In(rawValueObject, filter.ComparisonValues, column.Type, column.IsList, true);
                                     break;
                                 case ComparisonSign.NotIn:
-                                    rowFullfilled = In(rawValueObject, filter.ComparisonValues, column.Type, column.IsList, false);
+                                    rowFulfilled = In(rawValueObject, filter.ComparisonValues, column.Type, column.IsList, false);
                                     break;
                                 case ComparisonSign.InBetween:
-                                    rowFullfilled = InBetween(rawValueObject.ToString()!, filter.ComparisonValues, column.Type, true);
+                                    rowFulfilled = InBetween(rawValueObject.ToString()!, filter.ComparisonValues, column.Type, true);
                                     break;
                                 case ComparisonSign.NotInBetween:
-                                    rowFullfilled = InBetween(rawValueObject.ToString()!, filter.ComparisonValues, column.Type, false);
+                                    rowFulfilled = InBetween(rawValueObject.ToString()!, filter.ComparisonValues, column.Type, false);
                                     break;
                                 case ComparisonSign.IsEmpty:
-                                    rowFullfilled = IsEmpty(rawValueObject, column.IsList);
+                                    rowFulfilled = IsEmpty(rawValueObject, column.IsList);
                                     break;
                                 case ComparisonSign.IsNotEmpty:
-                                    rowFullfilled = !IsEmpty(rawValueObject, column.IsList);
+                                    rowFulfilled = !IsEmpty(rawValueObject, column.IsList);
                                     break;
                                 case ComparisonSign.StartsWith:
-                                    rowFullfilled = StartsWith(rawValueObject, filter.ComparisonValues[0], true);
+                                    rowFulfilled = StartsWith(rawValueObject, filter.ComparisonValues[0], true);
                                     break;
                                 case ComparisonSign.EndsWith:
-                                    rowFullfilled = EndsWith(rawValueObject, filter.ComparisonValues[0], true);
+                                    rowFulfilled = EndsWith(rawValueObject, filter.ComparisonValues[0], true);
                                     break;
                                 case ComparisonSign.Contains:
-                                    rowFullfilled = InString(rawValueObject.ToString()!, filter.ComparisonValues[0], true);
+                                    rowFulfilled = InString(rawValueObject.ToString()!, filter.ComparisonValues[0], true);
                                     break;
                                 case ComparisonSign.DoesNotContain:
-                                    rowFullfilled = InString(rawValueObject.ToString()!, filter.ComparisonValues[0], false);
+                                    rowFulfilled = InString(rawValueObject.ToString()!, filter.ComparisonValues[0], false);
                                     break;
 
                                 default: continue;
                             }
                             // Stops after the last row, or stops early when the result is already
                             // true and the next row is joined with OR.
-                            if (j + 1 >= filterRows.Count || (rowFullfilled && filterRows[j + 1].ConjunctiveOperator == ConjunctiveOperator.OR))
+                            if (j + 1 >= filterRows.Count || (rowFulfilled && filterRows[j + 1].ConjunctiveOperator == ConjunctiveOperator.OR))
                                 break;
                         }
 
@@ -263,7 +263,7 @@ namespace BraroLio.Shared.Querying
                 }
             }
 
-            return rowFullfilled;
+            return rowFulfilled;
         }
 
         /// <summary>
@@ -343,14 +343,14 @@ namespace BraroLio.Shared.Querying
 
                 // The name must contain '_'. Otherwise index 1 below is out of range and an
                 // exception is thrown.
-                var columnIdString = parsedColumnName.Split('_');
+                var columnNameParts = parsedColumnName.Split('_');
                 int columnId;
 
-                if (int.TryParse(columnIdString[1], out columnId))
+                if (int.TryParse(columnNameParts[1], out columnId))
                 {
                     // A "decol" prefix selects a data editor column. Any other prefix is looked up
                     // among the regular base columns by numeric id.
-                    if (columnIdString[0] == "decol")
+                    if (columnNameParts[0] == "decol")
                     {
                         var dataEditorColumn = baseDataStructureDataEditorColumns.FirstOrDefault(x => x.Id == columnId);
                         if (dataEditorColumn is not null)
@@ -394,7 +394,7 @@ namespace BraroLio.Shared.Querying
             tableOut.BeginLoadData();
             foreach (DataRow row in data.Rows)
             {
-                bool rowFullfilled = true;
+                bool rowFulfilled = true;
                 foreach (var queryParameter in queryParameters)
                 {
                     int columnId;
@@ -412,30 +412,30 @@ namespace BraroLio.Shared.Querying
                         case QueryParameterType.Equals:
                             if (queryParameter.Data[0].ToString().IsNullOrEmpty())
                                 continue;
-                            rowFullfilled = IsEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
+                            rowFulfilled = IsEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
                             break;
 
                         case QueryParameterType.NotEquals:
                             if (queryParameter.Data[0].ToString().IsNullOrEmpty())
                                 continue;
-                            rowFullfilled = IsNotEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
+                            rowFulfilled = IsNotEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
                             break;
                         case QueryParameterType.GreaterThan:
                             if (queryParameter.Data[0].ToString().IsNullOrEmpty())
                                 continue;
-                            rowFullfilled = IsGreaterThanOrEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
+                            rowFulfilled = IsGreaterThanOrEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
                             break;
 
                         case QueryParameterType.LessThan:
                             if (queryParameter.Data[0].ToString().IsNullOrEmpty())
                                 continue;
-                            rowFullfilled = IsLessThanOrEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
+                            rowFulfilled = IsLessThanOrEqual(row[column.Key].ToString(), queryParameter.Data[0], column.Type);
                             break;
 
                         case QueryParameterType.Contains:
                             if (queryParameter.Data[0].ToString().IsNullOrEmpty())
                                 continue;
-                            rowFullfilled = InString(row[column.Key].ToString(), queryParameter.Data[0], true);
+                            rowFulfilled = InString(row[column.Key].ToString(), queryParameter.Data[0], true);
                             break;
 
                         // InBetween needs both bounds, so a parameter with fewer than two entries
@@ -443,7 +443,7 @@ namespace BraroLio.Shared.Querying
                         case QueryParameterType.InBetween:
                             if (queryParameter.Data.Count < 2 || queryParameter.Data[0].ToString().IsNullOrEmpty() || queryParameter.Data[1].ToString().IsNullOrEmpty())
                                 continue;
-                            rowFullfilled = InBetween(row[column.Key].ToString(), queryParameter.Data, column.Type, true);
+                            rowFulfilled = InBetween(row[column.Key].ToString(), queryParameter.Data, column.Type, true);
                             break;
 
                         default: continue;
@@ -451,11 +451,11 @@ namespace BraroLio.Shared.Querying
 
                     // Stops checking parameters at the first failing one, because the row is
                     // already excluded.
-                    if (!rowFullfilled)
+                    if (!rowFulfilled)
                         break;
 
                 }
-                if (rowFullfilled)
+                if (rowFulfilled)
                     tableOut.ImportRow(row);
             }
             tableOut.EndLoadData();
@@ -497,8 +497,8 @@ namespace BraroLio.Shared.Querying
                     // A DateTime with unspecified Kind is taken as local time by DateTimeOffset,
                     // so the millisecond value depends on the machine's time zone.
                     var unixRowItem = new DateTimeOffset(rowItemAsDateTime).ToUnixTimeMilliseconds();
-                    var unixComparisonItem = long.TryParse(comparisonValueString, out var comparisonItemAsString);
-                    return unixComparisonItem && (unixRowItem == comparisonItemAsString);
+                    var successfullyParsedUnixComparisonItem = long.TryParse(comparisonValueString, out var unixComparisonItem);
+                    return successfullyParsedUnixComparisonItem && (unixRowItem == unixComparisonItem);
 
                 default:
                     return rowValueString == comparisonValueString;
@@ -535,8 +535,8 @@ namespace BraroLio.Shared.Querying
                         return false;
                     }
                     var unixRowItem = new DateTimeOffset(rowItemAsDateTime).ToUnixTimeMilliseconds();
-                    var unixComparisonItem = long.TryParse(comparisonValueString, out var comparisonItemAsString);
-                    return unixComparisonItem && (unixRowItem != comparisonItemAsString);
+                    var successfullyParsedUnixComparisonItem = long.TryParse(comparisonValueString, out var unixComparisonItem);
+                    return successfullyParsedUnixComparisonItem && (unixRowItem != unixComparisonItem);
 
                 default:
                     return rowValueString != comparisonValueString;
@@ -578,8 +578,8 @@ namespace BraroLio.Shared.Querying
                         return false;
                     }
                     var unixRowItem = new DateTimeOffset(rowItemAsDateTime).ToUnixTimeMilliseconds();
-                    var unixComparisonItem = long.TryParse(comparisonValueString, out var comparisonItemAsString);
-                    return unixComparisonItem && (!(unixRowItem < comparisonItemAsString));
+                    var successfullyParsedUnixComparisonItem = long.TryParse(comparisonValueString, out var unixComparisonItem);
+                    return successfullyParsedUnixComparisonItem && (!(unixRowItem < unixComparisonItem));
 
                 default:
                     var successfullyParsedDoubleRowItem = double.TryParse(rowValueString, out var rowItemAsDouble);
@@ -605,8 +605,8 @@ namespace BraroLio.Shared.Querying
                         return false;
                     }
                     var unixRowItem = new DateTimeOffset(rowItemAsDateTime).ToUnixTimeMilliseconds();
-                    var unixComparisonItem = long.TryParse(comparisonValueString, out var comparisonItemAsString);
-                    return unixComparisonItem && (!(unixRowItem > comparisonItemAsString));
+                    var successfullyParsedUnixComparisonItem = long.TryParse(comparisonValueString, out var unixComparisonItem);
+                    return successfullyParsedUnixComparisonItem && (!(unixRowItem > unixComparisonItem));
 
                 default:
                     var successfullyParsedDoubleRowItem = double.TryParse(rowValueString, out var rowItemAsDouble);
@@ -638,8 +638,8 @@ namespace BraroLio.Shared.Querying
 
                 case DataType.Time:
                     var rawValueTimeList = JsonConvert.DeserializeObject<List<TimeSpan>>(rawValueString);
-                    var successsfullyParsedTimeRowItem = TryParseTimeSpan(comparisonValueString, out var comparisonItemAsTimeSpan);
-                    return successsfullyParsedTimeRowItem && rawValueTimeList != null && rawValueTimeList.Contains(comparisonItemAsTimeSpan) == wantedResult;
+                    var successfullyParsedTimeComparisonItem = TryParseTimeSpan(comparisonValueString, out var comparisonItemAsTimeSpan);
+                    return successfullyParsedTimeComparisonItem && rawValueTimeList != null && rawValueTimeList.Contains(comparisonItemAsTimeSpan) == wantedResult;
 
                 case DataType.DateTime:
                     var rawValueDateTimeList = JsonConvert.DeserializeObject<List<DateTime>>(rawValueString);
@@ -647,13 +647,12 @@ namespace BraroLio.Shared.Querying
                         return false;
                     // DateTime list entries are compared as Unix milliseconds, like IsEqual.
                     var rawValueUnixList = rawValueDateTimeList.Select(x => new DateTimeOffset(x).ToUnixTimeMilliseconds());
-                    var comparisonItemAsUnix = long.TryParse(comparisonValueString, out var comparisonItemAsLong);
-                    return comparisonItemAsUnix && rawValueUnixList.Contains(comparisonItemAsLong) == wantedResult;
+                    var successfullyParsedUnixComparisonItem = long.TryParse(comparisonValueString, out var comparisonItemAsLong);
+                    return successfullyParsedUnixComparisonItem && rawValueUnixList.Contains(comparisonItemAsLong) == wantedResult;
 
                 default:
-                    var rawValueBoolListString = JsonConvert.DeserializeObject<List<string>>(rawValueString);
-                    var comparisonItemString = comparisonValueString;
-                    return rawValueBoolListString != null && rawValueBoolListString.Contains(comparisonItemString) == wantedResult;
+                    var rawValueStringList = JsonConvert.DeserializeObject<List<string>>(rawValueString);
+                    return rawValueStringList != null && rawValueStringList.Contains(comparisonValueString) == wantedResult;
 
             }
 
