@@ -48,26 +48,26 @@ public class Calculator : ICalculator
 
         foreach (Match match in extractAggregateRegex.Matches(calculationString))
         {
-            var dataTableId = match.Groups[2].Value;
+            var columnId = match.Groups[2].Value;
             // Takes the number after the first '_' of the part before the dot, so "dt_4.col_9"
             // gives 4; a reference without '_' there throws IndexOutOfRangeException and a
             // non-numeric id throws FormatException.
-            var dataTableIdInt = int.Parse(dataTableId.Split('.')[0].Split('_')[1]);
+            var dataTableId = int.Parse(columnId.Split('.')[0].Split('_')[1]);
 
-            var dataTableDataStructureId = _dataTableDataStructureHelper.GetBaseDataStructureId(dataTableIdInt); // get id
+            var dataTableDataStructureId = _dataTableDataStructureHelper.GetBaseDataStructureId(dataTableId); // get id
             // When no base structure id is found the aggregate text stays in the formula unchanged
             // and is passed on to Compute as written.
             if (dataTableDataStructureId != null)
             {
-                var dataTableTableString = $"base_{dataTableDataStructureId}";
+                var baseTableName = $"base_{dataTableDataStructureId}";
 
-                if (!data.Tables.Contains(dataTableTableString))
-                    throw new KeyNotFoundException($"No table found for data table ID '{dataTableTableString}'");
+                if (!data.Tables.Contains(baseTableName))
+                    throw new KeyNotFoundException($"No table found for data table ID '{baseTableName}'");
 
-                if (!data.Tables[dataTableTableString].Columns.Contains(dataTableId))
-                    throw new KeyNotFoundException($"No column found for column ID '{dataTableId}'");
+                if (!data.Tables[baseTableName].Columns.Contains(columnId))
+                    throw new KeyNotFoundException($"No column found for column ID '{columnId}'");
 
-                var result = CalculateFunction(match.Groups[1].Value.ToUpperInvariant(), data.Tables[dataTableTableString], dataTableId);
+                var result = CalculateFunction(match.Groups[1].Value.ToUpperInvariant(), data.Tables[baseTableName], columnId);
 
                 // Replace swaps every occurrence of the same aggregate text, so a repeated
                 // aggregate is computed once per match but already replaced after the first.
@@ -139,17 +139,17 @@ public class Calculator : ICalculator
 
         foreach (Match match in matches)
         {
-            var newParsedCalculationString = match.Value.Substring(1, match.Length - 2);
-            var dataTableColumns = newParsedCalculationString.Split('.');
+            var columnReference = match.Value.Substring(1, match.Length - 2);
+            var referenceParts = columnReference.Split('.');
             var dataType = DataType.Number;
 
-            if (dataTableColumns.IsNullOrEmpty())
+            if (referenceParts.IsNullOrEmpty())
                 throw new ArgumentException("Base identifier string does not exist");
 
-            if (dataTableColumns.Length != 2)
+            if (referenceParts.Length != 2)
                 throw new ArgumentException("Base identifier string is invalid");
 
-            var idSplit = dataTableColumns[1].Split('_');
+            var idSplit = referenceParts[1].Split('_');
 
             if (idSplit.Length != 2)
                 throw new ArgumentException("Column ID string is invalid");
@@ -171,10 +171,10 @@ public class Calculator : ICalculator
 
             // Falls back to the bare column part, e.g. "col_9" for "{dt_4.col_9}", when the table
             // has no column with the full dotted name.
-            if (!data.Columns.Contains(newParsedCalculationString))
-                newParsedCalculationString = dataTableColumns[1];
+            if (!data.Columns.Contains(columnReference))
+                columnReference = referenceParts[1];
 
-            object columnValue = data.Rows[rowIndex][newParsedCalculationString];
+            object columnValue = data.Rows[rowIndex][columnReference];
 
             switch (dataType)
             {
@@ -298,26 +298,19 @@ public class Calculator : ICalculator
     {
         object value = table.Rows[index][columnName];
 
-        if (value is double)
+        if (value is double doubleValue)
         {
-            var tmpValue = (double)value;
-            return Convert.ToDecimal(tmpValue);
+            return Convert.ToDecimal(doubleValue);
         }
 
-        value = table.Rows[index][columnName];
-
-        if (value is TimeSpan)
+        if (value is TimeSpan timeSpanValue)
         {
-            var tmpValue = (TimeSpan)value;
-            return Convert.ToDecimal(tmpValue.TotalSeconds);
+            return Convert.ToDecimal(timeSpanValue.TotalSeconds);
         }
 
-        value = table.Rows[index][columnName];
-
-        if (value is decimal)
+        if (value is decimal decimalValue)
         {
-            var tmpValue = (decimal)value;
-            return tmpValue;
+            return decimalValue;
         }
 
         throw new CalculationDbNullException("This column type is not supported in calculations");
