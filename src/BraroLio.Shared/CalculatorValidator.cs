@@ -26,10 +26,10 @@ public class CalculatorValidator : ICalculatorValidator
 
     public bool ValidateConnectDataSetCalculation(string calculationString, int connectDataSetId)
     {
-        var dSet = new DataSet();
+        var dataSet = new DataSet();
 
         // Get all basetables
-        var cdt = _context.Set<ConnectDataTable>()
+        var connectDataTables = _context.Set<ConnectDataTable>()
             .Where(x => x.DataSetId == connectDataSetId)
             .Include(x => x.DataStructures)
             .Include(x => x.DataStructures)
@@ -39,26 +39,26 @@ public class CalculatorValidator : ICalculatorValidator
 
         var baseTables = new List<ConnectDataTableDataStructure>();
 
-        foreach (ConnectDataTable connectDataTable in cdt)
+        foreach (ConnectDataTable connectDataTable in connectDataTables)
             baseTables.AddRange(connectDataTable.DataStructures.Where(x => x.Type == ConnectDataTableDataStructureType.Base));
 
         // Add all basetables to the validate dataset
         foreach (var dataTable in baseTables)
         {
             var tableId = $"base_{dataTable.Id}";
-            var dt = dSet.Tables.Add(tableId);
+            var dt = dataSet.Tables.Add(tableId);
             dt.Rows.Add();
             AddColumnsWithValues(dataTable, ref dt);
 
             // Removing and re-adding the same table object leaves it last in the collection under
             // the same name.
-            dSet.Tables.Remove(dSet.Tables[tableId]);
-            dSet.Tables.Add(dt);
+            dataSet.Tables.Remove(dataSet.Tables[tableId]);
+            dataSet.Tables.Add(dt);
         }
 
         // Exceptions from the calculation pass straight to the caller; reaching the return means
         // the formula evaluated.
-        _calculator.CalculateConnectDataSetCalculation(calculationString, dSet);
+        _calculator.CalculateConnectDataSetCalculation(calculationString, dataSet);
 
         return true;
     }
