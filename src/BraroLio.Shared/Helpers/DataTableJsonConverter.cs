@@ -392,16 +392,15 @@ namespace BraroLio.Shared.Helpers
                 {
                     // Dictionaries are matched before the general sequence case, so nested objects
                     // keep their keys.
-                    case Dictionary<string, object> dict2:
-                        WriteDictionary(writer, dict2);
+                    case Dictionary<string, object> nestedDict:
+                        WriteDictionary(writer, nestedDict);
                         break;
                     case IEnumerable<object> array:
                         WriteArray(writer, array);
                         break;
                     // A System.Text.Json element already holds finished JSON, so its raw text is
                     // copied as is instead of being written again as a value.
-                    case JsonElement:
-                        var json = (JsonElement)item.Value;
+                    case JsonElement json:
                         writer.WriteRawValue(json.GetRawText());
                         break;
                     default:
