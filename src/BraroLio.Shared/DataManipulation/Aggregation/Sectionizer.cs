@@ -89,35 +89,34 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
                     continue;
                 }
 
-                var aggregateCols = _aggregateColumns;
-                foreach (var slot in aggregateCols)
+                foreach (var aggregateColumn in _aggregateColumns)
                 {
                     // Row counts add up like sums whatever their data type.
-                    var isCount = slot.Type is Database.Aggregation.AggregationColumnType.CountRows or Database.Aggregation.AggregationColumnType.FilterColumn;
+                    var isCount = aggregateColumn.Type is Database.Aggregation.AggregationColumnType.CountRows or Database.Aggregation.AggregationColumnType.FilterColumn;
 
                     // Only counts and DateTime, Time and Number columns are combined; other
                     // columns keep the value from the earlier batch.
                     if (!isCount &&
-                        slot.DataType != DataType.DateTime &&
-                        slot.DataType != DataType.Time &&
-                        slot.DataType != DataType.Number)
+                        aggregateColumn.DataType != DataType.DateTime &&
+                        aggregateColumn.DataType != DataType.Time &&
+                        aggregateColumn.DataType != DataType.Number)
                         continue;
 
-                    if (!existing.ContainsKey(slot.Id) || !row.ContainsKey(slot.Id))
+                    if (!existing.ContainsKey(aggregateColumn.Id) || !row.ContainsKey(aggregateColumn.Id))
                         continue;
-                    var oldValue = existing[slot.Id].Value;
-                    var newValue = row[slot.Id].Value;
+                    var oldValue = existing[aggregateColumn.Id].Value;
+                    var newValue = row[aggregateColumn.Id].Value;
 
-                    switch (isCount ? Database.Aggregation.AggregationFunction.Sum : slot.Function)
+                    switch (isCount ? Database.Aggregation.AggregationFunction.Sum : aggregateColumn.Function)
                     {
                         case Database.Aggregation.AggregationFunction.Sum:
-                            existing[slot.Id].Value = DataAggregator.ParseValueFromObject(DataAggregator.GetValue(oldValue, slot.DataType) + DataAggregator.GetValue(newValue, slot.DataType), slot.DataType);
+                            existing[aggregateColumn.Id].Value = DataAggregator.ParseValueFromObject(DataAggregator.GetValue(oldValue, aggregateColumn.DataType) + DataAggregator.GetValue(newValue, aggregateColumn.DataType), aggregateColumn.DataType);
                             break;
                         case Database.Aggregation.AggregationFunction.Min:
-                            existing[slot.Id].Value = DataAggregator.ParseValueFromObject(Math.Min(DataAggregator.GetValue(oldValue, slot.DataType), DataAggregator.GetValue(newValue, slot.DataType)), slot.DataType);
+                            existing[aggregateColumn.Id].Value = DataAggregator.ParseValueFromObject(Math.Min(DataAggregator.GetValue(oldValue, aggregateColumn.DataType), DataAggregator.GetValue(newValue, aggregateColumn.DataType)), aggregateColumn.DataType);
                             break;
                         case Database.Aggregation.AggregationFunction.Max:
-                            existing[slot.Id].Value = DataAggregator.ParseValueFromObject(Math.Max(DataAggregator.GetValue(oldValue, slot.DataType), DataAggregator.GetValue(newValue, slot.DataType)), slot.DataType);
+                            existing[aggregateColumn.Id].Value = DataAggregator.ParseValueFromObject(Math.Max(DataAggregator.GetValue(oldValue, aggregateColumn.DataType), DataAggregator.GetValue(newValue, aggregateColumn.DataType)), aggregateColumn.DataType);
                             break;
                         // Weighted by row counts, e.g. 10 over 2 rows and 4 over 1 row gives (20 +
                         // 4) / 3 = 8; "_count" must be present and is only summed after every
@@ -126,9 +125,9 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
                             int oldCount = Convert.ToInt32(existing["_count"].Value);
                             int newCount = Convert.ToInt32(row["_count"].Value);
 
-                            existing[slot.Id].Value = DataAggregator.ParseValueFromObject((DataAggregator.GetValue(oldValue, slot.DataType) * oldCount +
-                                                 DataAggregator.GetValue(newValue, slot.DataType) * newCount) /
-                                                (oldCount + newCount), slot.DataType);
+                            existing[aggregateColumn.Id].Value = DataAggregator.ParseValueFromObject((DataAggregator.GetValue(oldValue, aggregateColumn.DataType) * oldCount +
+                                                 DataAggregator.GetValue(newValue, aggregateColumn.DataType) * newCount) /
+                                                (oldCount + newCount), aggregateColumn.DataType);
                             break;
                         default:
                             break;
@@ -237,11 +236,9 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
             var flattened = data.SelectMany(row =>
             {
                 var rawKey = row[columnKey];
-                IEnumerable<string> keys;
-
                 // A list value puts the row into one group for each item, so a single row can add
                 // to several sections.
-                keys = rawKey switch
+                IEnumerable<string> keys = rawKey switch
                 {
                     string s => [s],
                     IEnumerable<object> arr => arr.Select(item => item as string ?? item?.ToString() ?? string.Empty),
@@ -251,9 +248,7 @@ namespace BraroLio.Shared.DataManipulation.Aggregation
                 return keys.Select(key => new { Key = key, Row = row });
             });
 
-            var grouped = flattened.GroupBy(x => x.Key, x => x.Row);
-
-            return grouped;
+            return flattened.GroupBy(x => x.Key, x => x.Row);
         }
 
         /// <summary>
