@@ -78,17 +78,16 @@ public class JsonDataTableHelper : IJsonDataTableHelper
                     if (row[key] is null)
                         break;
                     var timeSpan = new TimeSpan(0);
-                    var result = false;
+                    var parsedAsTimeSpan = false;
                     // Values with a colon are parsed as a time span text first; anything else, or
                     // text that fails to parse, is read as a number of seconds, so 90 becomes
                     // 00:01:30.
                     if (row[key].ToString().Contains(":"))
                     {
-                        result = TimeSpan.TryParse(row[key].ToString(), out var ts);
-                        timeSpan = ts;
+                        parsedAsTimeSpan = TimeSpan.TryParse(row[key].ToString(), out timeSpan);
                     }
                     
-                    if (!result)
+                    if (!parsedAsTimeSpan)
                     {
                         timeSpan = TimeSpan.FromSeconds(Convert.ToDouble(row[key]));
                     }
