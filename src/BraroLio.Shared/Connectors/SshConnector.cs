@@ -145,9 +145,9 @@ namespace BraroLio.Shared.Connectors
         {
             while (!token.IsCancellationRequested)
             {
-                // A timeout of -1 waits until an item arrives. Cancelling the token makes TryTake
+                // An infinite timeout waits until an item arrives. Cancelling the token makes TryTake
                 // throw OperationCanceledException, which ends the loop.
-                if (_queue.TryTake(out var sshConnectorDataRequest, -1, token))
+                if (_queue.TryTake(out var sshConnectorDataRequest, Timeout.Infinite, token))
                 {
                     // Requests are awaited in turn, so GetDataSsh never runs for two requests at
                     // the same time from this loop.
