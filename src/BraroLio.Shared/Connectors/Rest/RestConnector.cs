@@ -202,8 +202,7 @@ public abstract class RestConnector : BaseConnector
 
         request = AddExtraHeaders(request, extraHeaders);
         request = AddPostData(request, postData);
-        var response = await Client.ExecuteAsync(request);
-        return response;
+        return await Client.ExecuteAsync(request);
     }
 
     /// <summary>

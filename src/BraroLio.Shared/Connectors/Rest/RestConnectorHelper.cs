@@ -70,9 +70,9 @@ public class RestConnectorHelper : IRestConnectorHelper
         ConnectorDataStructureDTO connectorDataStructure, DataTable dataTable)
     {
         var columns = connectorDataStructure.DataStructure.Columns;
-        foreach (var obj in data)
+        foreach (var dataRow in data)
         {
-            var values = _jsonDataTableHelper.FillDataRow(obj,columns);
+            var values = _jsonDataTableHelper.FillDataRow(dataRow,columns);
             dataTable.Rows.Add(values);
         }
         return dataTable;
