@@ -69,10 +69,10 @@ namespace BraroLio.Shared.Helpers
                         // raise it. Example: user Read, group Write gives Write.
                         if (resource.Users != null && userId != null && resource.Users.ContainsKey(userId))
                         {
-                            var temp = resource.Users[userId];
-                            if (temp != null)
+                            var userAccess = resource.Users[userId];
+                            if (userAccess != null)
                             {
-                                accessLevel = (AccessLevel?)temp.AccessLevel;
+                                accessLevel = userAccess.AccessLevel;
                             }
                         }
                     
@@ -96,7 +96,7 @@ namespace BraroLio.Shared.Helpers
                     if (accessLevel.HasValue)
                     {
                         filteredAndAccessLevelList.Add(new ProtectedResourceWithAccessLevel<T>(
-                            (T)resource,
+                            resource,
                             accessLevel.Value
                         ));
                     }
