@@ -36,9 +36,7 @@ public class FileManager : IFileManager
 
     public async Task<FileNode?> GetFile(int id)
     {
-        var file = await _context.Set<FileNode>().FirstOrDefaultAsync(x => x.Id == id);
-
-        return file;
+        return await _context.Set<FileNode>().FirstOrDefaultAsync(x => x.Id == id);
     }
 
     public async Task<FileNode?> DeleteFile(int id)
