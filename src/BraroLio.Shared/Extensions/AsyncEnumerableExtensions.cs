@@ -12,7 +12,7 @@ public static class AsyncEnumerableExtensions
             throw new ArgumentNullException(nameof(source));
 
         // The local async function keeps the argument check outside the async state machine.
-        async Task<List<T>> Functionality()
+        async Task<List<T>> CollectAsync()
         {
             List<T> list = new List<T>();
             await foreach (T item in source)
@@ -21,6 +21,6 @@ public static class AsyncEnumerableExtensions
             return list;
         }
 
-        return Functionality();
+        return CollectAsync();
     }
 }
