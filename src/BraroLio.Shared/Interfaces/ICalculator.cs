@@ -9,8 +9,8 @@ public interface ICalculator
     /// <summary>
     /// rowIndex defaults to 0, the first row. defaultValue is passed as text alongside returnType.
     /// </summary>
-    object CalculateDataTableCalculation(string calculationString, string defaultValue, ConnectDataTableDataStructure fieldDataStructure, DataTable dataTable, DataType returnType, int rowIndex = 0);
-    string ParseDataTableCalculationString(string calculationString, ConnectDataTableDataStructure fieldDataStructure, DataTable data, DataType returnType, int rowIndex = 0);
+    object CalculateDataTableCalculation(string calculationString, string defaultValue, ConnectDataTableDataStructure dataTableDataStructure, DataTable dataTable, DataType returnType, int rowIndex = 0);
+    string ParseDataTableCalculationString(string calculationString, ConnectDataTableDataStructure dataTableDataStructure, DataTable data, DataType returnType, int rowIndex = 0);
     /// <summary>
     /// Returns decimal whatever the column's DataType.
     /// </summary>
