@@ -40,7 +40,7 @@ public class RequiredIfInAttribute : ValidationAttribute
         object instance = context.ObjectInstance;        
 
         // Get the value of the specified property
-        PropertyInfo ?property = instance.GetType().GetProperty(PropertyName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        PropertyInfo? property = instance.GetType().GetProperty(PropertyName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
         // Unlike RequiredIfAttribute, a property name that is not found passes validation instead
         // of throwing.
