@@ -1,7 +1,7 @@
 using BraroLio.Shared.AgentDashboards.Models;
 using BraroLio.Shared.Database;
 using BraroLio.Shared.Helpers;
-using BraroLio.Shared.Models.Accesss;
+using BraroLio.Shared.Models.Access;
 using System.Security.Claims;
 using Xunit;
 

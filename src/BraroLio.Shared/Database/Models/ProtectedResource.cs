@@ -1,5 +1,5 @@
 using BraroLio.Shared.Extensions;
-using BraroLio.Shared.Models.Accesss;
+using BraroLio.Shared.Models.Access;
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations.Schema;
 

@@ -1,6 +1,6 @@
 using BraroLio.Shared.Database;
 
-namespace BraroLio.Shared.Models.Accesss;
+namespace BraroLio.Shared.Models.Access;
 
 /// <summary>
 /// Access granted to a user or group on a protected resource.
