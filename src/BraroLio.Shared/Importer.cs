@@ -28,7 +28,7 @@ public class Importer
     {
         foreach (var dataStructureDTO in dataStructureDTOs)
         {
-            int? dataStructureId;
+            int dataStructureId;
             if (!DataStructureNameExists(dataStructureDTO.Name))
             {
                 // Zeroing the id lets the database assign a new key instead of using the one from
@@ -51,7 +51,7 @@ public class Importer
 
             if (dataStructureId != -1)
             {
-                AddColumns(dataStructureDTO, (int)dataStructureId);
+                AddColumns(dataStructureDTO, dataStructureId);
             }
         }
         _context.SaveChanges();
