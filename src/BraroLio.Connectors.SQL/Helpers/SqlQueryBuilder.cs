@@ -172,7 +172,7 @@ public class SqlQueryBuilder : IDisposable
                         else
                         {
                             // For other types, just use object array
-                            parameter.Value = ((IEnumerable)value).Cast<object>().ToArray();
+                            parameter.Value = enumerable.Cast<object>().ToArray();
                         }
                     }
                     
@@ -561,16 +561,16 @@ public class SqlQueryBuilder : IDisposable
         }
 
         // join child data structures
-        foreach (Column childDataSructureColumn in dataStructure.Columns.Where(x => x.Type == DataType.DataStructure))
+        foreach (Column childDataStructureColumn in dataStructure.Columns.Where(x => x.Type == DataType.DataStructure))
         {
-            string childTableNameQuoted = _commandBuilder.QuoteIdentifier(childDataSructureColumn.OriginalName);
+            string childTableNameQuoted = _commandBuilder.QuoteIdentifier(childDataStructureColumn.OriginalName);
             // Child structure columns with no ChildDataStructure add nothing to the select list or
             // to dataStructureColumns.
-            if (childDataSructureColumn.ChildDataStructure != null)
+            if (childDataStructureColumn.ChildDataStructure != null)
             {
-                sqlString.Append(CreateSelectStatement(childDataSructureColumn.ChildDataStructure, childTableNameQuoted,
+                sqlString.Append(CreateSelectStatement(childDataStructureColumn.ChildDataStructure, childTableNameQuoted,
                                             out Dictionary<string, Column> childColumnOrder, dataStructureColumns,
-                                            parentKey != null ? parentKey + "." + childDataSructureColumn.Key : childDataSructureColumn.Key));
+                                            parentKey != null ? parentKey + "." + childDataStructureColumn.Key : childDataStructureColumn.Key));
 
                 foreach (KeyValuePair<string, Column> childColumnOrderKvp in childColumnOrder)
                 {
@@ -580,7 +580,7 @@ public class SqlQueryBuilder : IDisposable
                 }
                 // The caller's list is added to as a side effect, in depth-first order, with each
                 // child structure column added after its own children.
-                dataStructureColumns.Add(childDataSructureColumn);
+                dataStructureColumns.Add(childDataStructureColumn);
             }
         }
 
@@ -823,7 +823,7 @@ public class SqlQueryBuilder : IDisposable
                 // Ids that match no column are skipped silently.
                 if (column != null)
                 {
-                    string? str = "";
+                    string? condition = "";
                     string quotedColumnOriginalName = _commandBuilder.QuoteIdentifier(column.OriginalName);
                     switch (queryParameter.Type)
                     {
@@ -838,7 +838,7 @@ public class SqlQueryBuilder : IDisposable
                             // Equals is the only filter that uses every value, joining them with
                             // OR. For example, ["a","b"] gives ( x LIKE @param1 OR x LIKE @param2
                             // ).
-                            str = "( " + string.Join(" OR ",
+                            condition = "( " + string.Join(" OR ",
                                 queryParameter.Data.Select(data => Equals(column.Type, parentTable, quotedColumnOriginalName, data))) + " )";
                             break;
                         case QueryParameterType.NotEquals:
@@ -848,7 +848,7 @@ public class SqlQueryBuilder : IDisposable
                             }
 
                             // NotEquals, GreaterThan, LessThan and Contains use only the first value.
-                            str = NotEquals(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
+                            condition = NotEquals(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
                             break;
                         case QueryParameterType.GreaterThan:
                             if (string.IsNullOrEmpty(queryParameter.Data[0]))
@@ -856,7 +856,7 @@ public class SqlQueryBuilder : IDisposable
                                 continue;
                             }
 
-                            str = GreaterThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
+                            condition = GreaterThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
                             break;
                         case QueryParameterType.LessThan:
                             if (string.IsNullOrEmpty(queryParameter.Data[0]))
@@ -864,7 +864,7 @@ public class SqlQueryBuilder : IDisposable
                                 continue;
                             }
 
-                            str = LessThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
+                            condition = LessThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
                             break;
                         case QueryParameterType.InBetween:
                             // InBetween with both bounds gives BETWEEN. With only a lower bound it
@@ -872,11 +872,11 @@ public class SqlQueryBuilder : IDisposable
                             // bound the filter is skipped.
                             if (queryParameter.Data.Count >= 2 && !string.IsNullOrEmpty(queryParameter.Data[0]) && !string.IsNullOrEmpty(queryParameter.Data[1]))
                             {
-                                str = Between(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0], queryParameter.Data[1]);
+                                condition = Between(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0], queryParameter.Data[1]);
                             }
                             else if (!string.IsNullOrEmpty(queryParameter.Data[0]))
                             {
-                                str = GreaterThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
+                                condition = GreaterThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
                             }
                             else
                             {
@@ -885,7 +885,7 @@ public class SqlQueryBuilder : IDisposable
                                     continue;
                                 }
 
-                                str = LessThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[1]);
+                                condition = LessThan(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[1]);
                             }
 
                             break;
@@ -895,11 +895,11 @@ public class SqlQueryBuilder : IDisposable
                                 continue;
                             }
 
-                            str = In(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
+                            condition = In(column.Type, parentTable, quotedColumnOriginalName, queryParameter.Data[0]);
                             break;
                     }
                     
-                    if (str != null)
+                    if (condition != null)
                     {
                         // Separate filters are combined with AND. whereInserted lets a caller add
                         // these filters to a WHERE it has already written.
@@ -913,7 +913,7 @@ public class SqlQueryBuilder : IDisposable
                             sqlString.Append(" AND ");
                         }
 
-                        sqlString.Append(str);
+                        sqlString.Append(condition);
                     }
                 }
             }
@@ -958,13 +958,13 @@ public class SqlQueryBuilder : IDisposable
     /// <param name="dataType"></param>
     /// <param name="parentTableName"></param>
     /// <param name="columnOriginalName"></param>
-    /// <param name="data"></param>
-    /// <param name="data2"></param>
+    /// <param name="lowerBound"></param>
+    /// <param name="upperBound"></param>
     /// <returns></returns>
-    private string Between(DataType dataType, string parentTableName, string columnOriginalName, string data, string data2)
+    private string Between(DataType dataType, string parentTableName, string columnOriginalName, string lowerBound, string upperBound)
     {
-        string paramName1 = AddParameter(data, dataType);
-        string paramName2 = AddParameter(data2, dataType);
+        string paramName1 = AddParameter(lowerBound, dataType);
+        string paramName2 = AddParameter(upperBound, dataType);
         return $"{_schemaWithSeparator}{parentTableName}.{columnOriginalName} BETWEEN {paramName1} AND {paramName2}";
     }
     
