@@ -109,7 +109,7 @@ namespace BraroLio.Connectors.SQL
             int? pageAmount = null,
             List<string>? orderBy = null)
         {
-            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, ConnectorData.Properties);
 
             try
             {
@@ -128,7 +128,7 @@ namespace BraroLio.Connectors.SQL
             List<Column> columns = new List<Column>();
             // "table" must be present as a key, or the indexer throws. Only a null value is
             // reported as a failure result.
-            string? table = ((Dictionary<string, object>)connectorDataStructure.Properties)["table"]?.ToString();
+            string? table = connectorDataStructure.Properties["table"]?.ToString();
 
             if (table == null)
             {
@@ -136,7 +136,7 @@ namespace BraroLio.Connectors.SQL
             }
 
             // The schema is optional. Without it, the builder receives null.
-            string? schema = ((Dictionary<string, object>)connectorDataStructure.Properties).TryGetValue("schema", out var schemaVal) ? schemaVal.ToString() : null;
+            string? schema = connectorDataStructure.Properties.TryGetValue("schema", out var schemaVal) ? schemaVal.ToString() : null;
             SqlQueryBuilder sqlQueryBuilder = new SqlQueryBuilder(_databaseType, schema);
 
             DataTable dataTable = BaseConnectorHelper.GetDefaultTable(connectorDataStructure);
@@ -223,7 +223,7 @@ namespace BraroLio.Connectors.SQL
             List<Column> dataStructureColumns, 
             Dictionary<string, Column> columnOrder)
         {
-            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, ConnectorData.Properties);
             
             try
             {
@@ -277,7 +277,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public override async Task<List<QueryFileDTO>?> GetFiles(ConnectorDataStructureDTO connectorDataStructure, IEnumerable<FileColumnMapping> fileColumnMappings)
         {
-            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, ConnectorData.Properties);
 
             try
             {
@@ -293,7 +293,7 @@ namespace BraroLio.Connectors.SQL
                 return null;
             }
 
-            string? schema = ((Dictionary<string, object>)connectorDataStructure.Properties).TryGetValue("schema", out var schemaVal) ? schemaVal.ToString() : null;
+            string? schema = connectorDataStructure.Properties.TryGetValue("schema", out var schemaVal) ? schemaVal.ToString() : null;
             SqlQueryBuilder queryBuilder = new SqlQueryBuilder(_databaseType, schema);
 
             List<QueryFileDTO> files = new List<QueryFileDTO>();
@@ -357,7 +357,7 @@ namespace BraroLio.Connectors.SQL
             Dictionary<string, object> parameters,
             bool storedProcedureIsFunction)
         {
-            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, ConnectorData.Properties);
 
             try
             {
@@ -463,7 +463,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public async Task<InsertDataResult> UpsertDataTable(DataTable dataTable, IEnumerable<Column> columns, string tableName)
         {
-            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, ConnectorData.Properties);
 
             try
             {
@@ -587,7 +587,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public async override Task<bool> DeleteData(ConnectorDataStructureDTO connectorDataStructure, List<Dictionary<string, object>>? primaryKeyList)
         {
-            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, ConnectorData.Properties);
 
             try
             {
@@ -603,11 +603,11 @@ namespace BraroLio.Connectors.SQL
                 return false;
             }
 
-            string? schema = ((Dictionary<string, object>)connectorDataStructure.Properties).TryGetValue("schema", out var schemaVal) ? schemaVal.ToString() : null;
+            string? schema = connectorDataStructure.Properties.TryGetValue("schema", out var schemaVal) ? schemaVal.ToString() : null;
             SqlQueryBuilder queryBuilder = new SqlQueryBuilder(_databaseType, schema);
 
             // As in GetData, "table" must be present as a key, and a null value returns false.
-            string? tableName = ((Dictionary<string, object>)connectorDataStructure.Properties)["table"]?.ToString();
+            string? tableName = connectorDataStructure.Properties["table"]?.ToString();
 
             if (tableName == null)
             {
@@ -693,21 +693,21 @@ namespace BraroLio.Connectors.SQL
                     {
                         Dictionary<Column, object> primaryKeySQLList = new();
 
-                        bool procedNext = true;
+                        bool proceedNext = true;
                         foreach (KeyValuePair<string, object> primaryKey in primaryKeyKeyValuePairs)
                         {
                             Column? col = SqlQueryBuilder.GetColumnFromString(primaryKey.Key, tablePrimaryKeyDataEntry.DataStructure, out string tableKey, out DataStructure dataStructure);
                             
                             if(col == null)
                             {
-                                procedNext = false;
+                                proceedNext = false;
                                 break;
                             }
                             
                             primaryKeySQLList.Add(col, primaryKey.Value);
                         }
 
-                        if(!procedNext)
+                        if(!proceedNext)
                         {
                             continue;
                         }
@@ -715,9 +715,9 @@ namespace BraroLio.Connectors.SQL
                         DbCommand deleteCommand = queryBuilder.CreateDeleteSqlQuery(tablePrimaryKeyDataEntry.TableName, primaryKeySQLList);
                         deleteCommand.Connection = connection;
 
-                        await using (DbCommand ddc = deleteCommand)
+                        await using (deleteCommand)
                         {
-                            int rowsAffected = await ddc.ExecuteNonQueryAsync();
+                            int rowsAffected = await deleteCommand.ExecuteNonQueryAsync();
                             totalDeletedRows += rowsAffected;
                         }
                     }
@@ -743,7 +743,7 @@ namespace BraroLio.Connectors.SQL
         /// </summary>
         public async Task<int> DeleteDataRaw(string deleteSql)
         {
-            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, (Dictionary<string, object>)ConnectorData.Properties);
+            await using DbConnection connection = SqlConnectionHelpers.GetConnection(_databaseType, ConnectorData.Properties);
 
             try
             {
@@ -941,11 +941,11 @@ namespace BraroLio.Connectors.SQL
                     // so on). Reference types keep DBNull.
                     if (rowData[dataColIndex] is DBNull && dataTableColumn.DataType != typeof(string))
                     {
-                        Type t = dataTableColumn.DataType;
+                        Type columnType = dataTableColumn.DataType;
 
-                        if (t.IsValueType)
+                        if (columnType.IsValueType)
                         {
-                            columnValue = Activator.CreateInstance(t);
+                            columnValue = Activator.CreateInstance(columnType);
                         }
                     }
 
@@ -1030,10 +1030,8 @@ namespace BraroLio.Connectors.SQL
         /// Merges one reader row into an existing parent. Child tables get a new row or are merged
         /// one level deeper by key. Scalar parent values are never overwritten.
         /// </summary>
-        private void UpdateRowData(DataTable dataTable, Dictionary<string, Column> columnOrder, List<Column> dataStructureColumns, object[] existingRowData, object[] rowData, string? parentKey = null)
+        private void UpdateRowData(DataTable dataTable, Dictionary<string, Column> columnOrder, List<Column> dataStructureColumns, object[] existingRow, object[] rowData, string? parentKey = null)
         {
-            object[] existingRow = existingRowData;
-
             for (int dtColNum = 0; dtColNum < dataTable.Columns.Count; dtColNum++)
             {
                 if (dataTable.Columns[dtColNum].DataType == typeof(DataTable))
@@ -1079,7 +1077,7 @@ namespace BraroLio.Connectors.SQL
 
             IEnumerable<string> primaryColumns = dataStructure.Columns.Where(x => x.PrimaryKey).Select(x => parentKey != null ? parentKey + "." + x.Key : x.Key);
 
-            TablePrimaryKeyColumn items = new TablePrimaryKeyColumn()
+            TablePrimaryKeyColumn tablePrimaryKeyColumn = new TablePrimaryKeyColumn()
             {
                 TableName = tableName,
                 PrimaryKeys = primaryColumns
@@ -1090,7 +1088,7 @@ namespace BraroLio.Connectors.SQL
             // anything added earlier.
             if(!isList)
             {
-                tablePrimaryKeys.Add(items);
+                tablePrimaryKeys.Add(tablePrimaryKeyColumn);
             }
 
             foreach (Column column in dataStructure.Columns.Where(x => x.Type == Shared.Database.Models.DataType.DataStructure))
@@ -1100,7 +1098,7 @@ namespace BraroLio.Connectors.SQL
 
             if(isList)
             {
-                tablePrimaryKeys.Add(items);
+                tablePrimaryKeys.Add(tablePrimaryKeyColumn);
             }
 
             return tablePrimaryKeys;
