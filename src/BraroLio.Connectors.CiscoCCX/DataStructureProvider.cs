@@ -7,21 +7,21 @@ namespace BraroLio.Connectors.CiscoCCX;
 /// Describes the two table layouts this plugin exposes. Each OriginalName is the source column that
 /// the displayed Name is read from.
 /// </summary>
-public class DatastructureProvider : IDataStructureProvider
+public class DataStructureProvider : IDataStructureProvider
 {
 	/// <summary>
 	/// This instance initializer reads static lists declared further down. That works because
 	/// static fields are initialized before any instance is built, so the field order can change
 	/// without breaking it.
 	/// </summary>
-	private readonly DataStructure queueDatastructure = new()
+	private readonly DataStructure queueDataStructure = new()
     {
         Name = "Cisco CCX - Queue",
         SystemKey = "CiscoCCX.Queue",
         Columns = _queueColumns
 	};
 
-	private readonly DataStructure icdDatastructure = new()
+	private readonly DataStructure icdDataStructure = new()
     {
         Name = "Cisco CCX - ICD",
         SystemKey = "CiscoCCX.ICD",
@@ -124,6 +124,6 @@ public class DatastructureProvider : IDataStructureProvider
 	/// </summary>
 	public IEnumerable<DataStructure> GetDataStructures()
     {
-		return [queueDatastructure, icdDatastructure];
+		return [queueDataStructure, icdDataStructure];
 	}
 }
