@@ -198,7 +198,7 @@ public class CiscoCCXConnector : BaseConnector
             nodeData.Properties["host"] = ConnectorData.Properties[$"informix{ccxServerId}-host"];
             nodeData.Properties["port"] = ConnectorData.Properties[$"informix{ccxServerId}-port"];
             nodeData.Properties["server"] = ConnectorData.Properties[$"informix{ccxServerId}-server"];
-			nodeData.Properties["databaseType"] = 4;
+			nodeData.Properties["databaseType"] = (int)SqlDatabaseType.Informix;
 
             currentSqlConnector = new SqlConnector(nodeData, Logger, Cache, BaseConnectorHelper);
 			await currentSqlConnector.Connect();
