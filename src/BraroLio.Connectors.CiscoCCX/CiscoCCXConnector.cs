@@ -59,17 +59,17 @@ public class CiscoCCXConnector : BaseConnector
     {
 		if (!_connected)
 		{
-            var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Tried to get data before connecting";
-            Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
+            var errorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Tried to get data before connecting";
+            Logger.LogError(errorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, errorMessage);
         }
 
 		var currentMasterServer = await GetMasterDbServer();
 		if (currentMasterServer.IsNullOrEmpty())
 		{
-			var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Could not connect to any CCX server";
-            Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
+			var errorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Could not connect to any CCX server";
+            Logger.LogError(errorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, errorMessage);
         }
 
         // The ordering argument is not passed on, so results come back in the order the SQL
@@ -82,17 +82,17 @@ public class CiscoCCXConnector : BaseConnector
 	{
         if (!_connected)
         {
-            var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Tried to get data before connecting";
-            Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
+            var errorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Tried to get data before connecting";
+            Logger.LogError(errorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, errorMessage);
         }
 
         var currentMasterServer = await GetMasterDbServer();
         if (currentMasterServer.IsNullOrEmpty())
         {
-			var ErrorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Could not connect to any CCX server";
-            Logger.LogError(ErrorMessage);
-            return new GetDataResult(GetDataResultCode.Failure, null, ErrorMessage);
+			var errorMessage = $"{ConnectorData.Type} {ConnectorData.Id} - Could not connect to any CCX server";
+            Logger.LogError(errorMessage);
+            return new GetDataResult(GetDataResultCode.Failure, null, errorMessage);
         }
 
         var currentSqlConnector = await GetSqlConnector(currentMasterServer);
