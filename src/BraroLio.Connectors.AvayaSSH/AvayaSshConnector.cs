@@ -267,9 +267,9 @@ namespace BraroLio.Connectors.AvayaSSH
                                     // reports the failure.
                                     while (_sshClient.IsConnected)
                                     {
-                                        var dt = await _reader.ReadToEndAsync();
-                                        Logger.LogDebug("{ConnectorType} {ConnectorId} - Received data: {Data}", ConnectorData.Type, Id, dt);
-                                        data.Append(dt);
+                                        var chunk = await _reader.ReadToEndAsync();
+                                        Logger.LogDebug("{ConnectorType} {ConnectorId} - Received data: {Data}", ConnectorData.Type, Id, chunk);
+                                        data.Append(chunk);
                                         // "+Exit" or "{ Successful }" marks the end of the report.
                                         // It is looked for in all that was read, since a marker
                                         // can arrive split over two reads.
@@ -343,12 +343,12 @@ namespace BraroLio.Connectors.AvayaSSH
         /// first row that contains SEPARATOR is the header, mapping each field name to its
         /// position, and every later one is data.
         /// </summary>
-        private void ParseData(DataTable dt, ConnectorDataStructureDTO connectorDataStructure, string data)
+        private void ParseData(DataTable dataTable, ConnectorDataStructureDTO connectorDataStructure, string data)
         {
             if (!string.IsNullOrEmpty(data))
             {
                 var lines = data.Split('|');
-                var first = false;
+                var headerRead = false;
                 var headers = new Dictionary<string, int>();
                 var dataStructure = connectorDataStructure.DataStructure;
 
@@ -361,14 +361,14 @@ namespace BraroLio.Connectors.AvayaSSH
                         if (item.Contains(SEPARATOR))
                         {
                             var parts = item.Trim().Split(SEPARATOR).Select(x => x.Trim()).ToArray();
-                            if (!first)
+                            if (!headerRead)
                             {
                                 for (int i = 0; i < parts.Length; i++)
                                 {
                                     // A repeated header name keeps its first position.
                                     headers.TryAdd(parts[i], i);
                                 }
-                                first = true;
+                                headerRead = true;
                                 continue;
                             }
                             else
@@ -376,7 +376,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                 //We now have the headers. Parse the data into the DataTable
                                 var skip = false;
                                 var foundMatch = false;
-                                var data2 = new object[dataStructure.Columns.Count];
+                                var rowValues = new object[dataStructure.Columns.Count];
                                 for (int i = 0; i < dataStructure.Columns.Count; i++)
                                 {
                                     var isList = dataStructure.Columns[i].IsList;
@@ -428,7 +428,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                                         }
                                                     }
 
-                                                    data2[i] = timeSpanList;
+                                                    rowValues[i] = timeSpanList;
                                                     // This continue belongs to the column loop, not the
                                                     // switch, so it moves on to the next column.
                                                     continue;
@@ -445,7 +445,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                                         }
                                                     }
 
-                                                    data2[i] = boolList;
+                                                    rowValues[i] = boolList;
                                                     continue;
                                                 }
 
@@ -460,7 +460,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                                         }
                                                     }
 
-                                                    data2[i] = numList;
+                                                    rowValues[i] = numList;
                                                     continue;
                                                 }
 
@@ -475,7 +475,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                                         }
                                                     }
 
-                                                    data2[i] = strList;
+                                                    rowValues[i] = strList;
                                                     continue;
                                                 }
                                         }
@@ -509,11 +509,11 @@ namespace BraroLio.Connectors.AvayaSSH
                                                     // false for typed columns; string columns keep null.
                                                     if (double.TryParse(value, out var dbl))
                                                     {
-                                                        data2[i] = TimeSpan.FromSeconds(dbl);
+                                                        rowValues[i] = TimeSpan.FromSeconds(dbl);
                                                     }
                                                     else
                                                     {
-                                                        data2[i] = TimeSpan.Zero;
+                                                        rowValues[i] = TimeSpan.Zero;
                                                     }
 
                                                     break;
@@ -522,11 +522,11 @@ namespace BraroLio.Connectors.AvayaSSH
                                                 {
                                                     if (bool.TryParse(value, out var b))
                                                     {
-                                                        data2[i] = b;
+                                                        rowValues[i] = b;
                                                     }
                                                     else
                                                     {
-                                                        data2[i] = false;
+                                                        rowValues[i] = false;
                                                     }
 
                                                     break;
@@ -536,11 +536,11 @@ namespace BraroLio.Connectors.AvayaSSH
                                                 {
                                                     if (double.TryParse(value, out var dbl))
                                                     {
-                                                        data2[i] = dbl;
+                                                        rowValues[i] = dbl;
                                                     }
                                                     else
                                                     {
-                                                        data2[i] = 0d;
+                                                        rowValues[i] = 0d;
                                                     }
 
                                                     break;
@@ -548,7 +548,7 @@ namespace BraroLio.Connectors.AvayaSSH
 
                                             default:
                                                 {
-                                                    data2[i] = value;
+                                                    rowValues[i] = value;
                                                     break;
                                                 }
                                         }
@@ -561,7 +561,7 @@ namespace BraroLio.Connectors.AvayaSSH
                                     // but match nothing are dropped.
                                     if (!skip && foundMatch)
                                     {
-                                        dt.Rows.Add(data2);
+                                        dataTable.Rows.Add(rowValues);
                                     }
                                 }
                                 catch (System.Data.ConstraintException)
