@@ -75,7 +75,7 @@ namespace BraroLio.Connectors.Micc
                 SetApiToken(token);
 
                 Logger.LogInformation(
-                    $"{{ConnectorType}} {{ConnectorId}} - Started",
+                    "{ConnectorType} {ConnectorId} - Started",
                     ConnectorData.Type, Id
                 );
 
@@ -116,8 +116,6 @@ namespace BraroLio.Connectors.Micc
                                 $"{ConnectorData.Properties["host"]}/miccsdk/api/v1/queues/",
                                 new Dictionary<string, string>()
                             );
-
-                            var jsonResult = fetchResult.RawJson;
                             items = fetchResult.Response.Embedded.Items;
                         }
                         break;
@@ -127,8 +125,6 @@ namespace BraroLio.Connectors.Micc
                                 $"{ConnectorData.Properties["host"]}/miccsdk/api/v1/queues/state",
                                 new Dictionary<string, string>()
                             );
-
-                            var jsonResult = fetchResult.RawJson;
                             items = fetchResult.Response.Embedded.Items;
                         }
                         break;
@@ -138,8 +134,6 @@ namespace BraroLio.Connectors.Micc
                                 $"{ConnectorData.Properties["host"]}/miccsdk/api/v1/agents/states",
                                 new Dictionary<string, string>()
                             );
-
-                            var jsonResult = fetchResult.RawJson;
                             items = fetchResult.Response.Embedded.Items;
                         }
                         break;
