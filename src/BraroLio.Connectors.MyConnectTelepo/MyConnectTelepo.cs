@@ -21,7 +21,7 @@ namespace BraroLio.Connectors.MyConnectTelepo;
 /// </summary>
 public class MyConnectTelepo : RestConnector
 {
-	public new const string BASE_API_URL = "https://my.my-connect.nl/api";
+	public const string BASE_API_URL = "https://my.my-connect.nl/api";
 
 	private string domain = string.Empty;
 
