@@ -70,7 +70,7 @@ public class MyConnectTelepo : RestConnector
 	{
 		var dataTable = BaseConnectorHelper.GetDefaultTable(connectorDataStructure);
 
-		var object_list = new List<Dictionary<string, object>>();
+		var items = new List<Dictionary<string, object>>();
 
 		try
 		{
@@ -82,7 +82,7 @@ public class MyConnectTelepo : RestConnector
 					// The statistics endpoint needs only the domain and the token.
 					var url = $"{baseApiUrl}/queue/statistics/v1/list/{domain}?t={token}";
 					var response = await FetchObject<QueueStatisticsResponse>(url);
-					object_list = response.Response.Queues;
+					items = response.Response.Queues;
 					break;
 				}
 				case "MyConnectTelepo.agent":
@@ -120,7 +120,7 @@ public class MyConnectTelepo : RestConnector
 							}
 						}
 					}
-					object_list = agentList;
+					items = agentList;
 					break;
 				}
 				// Any category other than the two SystemKeys is rejected.
@@ -136,14 +136,14 @@ public class MyConnectTelepo : RestConnector
 		}
 
 		// No results from from api call
-		if (object_list == null || object_list.Count == 0)
+		if (items == null || items.Count == 0)
 		{
 			// An empty result is reported as an error rather than as an empty table.
 			return new GetDataResult(GetDataResultCode.Failure);
 		}
 			
 		// Fill datatable with json results
-		var fullDataTable = RestConnectorHelper.FillDataTable(object_list, connectorDataStructure, dataTable);
+		var fullDataTable = RestConnectorHelper.FillDataTable(items, connectorDataStructure, dataTable);
 			
 		if (queryParameters != null)
 		{
@@ -152,10 +152,10 @@ public class MyConnectTelepo : RestConnector
 			fullDataTable = BaseConnectorHelper.FilterData(fullDataTable, connectorDataStructure.DataStructure.Columns, queryParameters);
 		}
 			
-		var unfilteredAmountOfResults = fullDataTable.Rows.Count;
+		var totalAmountOfResults = fullDataTable.Rows.Count;
 
 		fullDataTable = BaseConnectorHelper.ApplyPaging(fullDataTable, pageIndex, pageAmount);
 
-		return new GetDataResult(GetDataResultCode.Success, fullDataTable, JsonConvert.SerializeObject(fullDataTable), unfilteredAmountOfResults);
+		return new GetDataResult(GetDataResultCode.Success, fullDataTable, JsonConvert.SerializeObject(fullDataTable), totalAmountOfResults);
 	}
 }
