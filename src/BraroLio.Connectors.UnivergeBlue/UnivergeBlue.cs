@@ -69,21 +69,18 @@ public class UnivergeBlue : RestConnector
                     var objectQueueInformation =
                         await FetchObject<List<Dictionary<string, dynamic>>>(
                             $"{ConnectorData.Properties["baseUrl"]}/API/v2/listings/queues", extraHeaders);
-                    _ = objectQueueInformation.RawJson;
                     responseData = objectQueueInformation.Response;
                     break;
                 case "UnivergeBlue.queueStatus":
                     var objectUnivergeBlueQueueStatus =
                         await FetchObject<QueueStateResponse>(
                             $"{ConnectorData.Properties["baseUrl"]}/API/v2/realtime/status/queues", extraHeaders);
-                    _ = objectUnivergeBlueQueueStatus.RawJson;
                     responseData = objectUnivergeBlueQueueStatus.Response.QueueStatus;
                     break;
                 case "UnivergeBlue.queueGlobalStatistics":
                     var objectUnivergeBlueQueueGlobalStatistics = 
                         await FetchObject<QueueStateGlobalResponse>(
                             $"{ConnectorData.Properties["baseUrl"]}/API/v2/realtime/statistics/global", extraHeaders);
-                    _ = objectUnivergeBlueQueueGlobalStatistics.RawJson;
                     responseData = objectUnivergeBlueQueueGlobalStatistics.Response.GlobalStatistics;
                     break;
                 // Daily statistics only list queues that have activity. The queue listing is
@@ -92,7 +89,6 @@ public class UnivergeBlue : RestConnector
                     var queueDailyStatistics =
                         await FetchObject<QueueDailyStatisticsResponse>(
                             $"{ConnectorData.Properties["baseUrl"]}/API/v2/realtime/statistics/queues", extraHeaders);
-                    _ = queueDailyStatistics.RawJson;
                     responseData = queueDailyStatistics.Response.QueueStatistics;
                     
                     //Get queue list
@@ -146,14 +142,12 @@ public class UnivergeBlue : RestConnector
                     // This category uses the v1 path while the others use v2.
                     var agentStatus = await FetchObject<AgentStateResponse>(
                         $"{ConnectorData.Properties["baseUrl"]}/API/v1/realtime/status/agents", extraHeaders);
-                    _ = agentStatus.RawJson;
                     responseData = agentStatus.Response.AgentStatus;
                     break;
                 case "UnivergeBlue.ivrStatistics":
                     var agentIvrStatistics =
                         await FetchObject<IvrStatsResponse>(
                             $"{ConnectorData.Properties["baseUrl"]}/API/v2/realtime/statistics/ivrs", extraHeaders);
-                    _ = agentIvrStatistics.RawJson;
                     responseData = agentIvrStatistics.Response.IvrStatistics;
                     break;
                 default:
