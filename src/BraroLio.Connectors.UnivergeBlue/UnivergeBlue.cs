@@ -145,10 +145,10 @@ public class UnivergeBlue : RestConnector
                     responseData = agentStatus.Response.AgentStatus;
                     break;
                 case "UnivergeBlue.ivrStatistics":
-                    var agentIvrStatistics =
+                    var ivrStatistics =
                         await FetchObject<IvrStatsResponse>(
                             $"{ConnectorData.Properties["baseUrl"]}/API/v2/realtime/statistics/ivrs", extraHeaders);
-                    responseData = agentIvrStatistics.Response.IvrStatistics;
+                    responseData = ivrStatistics.Response.IvrStatistics;
                     break;
                 default:
                     // Log an unmatched category and return before any table is built.
