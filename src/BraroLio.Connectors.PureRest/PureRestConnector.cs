@@ -104,7 +104,7 @@ namespace BraroLio.Connectors.PureRest
         {
             DataTable dataTable = BaseConnectorHelper.GetDefaultTable(connectorDataStructure);
 
-            var properties = (Dictionary<string, object>)connectorDataStructure.Properties;
+            var properties = connectorDataStructure.Properties;
             // The cast throws if "requestUrl" is absent or not a string, since the indexer does
             // not return null for missing keys.
             string requestUrl = (string)properties["requestUrl"];
