@@ -123,14 +123,14 @@ namespace BraroLio.Connectors.PureRest
 
             // The response must be a JSON object at the top level; a JSON array fails to
             // deserialize into a dictionary.
-            var dataList = JsonConvert.DeserializeObject<Dictionary<string, object>>(data);
+            var dataRow = JsonConvert.DeserializeObject<Dictionary<string, object>>(data);
 
-            if (dataList == null)
+            if (dataRow == null)
             {
                 return new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - No data retrieved");
             }
 
-            dataTable = RestConnectorHelper.FillDataTable(dataList, connectorDataStructure, dataTable);
+            dataTable = RestConnectorHelper.FillDataTable(dataRow, connectorDataStructure, dataTable);
 
 
             if (queryParameters != null)
