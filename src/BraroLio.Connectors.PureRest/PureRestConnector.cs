@@ -104,7 +104,7 @@ namespace BraroLio.Connectors.PureRest
         {
             DataTable dataTable = BaseConnectorHelper.GetDefaultTable(connectorDataStructure);
 
-            var properties = (Dictionary<string, object>)connectorDataStructure.Properties;
+            var properties = connectorDataStructure.Properties;
             // The cast throws if "requestUrl" is absent or not a string, since the indexer does
             // not return null for missing keys.
             string requestUrl = (string)properties["requestUrl"];
@@ -123,14 +123,14 @@ namespace BraroLio.Connectors.PureRest
 
             // The response must be a JSON object at the top level; a JSON array fails to
             // deserialize into a dictionary.
-            var dataList = JsonConvert.DeserializeObject<Dictionary<string, object>>(data);
+            var dataRow = JsonConvert.DeserializeObject<Dictionary<string, object>>(data);
 
-            if (dataList == null)
+            if (dataRow == null)
             {
                 return new GetDataResult(GetDataResultCode.Failure, null, $"{ConnectorData.Type} {ConnectorData.Id} - No data retrieved");
             }
 
-            dataTable = RestConnectorHelper.FillDataTable(dataList, connectorDataStructure, dataTable);
+            dataTable = RestConnectorHelper.FillDataTable(dataRow, connectorDataStructure, dataTable);
 
 
             if (queryParameters != null)
