@@ -501,7 +501,8 @@ namespace BraroLio.Connectors.SQL
             // result is "a" = EXCLUDED."a", "b" = EXCLUDED."b", the ON CONFLICT / EXCLUDED form of
             // PostgreSQL; MySQL/MariaDB's ON DUPLICATE KEY UPDATE takes `a` = VALUES(`a`). A table
             // of key columns only sets its keys to the same values, as the part may not be empty.
-            var excludeClauseColumnNames = string.Join(", ", columns.Where(c => !c.PrimaryKey || columns.All(x => x.PrimaryKey)).Select(c => _databaseType == SqlDatabaseType.MySql ? $"{QuoteIdentifier(c.OriginalName)} = VALUES({QuoteIdentifier(c.OriginalName)})" : $"{QuoteIdentifier(c.OriginalName)} = EXCLUDED.{QuoteIdentifier(c.OriginalName)}"));
+            bool keyColumnsOnly = columns.All(c => c.PrimaryKey);
+            var excludeClauseColumnNames = string.Join(", ", columns.Where(c => !c.PrimaryKey || keyColumnsOnly).Select(c => QuoteIdentifier(c.OriginalName)).Select(name => _databaseType == SqlDatabaseType.MySql ? $"{name} = VALUES({name})" : $"{name} = EXCLUDED.{name}"));
 
             using (DbTransaction transaction = connection.BeginTransaction())
             {
