@@ -33,6 +33,9 @@ if [ "$(psql_admin "-c \"SELECT 1 FROM pg_roles WHERE rolname = 'brarolio'\"")" 
     psql_admin "-c \"CREATE ROLE brarolio LOGIN CREATEDB PASSWORD 'brarolio'\""
 fi
 psql_admin "-c \"ALTER ROLE brarolio LOGIN CREATEDB PASSWORD 'brarolio'\""
+# EnsureDeleted (the example, the tests' fixture) drops with FORCE, which ends the database's other
+# sessions, autovacuum's and other roles' among them: only a member of pg_signal_backend may.
+psql_admin "-c \"GRANT pg_signal_backend TO brarolio\""
 
 if [ "$(psql_admin "-c \"SELECT 1 FROM pg_database WHERE datname = 'brarolio'\"")" != "1" ]; then
     psql_admin "-c \"CREATE DATABASE brarolio OWNER brarolio\""
